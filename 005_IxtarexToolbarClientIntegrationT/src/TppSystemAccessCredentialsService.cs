@@ -1,0 +1,22 @@
+using Ixtarex.Toolbar.Client.Integration.AccessCredentials;
+
+namespace Ixtarex.Toolbar.Client.Integration.Tpp;
+
+public class TppSystemAccessCredentialsService(ISystemAccessCredentialsService service) : IVerifySupportedSystemSupplier
+{
+    private readonly ISystemAccessCredentialsService _service = service ?? throw new ArgumentNullException(nameof(service));
+
+    /// <summary>
+    /// True only when credentials for this system and context are found; why none were found is not
+    /// reported.
+    /// </summary>
+    public async Task<bool> VerifySupportedSystemSupplierAsync(ThirdPartyContext thirdPartyContext, CancellationToken cancellationToken)
+    {
+        var resultFromAccessCredentialsService = await _service.GetSystemAccessCredentialsAsync<Models.PartnerApiAccessCredentials>(
+            TppLocalSystemConnection.IntegrationSystem, thirdPartyContext, cancellationToken).ConfigureAwait(false);
+
+        // Reads Value without checking for failure, so a failed lookup throws here instead of
+        // returning false.
+        return resultFromAccessCredentialsService.Value.HasValue;
+    }
+}
