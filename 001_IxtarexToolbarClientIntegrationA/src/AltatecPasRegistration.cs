@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Ixtarex.Toolbar.Client.Integration.AccessCredentials;
 using Ixtarex.Toolbar.Client.UseCases.FindLocalPatient;
-using Ixtarex.Toolbar.Client.UseCases.LaunchLocalSystem;
 using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
 
 namespace Ixtarex.Toolbar.Client.Integration.Altatec;

@@ -14,21 +14,15 @@ using Microsoft.Extensions.Options;
 using NodaTime;
 using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Events;
-using Ixtarex.Toolbar.Client.Grpc;
 using Ixtarex.Toolbar.Client.Integration.Altatec.Domain;
 using Ixtarex.Toolbar.Client.Integration.Altatec.Events;
-using Ixtarex.Toolbar.Client.Integration.Altatec.Extensions;
 using Ixtarex.Toolbar.Client.Integration.Altatec.PartnerApi;
 using Ixtarex.Toolbar.Client.Integration.Altatec.Resources;
 using Ixtarex.Toolbar.Client.Integration.Altatec.Server;
 using Ixtarex.Toolbar.Client.Integration.Altatec.TransactionIM;
 using Ixtarex.Toolbar.Client.Registration.Storage;
-using Ixtarex.Toolbar.Client.Settings;
-using Ixtarex.Toolbar.Client.UseCases.ExtractData;
 using Ixtarex.Toolbar.Client.UseCases.ImportDocument;
 using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
-using Ixtarex.Toolbar.Client.Web;
-using Ixtarex.Toolbar.Client.Web.Mappers;
 using Ixtarex.Toolbar.Client.Web.Models.Altatec;
 using Ixtarex.Toolbar.Client.Web.Models.Altatec.v3;
 using System;
@@ -37,7 +31,6 @@ using System.IO.Abstractions;
 using System.Linq;
 using System.Threading;
 using System.Xml;
-using Unit = ALTATEC.Integration.NamedPipes.Client.Unit;
 
 namespace Ixtarex.Toolbar.Client.Integration.Altatec;
 
@@ -501,10 +494,10 @@ public class DesktopClientProxy : IDisposable
                 _logger.LogInformation("Aborting automatic import as ALTATEC session creation failed with error {Error}",
                     altatecSession.Error);
 
-                // Session failures here become UnknownImportFailure rather than a prompt, so the
+                // Session failures here become Error rather than a prompt, so the
                 // caller is not asked to file manually.
                 return UnitResult.Failure(AutomatedImportFailureReason
-                    .UnknownImportFailure);
+                    .Error);
             }
 
             // Check to see that we are observing a LocalSystemUserIdentity prior to `FileRecordAsync` call below
@@ -527,7 +520,7 @@ public class DesktopClientProxy : IDisposable
             {
                 _logger.LogError(ex, "Error finding patient on ALTATEC");
 
-                return UnitResult.Failure(AutomatedImportFailureReason.UnknownImportFailure);
+                return UnitResult.Failure(AutomatedImportFailureReason.Error);
             }
 
             _logger.LogDebug("Find patient call result was {Result}", patientMatchResult.Result);
@@ -537,7 +530,7 @@ public class DesktopClientProxy : IDisposable
                 _logger.LogInformation(
                     "Aborting automatic import as query matching patient on ALTATEC failed");
 
-                return UnitResult.Failure(AutomatedImportFailureReason.UnknownImportFailure);
+                return UnitResult.Failure(AutomatedImportFailureReason.Error);
             }
 
             _logger.LogDebug("Find patient outcome was {Outcome}", patientMatchResult.Outcome);
@@ -583,7 +576,7 @@ public class DesktopClientProxy : IDisposable
 
                     return UnitResult.Failure(
                         AutomatedImportFailureReason
-                            .UnknownImportFailure);
+                            .Error);
                 }
 
                 // Convert payload to an instance with correct levels of data sensitivity redaction
@@ -594,7 +587,7 @@ public class DesktopClientProxy : IDisposable
             {
                 _logger.LogError(xmlException, "Error parsing patient list returned from ALTATEC as XML");
                 return UnitResult.Failure(AutomatedImportFailureReason
-                    .UnknownImportFailure);
+                    .Error);
             }
 
             var pathToAttachments =
@@ -623,7 +616,7 @@ public class DesktopClientProxy : IDisposable
                     importXml.Error);
 
                 return UnitResult.Failure(AutomatedImportFailureReason
-                    .UnknownImportFailure);
+                    .Error);
             }
 
             try
@@ -641,7 +634,7 @@ public class DesktopClientProxy : IDisposable
                 _logger.LogError(ex, "Error filing record on ALTATEC");
                 return UnitResult.Failure(
                     AutomatedImportFailureReason
-                        .UnknownImportFailure);
+                        .Error);
             }
         }
         finally
@@ -660,12 +653,12 @@ public class DesktopClientProxy : IDisposable
                 callResult.Result);
             return UnitResult.Failure(
                 AutomatedImportFailureReason
-                    .UnknownImportFailure);
+                    .Error);
         }
 
         if (callResult.Outcome != 1)
         {
-            // The mapped message is only logged. The caller always receives UnknownImportFailure,
+            // The mapped message is only logged. The caller always receives Error,
             // whatever the outcome code.
             var result = callResult.Outcome switch
             {
@@ -677,7 +670,7 @@ public class DesktopClientProxy : IDisposable
 
             return UnitResult.Failure(
                 AutomatedImportFailureReason
-                    .UnknownImportFailure);
+                    .Error);
         }
 
         return UnitResult.Success<AutomatedImportFailureReason>();

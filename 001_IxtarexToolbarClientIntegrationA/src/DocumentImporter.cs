@@ -132,14 +132,14 @@ namespace Ixtarex.Toolbar.Client.Integration.Altatec
         {
             _logger.LogDebug("Executing Altatec automatic document import");
 
-            // A missing identifier and a non-NHS identifier both map to DocumentImportFailed, so
+            // A missing identifier and a non-NHS identifier both map to Error, so
             // callers cannot tell them apart. The warning logs only the message id, while the full
             // metadata goes to debug level.
             if(requestMetaData.PatientIdentifier.HasNoValue)
             {
                 _logger.LogWarning("Unable to process automated file import as provided import metadata contains no patient identifier for message id `{MessageId}`", requestMetaData.MessageId);
                 _logger.LogDebug("Received metadata with missing patient identifier: `{@Metadata}`", requestMetaData);
-                return AutomaticImportDocumentOutcome.Failure(AutomatedImportFailureReason.DocumentImportFailed);
+                return AutomaticImportDocumentOutcome.Failure(AutomatedImportFailureReason.Error);
             }
 
             // Only NHS numbers are accepted as the patient identifier for automatic filing.
@@ -147,7 +147,7 @@ namespace Ixtarex.Toolbar.Client.Integration.Altatec
             {
                 _logger.LogWarning("Unable to process automated file import as provided import metadata contains a patient identifier that is not an NHS number for message id `{MessageId}`", requestMetaData.MessageId);
                 _logger.LogDebug("Received metadata with patient identifier that is not an NHS number: `{@Metadata}`", requestMetaData);
-                return AutomaticImportDocumentOutcome.Failure(AutomatedImportFailureReason.DocumentImportFailed);
+                return AutomaticImportDocumentOutcome.Failure(AutomatedImportFailureReason.Error);
             }
 
             Maybe<Registration.Storage.MachineCredentials> machineCredentials = await _registrationService.GetMachineCredentialsAsync(cancellationToken).ConfigureAwait(false);

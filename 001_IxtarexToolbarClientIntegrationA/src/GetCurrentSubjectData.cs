@@ -252,7 +252,7 @@ internal static class LocalPatientInstanceFactory
     {
       "M" => AdministrativeGender.Male,
       "F" => AdministrativeGender.Female,
-      "U" => AdministrativeGender.Undifferentiated,
+      "U" => AdministrativeGender.Unknown,
       _ => AdministrativeGender.Unknown
     };
   }

@@ -6,5 +6,7 @@ namespace Ixtarex.Toolbar.Client;
 public enum ExternalPatientIdentifierType
 {
     Unknown,
-    NhsNumber
+    NhsNumber,
+    LocalPatient,
+    NationalShortFormScottishCHI
 }

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using NodaTime;
+using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Integration.AccessCredentials;
 using Ixtarex.Toolbar.Client.Integration.Authentication;
 using Ixtarex.Toolbar.Client.UseCases.FindLocalPatient;

@@ -1,4 +1,7 @@
 #nullable enable
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+
 namespace Ixtarex.Toolbar.Client.Integration.Auditing;
 
 /// <summary>
@@ -10,6 +13,19 @@ public class AuditEvent
     /// Initial capacity only; the dictionary grows beyond it.
     /// </summary>
     private const int DefaultAuditDictionaryCapacity = 15;
+
+    /// <summary>
+    /// An event of this machine happening now, correlated with the current activity.
+    /// </summary>
+    [SetsRequiredMembers]
+    public AuditEvent(string eventName, string eventText)
+    {
+        EventName = eventName;
+        EventText = eventText;
+        CorrelationId = Activity.Current.GetAuditCorrelationId();
+        EventTimestamp = DateTime.UtcNow;
+        EventData["machineName"] = LocalMachineName;
+    }
 
     /// <summary>
     /// The name of the audit event.

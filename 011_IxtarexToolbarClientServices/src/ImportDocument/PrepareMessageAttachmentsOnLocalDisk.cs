@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Services.Server;
-using Ixtarex.Toolbar.Client.UseCases.DispatchDocument;
 using Ixtarex.Toolbar.Client.UseCases.ImportDocument;
 using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
 using IDirectoryInfo = System.IO.Abstractions.IDirectoryInfo;

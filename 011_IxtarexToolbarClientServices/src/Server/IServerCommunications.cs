@@ -1,7 +1,6 @@
 using CSharpFunctionalExtensions;
 using Microsoft.IdentityModel.Tokens;
 using Ixtarex.Toolbar.Client.Authentication;
-using Ixtarex.Toolbar.Client.UseCases.Widgets;
 
 namespace Ixtarex.Toolbar.Client.Services.Server;
 

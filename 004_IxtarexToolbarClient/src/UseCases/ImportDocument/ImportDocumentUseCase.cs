@@ -75,9 +75,9 @@ public class ImportDocumentUseCase
                     cancellationToken)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
-            // Both Imported and Incomplete count as success for reporting; any other status skips
+            // Both Success and UserActionRequired count as success for reporting; any other status skips
             // the report.
-            if (importExecutionOutcome is { Status: ImportDocumentStatus.Imported or ImportDocumentStatus.Incomplete })
+            if (importExecutionOutcome is { Status: ImportDocumentStatus.Success or ImportDocumentStatus.UserActionRequired })
             {
                 // The report result is discarded, so a failed report never changes the returned
                 // outcome.

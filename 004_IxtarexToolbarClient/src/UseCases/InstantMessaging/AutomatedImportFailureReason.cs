@@ -12,4 +12,8 @@ public enum AutomatedImportFailureReason
     AttachmentNotFound,
     DocumentPreparationFailed,
     Error,
+    UserPromptRequired,
+    Unregistered,
+    ExternalSystemProcessingError,
+    InternalSystemProcessingError,
 }

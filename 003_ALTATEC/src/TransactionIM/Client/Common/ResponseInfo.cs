@@ -16,7 +16,7 @@ namespace ALTATEC.TransactionIM.Client.Common
             _object = objectInstance;
         }
 
-        public ResponseType ResponseType => _object is Exception ? ResponseType.Exception : ResponseType.Response;
+        public ResponseType ResponseType => _object is Exception ? ResponseType.Exception : ResponseType.ServerResponse;
 
         public string ResponseMessage
         {

@@ -29,8 +29,8 @@ namespace Ixtarex.Toolbar.Client.Integration.Altatec.TransactionIM
             }
 
             var swapType = alreadyIdentifiedToServer
-                ? SwapPatientNotificationChangeType.AltatecIdentified
-                : SwapPatientNotificationChangeType.NewSwap;
+                ? SwapPatientNotificationChangeType.PatientRecordSelected
+                : SwapPatientNotificationChangeType.NoPatientRecordSelected;
             _logger.LogDebug("Returning SwapPatient type {swapType}", swapType);
             return swapType;
         }
