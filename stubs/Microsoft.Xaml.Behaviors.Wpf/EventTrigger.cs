@@ -33,7 +33,22 @@ public class EventTrigger : Freezable, IAttachedObject
 
     public TriggerActionCollection Actions => (TriggerActionCollection)GetValue(ActionsProperty);
 
-    public string EventName { get; set; } = "Loaded";
+    private string _eventName = "Loaded";
+
+    public string EventName
+    {
+        get => _eventName;
+        set
+        {
+            _eventName = value;
+            // Named after the trigger was attached: listen to the new event instead.
+            if (AssociatedObject is { } associatedObject)
+            {
+                Detach();
+                Attach(associatedObject);
+            }
+        }
+    }
 
     public DependencyObject? AssociatedObject { get; private set; }
 

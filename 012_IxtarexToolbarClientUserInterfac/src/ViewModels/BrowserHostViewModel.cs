@@ -6,7 +6,6 @@ using Microsoft.Extensions.Options;
 using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Integration.Authentication;
 using Ixtarex.Toolbar.Client.Services.Server;
-using TypeConverters;
 
 /// <summary>
 /// Provides a view model for controlling the browser in browser tab control

@@ -7,7 +7,6 @@ using Ixtarex.Toolbar.Client.Services.Widgets;
 using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Messages;
-using Ixtarex.Toolbar.Client.Widgets;
 using System.Collections.ObjectModel;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.ViewModels;

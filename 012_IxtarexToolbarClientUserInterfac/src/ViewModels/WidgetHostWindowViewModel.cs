@@ -3,7 +3,6 @@ using AsyncAwaitBestPractices.MVVM;
 using CSharpFunctionalExtensions;
 using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
 using Ixtarex.Toolbar.Client.UserInterface.Properties;
-using Ixtarex.Toolbar.Client.Widgets;
 using System.Windows;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.ViewModels;
@@ -28,9 +27,9 @@ public class WidgetHostWindowViewModel : INotifyPropertyChanged
     Title = BuildTitle(widget);
     
     _patientInstance = patient;
-    // The state depends only on whether a patient was supplied: no patient means NotTracked,
-    // otherwise Tracked.
-    _trackingState = _patientInstance.HasNoValue ? TrackingState.NotTracked : TrackingState.Tracked;
+    // The state depends only on whether a patient was supplied: no patient means None,
+    // otherwise Patient.
+    _trackingState = _patientInstance.HasNoValue ? TrackingState.None : TrackingState.Patient;
     _trackingMessage = BuildTrackingMessage(_trackingState, userMessages, _patientInstance);
     ConfirmOptOutCommand = new AsyncCommand(ConfirmOptOutAsync);
   }
@@ -92,18 +91,31 @@ public class WidgetHostWindowViewModel : INotifyPropertyChanged
   private Task ConfirmOptOutAsync()
   {
     var response = _messageBoxWrapper.ShowConfirmationDialog(new ShowConfirmationMessageBoxOptions(
-      caption: Resources.WidgetHostWindow_OptOut_Title, message: Resources.WidgetHostWindow_OptOut_Question,
-      confirmText: Resources.WidgetHostWindow_OptOut_ConfirmText,
-      cancelText: Resources.WidgetHostWindow_OptOut_CancelText), null
+      Resources.WidgetHostWindow_OptOut_Title, Resources.WidgetHostWindow_OptOut_Question,
+      Resources.WidgetHostWindow_OptOut_ConfirmText,
+      Resources.WidgetHostWindow_OptOut_CancelText), null
     );
 
-    // Any response other than None opts out, so a cancel that returns a result value still sets
-    // OptedOut.
-    if (response == MessageBoxResult.None)
+    // Only a confirmed answer opts out.
+    if (response != ConfirmationActionMessageBoxResponse.Confirmed)
       return Task.CompletedTask;
 
     TrackingState = TrackingState.OptedOut;
     return Task.CompletedTask;
+  }
+
+  /// <summary>
+  /// A window that shows a patient's context closes when another patient, or none, is selected.
+  /// </summary>
+  public void HandlePatientRecordSelected(Maybe<LocalPatientInstance> subject)
+  {
+    if (_patientInstance.HasNoValue)
+      return;
+
+    if (subject.HasValue && subject.Value.Id == _patientInstance.Value.Id)
+      return;
+
+    ShouldClose = true;
   }
 
   private static string BuildTitle(Widget widget)

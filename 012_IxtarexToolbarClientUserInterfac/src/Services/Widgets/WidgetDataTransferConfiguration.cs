@@ -1,5 +1,4 @@
 using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
-using Ixtarex.Toolbar.Client.UserInterface.Authorization;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.Services.Widgets;
 

@@ -8,7 +8,6 @@ using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Integration.Authentication;
 using Ixtarex.Toolbar.Client.Services.Server;
 using Ixtarex.Toolbar.Client.UseCases.ImportDocument;
-using Ixtarex.Toolbar.Client.UserInterface.Authentication;
 using Ixtarex.Toolbar.Client.UserInterface.Commands;
 using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
 using Ixtarex.Toolbar.Client.UserInterface.Properties;
@@ -19,7 +18,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Input;
 using Ardalis.GuardClauses;
-using Ixtarex.Toolbar.Client.UserInterface.Infrastructure.Logging;
 namespace Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs;
 
 [SuppressMessage("Usage", "PH_S008:X.TaskResult property should be resolved safely", Justification = "All method invocations have bee correctly awaited.")]

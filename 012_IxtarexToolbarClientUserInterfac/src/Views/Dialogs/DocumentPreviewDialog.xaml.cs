@@ -140,7 +140,7 @@ public partial class DocumentPreviewDialog : MetroWindow
         var viewModel = (DocumentPreviewDialogViewModel)DataContext;
         viewModel.NavigationChangeCommand.Execute(
             new NavigationEvent(
-                e.IsSuccess ? LoadingStatus.Done : LoadingStatus.Failed, 
+                e.IsSuccess ? LoadingStatus.Success : LoadingStatus.Error, 
                 new NavigationEventMessage(
                     "Request {id}: Was success? \"{IsSuccess}\"", e.NavigationId, e.IsSuccess)));
 
