@@ -274,13 +274,12 @@ public partial class App : Application
         string.Equals(args.FirstOrDefault(), "/register", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// args and the token are not passed to IsRegisteredAsync; the token is used only for the
-    /// publish.
+    /// args are not passed to IsRegisteredAsync.
     /// </summary>
     internal static async Task CheckRegistration(string[] args, CancellationToken cancellationToken)
     {
         var registrationService = ServiceProvider.GetRequiredService<IRegistrationService>();
-        var isRegistered = await registrationService.IsRegisteredAsync();
+        var isRegistered = await registrationService.IsRegisteredAsync(cancellationToken);
 
         if (isRegistered)
         {

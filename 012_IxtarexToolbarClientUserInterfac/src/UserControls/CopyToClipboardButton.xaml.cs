@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using static StringExtensions;
+using static Ixtarex.Toolbar.Client.StringExtensions;
 
 // ReSharper disable InconsistentNaming
 namespace Ixtarex.Toolbar.Client.UserInterface.UserControls;

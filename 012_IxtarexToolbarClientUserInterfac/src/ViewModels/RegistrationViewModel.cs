@@ -68,7 +68,7 @@ public class RegistrationViewModel : IViewModel
             // The blank check is repeated because Execute can be called without consulting
             // CanExecute. The log records only the organisation code and whether each key is
             // present, never the key values.
-            if (new[] {OrganisationCode, Key1, Key2}.IsAnyNullOrWhiteSpace())
+            if (StringUtilities.IsAnyNullOrWhiteSpace(OrganisationCode, Key1, Key2))
             {
                 _logger.LogWarning("RegisterAsync was invoked with a null or whitespace entry: {@Model}",
                     new {OrganisationCode, HasKey1 = Key1.IsNotNullOrWhiteSpace(), HasKey2 = Key2.IsNotNullOrWhiteSpace()});

@@ -63,7 +63,7 @@ public class WpfToastDisplayNotifications : IDisplayNotificationsToUsers
 
     private static ImageSource IconToImageSource()
     {
-        var bitmapSource = Imaging.CreateBitmapSourceFromHIcon(hIcon: Resources.blue_q_icon.Handle
+        var bitmapSource = Imaging.CreateBitmapSourceFromHIcon(icon: Resources.blue_q_icon.Handle
                                   , sourceRect: Int32Rect.Empty
                                   , sizeOptions: BitmapSizeOptions.FromEmptyOptions());
 

@@ -72,12 +72,11 @@ public class AcceptImportMessageCommandHandler
         ImportDocumentRequest import = CreateImportModel(message.Value, attachments, codedDataItems, request.PatientIdentifier);
         ImportDocumentOutcome importResult = await _useCase.ExecuteAsync(import, cancellationToken);
 
-        // Only the two success statuses trigger a refresh; any other status returns the outcome
-        // without republishing.
+        // Only success triggers a refresh; any other status returns the outcome without
+        // republishing.
         switch (importResult.Status)
         {
-            case ImportDocumentStatus.SuccessWithPatientMatch:
-            case ImportDocumentStatus.SuccessWithOutPatientMatch:
+            case ImportDocumentStatus.Success:
                 // Publishing a refresh after a successful import lets the message lists reload
                 // without the accepted message.
                 await _mediator.Publish(new DownloadLatestMessagesCommand(), cancellationToken);

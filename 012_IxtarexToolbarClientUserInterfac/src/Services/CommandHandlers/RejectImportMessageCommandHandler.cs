@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Ardalis.GuardClauses;
+using CSharpFunctionalExtensions;
 using MediatR;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -30,7 +31,7 @@ public class RejectImportMessageCommandHandler : IRequestHandler<RejectImportMes
     {
         // The message store is injected but not used; the rejection goes by the request's id only.
         var model = new RejectDocumentRequest(request.MessageId, request.Reason);
-        RejectDocumentOutcome outcome = await _useCase.ExecuteAsync(model, cancellationToken);
+        Result outcome = await _useCase.ExecuteAsync(model, cancellationToken);
 
         if (outcome.IsSuccess)
         {

@@ -128,12 +128,12 @@ public class InstantMessageDownloadService : INotificationHandler<DownloadLatest
                 case AutomaticImportDocumentStatus.Success:
                     await this.SendAutomaticImportSuccessNotification(message).ConfigureAwait(false);
                     break;
-                case AutomaticImportDocumentStatus.Fail:
+                case AutomaticImportDocumentStatus.Failure:
                     await this.SendAutomaticImportFailureNotification(message).ConfigureAwait(false);
                     break;
                 // Treated as a success, but the use case's user-facing text is passed on so it can
                 // be shown to the user.
-                case AutomaticImportDocumentStatus.SuccessPromptUser:
+                case AutomaticImportDocumentStatus.UserActionRequired:
                     await this.SendAutomaticImportSuccessNotification(message, importResult.UserFacingMessage).ConfigureAwait(false);
                     break;
                 default:
@@ -250,10 +250,10 @@ public class InstantMessageDownloadService : INotificationHandler<DownloadLatest
             return Maybe<ExternalPatientIdentifier>.None;
         }
 
-        // Only the type "VerifiedNhsNumber", in any letter case, maps to Nhs; every other type
+        // Only the type "VerifiedNhsNumber", in any letter case, maps to NhsNumber; every other type
         // keeps its value but becomes Unknown.
         var type = string.Equals(source.Type, "VerifiedNhsNumber", StringComparison.OrdinalIgnoreCase)
-            ? ExternalPatientIdentifierType.Nhs
+            ? ExternalPatientIdentifierType.NhsNumber
             : ExternalPatientIdentifierType.Unknown;
 
         var result = new ExternalPatientIdentifier(source.Value, type);

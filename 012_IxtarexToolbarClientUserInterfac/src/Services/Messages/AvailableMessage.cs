@@ -59,7 +59,7 @@ public class AvailableMessage
     // Only a type of "VerifiedNhsNumber", in any case, maps to an NHS identifier; every other type
     // is treated as a local patient identifier.
     var idType = string.Equals(source.Type, "VerifiedNhsNumber", StringComparison.OrdinalIgnoreCase)
-      ? ExternalPatientIdentifierType.Nhs
+      ? ExternalPatientIdentifierType.NhsNumber
       : ExternalPatientIdentifierType.LocalPatient;
     return new ExternalPatientIdentifier(source.Value, idType);
   }

@@ -2,7 +2,7 @@ namespace Ixtarex.Toolbar.Client.UserInterface.Services.Messages;
 
 public class BackgroundMessagesConfiguration
 {
-  public static string ConfigurationKey => Ixtarex.Toolbar.Client.Integration.ConfigurationHelper.CreateConfigurationSectionName("messages");
+  public static string ConfigurationKey => Ixtarex.Toolbar.Client.ConfigurationHelper.CreateConfigurationSectionName("messages");
   /// <summary>
   /// Defaults to one minute when not configured.
   /// </summary>

@@ -29,13 +29,13 @@ public class SelectWidgetUseCaseFailureReasonHandler
 
         // Dictionary.Add throws on a duplicate key, so each reason may be registered only once.
         _handlers.Add(SelectWidgetUseCaseFailureReason.NoCurrentUser, NotifyNoCurrentUser);
-        _handlers.Add(SelectWidgetUseCaseFailureReason.NoLocalSubjectDataFound, NotifyNoSubjectRecordFound);
+        _handlers.Add(SelectWidgetUseCaseFailureReason.NoSubjectRecordFound, NotifyNoSubjectRecordFound);
         // Declining is the user's own choice, so it is deliberately mapped to showing nothing.
-        _handlers.Add(SelectWidgetUseCaseFailureReason.UserDeclinedToProceed, NoAction);
+        _handlers.Add(SelectWidgetUseCaseFailureReason.UserDeclinedDataTransfer, NoAction);
         _handlers.Add(SelectWidgetUseCaseFailureReason.LocalSystemAccessFailed, NotifyLocalSystemAccessFailed);
         _handlers.Add(SelectWidgetUseCaseFailureReason.LaunchUrlCreationFailed, NotifyLaunchUrlCreationFailed);
         _handlers.Add(SelectWidgetUseCaseFailureReason.ThirdPartySystemDisplayFailed, NotifyThirdPartySystemDisplayFailed);
-        _handlers.Add(SelectWidgetUseCaseFailureReason.ThirdPartySystemDisabled, NotifyThirdPartyDisabled);
+        _handlers.Add(SelectWidgetUseCaseFailureReason.ProviderDisabled, NotifyThirdPartyDisabled);
         _handlers.Add(SelectWidgetUseCaseFailureReason.PasCredentialsFailed, NotifyPasCredentialsFailed);
         _handlers.Add(SelectWidgetUseCaseFailureReason.WidgetBlockedByOrganisationPreference, NotifyWidgetBlockedByOrganisationPreference);
     }

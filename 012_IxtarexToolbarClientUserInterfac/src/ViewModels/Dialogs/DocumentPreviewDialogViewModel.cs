@@ -461,7 +461,7 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
 
     private async Task SetToken()
     {
-        var userTokens = await _accessTokenProvider.GetAccessTokensAsync(_userResult.Value);
+        var userTokens = await _accessTokenProvider.GetAccessTokensAsync(_userResult.Value, CancellationToken.None);
         ServerAccessTokens = userTokens;
     }
 
@@ -495,11 +495,11 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
                     return;
                 // The document counts as handled, so the dialog can close, while the server's
                 // explanation is still shown to the user.
-                case ImportDocumentStatus.NotImported:
+                case ImportDocumentStatus.UserActionRequired:
                     MarkImportCompleted();
                     ShowImportActionMessage(importCommandResult.Outcome.UserFacingMessage);
                     return;
-                case ImportDocumentStatus.Imported:
+                case ImportDocumentStatus.Success:
                     MarkImportCompleted();
                     return;
                 // A status added to ImportDocumentStatus but not handled here throws. The finally

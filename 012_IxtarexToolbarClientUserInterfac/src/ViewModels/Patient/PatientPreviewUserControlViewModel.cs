@@ -92,9 +92,9 @@ public class PatientPreviewUserControlViewModel : IViewModel
         LocalSystemPatientIdentifier = patient.Id;
         // The date-only birth date is shown as midnight, e.g. a birth date of 3 May 1980 becomes
         // 1980-05-03 00:00.
-        DateOfBirth = patient.DateOfBirth?.Value.ToDateTime(TimeOnly.MinValue);
+        DateOfBirth = patient.DateOfBirth.HasValue ? patient.DateOfBirth.Value.Value.ToDateTime(TimeOnly.MinValue) : null;
         // A missing gender stays null rather than becoming an empty string.
-        Gender = patient.Gender == null ? null : $"{patient.Gender}";
+        Gender = patient.Gender.HasNoValue ? null : $"{patient.Gender.Value}";
         FullName = patient.GetDisplayName();
     }
 

@@ -3,7 +3,7 @@ namespace Ixtarex.Toolbar.Client.UserInterface.Views.Dialogs;
 using System.Windows;
 using MahApps.Metro.Controls;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs;
-using ViewModel = Ixtarex.Toolbar.Client.UserInterface.Infrastructure.ViewModel;
+using ViewModel = Ixtarex.Toolbar.Client.UserInterface.Infrastructure.ViewModelAttribute;
 using ViewModelLocator = Ixtarex.Toolbar.Client.UserInterface.Infrastructure.ViewModelLocator;
 
 /// <summary>

@@ -31,7 +31,7 @@ public partial class UserDetailsDialog : MetroWindow
     /// </summary>
     private async void BtnDialogLogOut_Click(object sender, RoutedEventArgs e)
     {
-        await this._userStore.LogoutAsync();
+        await this._userStore.LogoutAsync(CancellationToken.None);
     }
 
     private void BtnDialogOk_Click(object sender, RoutedEventArgs e)

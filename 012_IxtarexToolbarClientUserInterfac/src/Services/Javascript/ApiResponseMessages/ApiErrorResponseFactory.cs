@@ -49,23 +49,31 @@ internal static class ApiErrorResponseFactory {
 
     internal static ApiErrorResponse CreateAutomaticImportFailureResponse(ApiRequestMessageBase request,
                                                                           AutomatedImportFailureReason failureReason) {
-        // Every reason needs its own branch, and one added to the enum without a branch throws
+        // Every reason has its own branch; one added to the enum without a branch throws
         // ArgumentOutOfRangeException at runtime.
         var message = failureReason switch {
-            AutomatedImportFailureReason.FailedToRetrieveDocuments =>
+            AutomatedImportFailureReason.AttachmentNotFound =>
                 "One or more documents could not be found. Please check if the document still exists or try again later.",
-            AutomatedImportFailureReason.CouldNotDetermineRecordState =>
+            AutomatedImportFailureReason.CurrentPatientRecordStatusError =>
                 "The state of the current open patient record could not be determined, please try again.",
-            AutomatedImportFailureReason.CouldNotDetermineCurrentUser =>
+            AutomatedImportFailureReason.CurrentUserNotFound =>
                 "The current user could not be identified. Please ensure you are logged in and try again.",
-            AutomatedImportFailureReason.CouldNotFindPatient =>
+            AutomatedImportFailureReason.PatientNotFound =>
                 "The specified patient could not be found. Please check the patient details and try again.",
-            AutomatedImportFailureReason.CouldNotFindMessage =>
+            AutomatedImportFailureReason.MessageNotFound =>
                 "The message associated with the import request could not be found.",
-            AutomatedImportFailureReason.FailedToPrepareDocumentsForSave =>
+            AutomatedImportFailureReason.DocumentPreparationFailed =>
                 "One or more documents could not be prepared for saving. Please try again or contact support if the problem persists.",
-            AutomatedImportFailureReason.UnexpectedSaveError =>
+            AutomatedImportFailureReason.Error =>
                 "An unexpected error occurred while saving the document. Please try again or contact support.",
+            AutomatedImportFailureReason.UserPromptRequired =>
+                "The document cannot be imported without the user's confirmation. Please import it from the toolbar's message list.",
+            AutomatedImportFailureReason.Unregistered =>
+                "This toolbar is not registered, so documents cannot be imported. Please contact support.",
+            AutomatedImportFailureReason.ExternalSystemProcessingError =>
+                "The clinical system could not process the document. Please try again or contact support if the problem persists.",
+            AutomatedImportFailureReason.InternalSystemProcessingError =>
+                "The toolbar could not process the document. Please try again or contact support if the problem persists.",
             _ => throw new ArgumentOutOfRangeException(nameof(failureReason), failureReason, null)
         };
 

@@ -251,10 +251,6 @@ public class ApprovedThirdPartyApplicationsListControlViewModel
             return;
         }
 
-        // Only MessageBoxResult.None counts as declined, so any other result from the wrapper goes
-        // ahead with the revocation.
-        const MessageBoxResult NotConfirmed = MessageBoxResult.None;
-
         if (_messageBoxWrapper.ShowConfirmationDialog(new ShowConfirmationMessageBoxOptions(
                     PreApprovedMessages.RevocationConfirmationMessageBoxTitle,
                     string.Format(PreApprovedMessages.RevocationConfirmationMessageBoxText, applicationDetails.ApplicationName),
@@ -262,7 +258,7 @@ public class ApprovedThirdPartyApplicationsListControlViewModel
                     PreApprovedMessages.RevocationConfirmationMessageBoxCancelButtonText
                     ), null
             )
-            == NotConfirmed)
+            != ConfirmationActionMessageBoxResponse.Confirmed)
         {
             return;
         }

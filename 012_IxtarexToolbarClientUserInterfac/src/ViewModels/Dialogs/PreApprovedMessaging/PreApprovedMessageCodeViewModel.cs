@@ -159,7 +159,7 @@ public class PreApprovedMessageCodeViewModel : IViewModel, IDisposable
         // CodeLifetime.None always counts as expiring, so a fresh or reset view fetches at once.
         if (NextToken.HasNoValue && CodeLifetime.IsExpiring(buffer))
         {
-            var codeResult = await _useCase.GenerateCodeAsync(_userMaybe.Value);
+            var codeResult = await _useCase.GenerateCodeAsync(_userMaybe.Value, CancellationToken.None);
             if (codeResult.IsSuccess)
             {
                 NextToken = codeResult.Value;

@@ -58,7 +58,7 @@ public class ImportDocumentsAutomaticallyRequestHandler : IHandleAuthenticatedAp
         // The failure reason is dereferenced with the null-forgiving operator, so a Failed status
         // is expected to always come with a reason; a missing one throws. A reason the factory
         // does not map also throws.
-        if (importResult.Status == AutomaticImportDocumentStatus.Failed) {
+        if (importResult.Status == AutomaticImportDocumentStatus.Failure) {
             return ApiErrorResponseFactory.CreateAutomaticImportFailureResponse(request,
                                                                                 importResult.AutomatedImportFailureReason!
                                                                                              .Value);
