@@ -118,8 +118,8 @@ public class EndUserLicenseService : IEndUserLicenseService
         var status = responseModel.Status switch
         {
             EndUserLicenseStatus.NeverAccepted => LicenseAgreementStatus.NeverAccepted(currentLicense),
-            EndUserLicenseStatus.HistoricVersionAccepted => LicenseAgreementStatus.HistoricVersionAccepted(currentLicense),
-            EndUserLicenseStatus.CurrentVersionAccepted => LicenseAgreementStatus.CurrentVersionAccepted(currentLicense),
+            EndUserLicenseStatus.RequiresUpdate => LicenseAgreementStatus.HistoricVersionAccepted(currentLicense),
+            EndUserLicenseStatus.Accepted => LicenseAgreementStatus.CurrentVersionAccepted(currentLicense),
             _ => throw new ArgumentOutOfRangeException(
                 $"Unsupported {nameof(EndUserLicenseStatus)} value {responseModel.Status}")
         };

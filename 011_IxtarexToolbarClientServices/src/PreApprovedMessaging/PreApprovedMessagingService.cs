@@ -66,7 +66,7 @@ public class PreApprovedMessagingService :
                     ApplicationName = x.SystemName,
                     SupplierName = x.ProviderName,
                     PermissionGrantedTimestamp = x.UpdatedTimestamp.UtcDateTime,
-                    LastUsedTimestamp = x.LatestMessageTimestamp?.UtcDateTime
+                    LastUsedTimestamp = x.LatestMessageTimestamp is { } lastUsed ? lastUsed.UtcDateTime : Maybe<DateTime>.None
                 })
             .ToList();
         // The explicit cast is needed because Result.Success infers T from the argument, and a

@@ -89,28 +89,28 @@ public class DisplayThirdPartySystemAsWebContent : IDisplayThirdPartySystem
         
         var launchUrl = launchUrlResult.LaunchUri;
         // A success outcome is not trusted to carry an address; a null one is treated as a
-        // third-party request failure.
+        // launch URL creation failure.
         if (launchUrl is null)
         {
             _logger.LogError(
                 "Server communications successfully reported creation of a widget launch URL but the " +
                 "LaunchUrl property was unexpectedly null");
             
-            return Failure<Uri, DisplayWidgetFailureReason>(DisplayWidgetFailureReason.ThirdPartySystemRequestFailed);
+            return Failure<Uri, DisplayWidgetFailureReason>(DisplayWidgetFailureReason.LaunchUrlCreationFailed);
         }
 
         return Success<Uri, DisplayWidgetFailureReason>(launchUrl);
     }
 
     /// <summary>
-    /// Only WidgetNotFound keeps its own meaning; every other server failure collapses to
-    /// ThirdPartySystemRequestFailed.
+    /// Only a widget blocked by the organisation's preference keeps its own meaning; every other
+    /// server failure collapses to LaunchUrlCreationFailed.
     /// </summary>
     private static DisplayWidgetFailureReason MapCreateLaunchUrlFailureToDisplayFailure(
         GetWidgetLaunchUrlOutcome launchUrlResult) =>
         launchUrlResult.FailureReason switch
         {
-            GetWidgetLaunchUrlFailureReason.WidgetNotFound => DisplayWidgetFailureReason.WidgetNotFound,
-            _ => DisplayWidgetFailureReason.ThirdPartySystemRequestFailed
+            GetWidgetLaunchUrlFailureReason.WidgetBlockedByOrganisationPreference => DisplayWidgetFailureReason.WidgetBlockedByOrganisationPreference,
+            _ => DisplayWidgetFailureReason.LaunchUrlCreationFailed
         };
 }

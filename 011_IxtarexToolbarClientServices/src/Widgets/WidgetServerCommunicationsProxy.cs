@@ -79,15 +79,15 @@ public class WidgetServerCommunicationsProxy : IWidgetServerCommunicationsProxy
         }
 
         var customIcon = CreateCustomIcon();
-        var widget = new Widget(order: order,
-                                id: new(source.Id),
-                                name: new(source.DisplayName),
-                                icon: new(source.Icon),
-                                requirements: new(requiresUserData: source.RequiresUserData,
-                                                  requiresPatientData: source.RequiresPatientData,
-                                                  requiresMedicationOrderContext: false),
-                                thirdParty: new(source.Id.Split('/').First()),
-                                subscriptions: subscriptionsToPersist)
+        var widget = new Widget(Order: order,
+                                Id: new(source.Id),
+                                Name: new(source.DisplayName),
+                                Icon: new(source.Icon),
+                                Requirements: new(RequiresUserData: source.RequiresUserData,
+                                                  RequiresPatientData: source.RequiresPatientData,
+                                                  RequiresWebMessaging: false),
+                                ThirdParty: new(source.Id.Split('/').First()),
+                                SubscribedEvents: subscriptionsToPersist)
                      {
                          CustomIcon = customIcon
                      };
@@ -117,8 +117,8 @@ public class WidgetServerCommunicationsProxy : IWidgetServerCommunicationsProxy
                 var bytes = System.Convert.FromBase64String(content);
                 _logger.LogDebug("Returning custom icon with content type `{ContentType}` for widget with id `{WidgetId}`", contentType, source.Id);
                 return new(
-                    content: bytes,
-                    contentType: contentType);
+                    Content: bytes,
+                    ContentType: contentType);
             }
             catch (System.FormatException ex)
             {

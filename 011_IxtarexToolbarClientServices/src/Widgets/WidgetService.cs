@@ -92,7 +92,7 @@ public class WidgetService : IWidgetService
     }
 
     /// <summary>
-    /// Alerts are checked only for widgets subscribed to DoesNothing, and only when the user has a
+    /// Alerts are checked only for widgets subscribed to SubjectContextSelected, and only when the user has a
     /// local system identity and a patient is present. Otherwise the alert set is emptied, clearing
     /// every widget's alert.
     /// </summary>
@@ -101,7 +101,7 @@ public class WidgetService : IWidgetService
         // One timestamp is shared by every check in this pass.
         var now = System.DateTimeOffset.UtcNow;
 
-        var widgetsThatRequireChecking = _widgetStore.Query(WidgetSubscriptionEvent.DoesNothing);
+        var widgetsThatRequireChecking = _widgetStore.Query(WidgetSubscriptionEvent.SubjectContextSelected);
         var widgetsThatRequireAlerts = new List<Widget>(widgetsThatRequireChecking.Count);
 
         var identity = currentUser.GetIdentity<LocalSystemUserIdentity>();
@@ -110,7 +110,7 @@ public class WidgetService : IWidgetService
             // Checks run one at a time, in widget order.
             foreach (var widget in widgetsThatRequireChecking)
             {
-                var requiresAlert = await _serverCommunications.CheckAlertStatusAsync(currentUser, widget.Id, WidgetSubscriptionEvent.DoesNothing, now, patientRecord.Value, cancellationToken).ConfigureAwait(false);
+                var requiresAlert = await _serverCommunications.CheckAlertStatusAsync(currentUser, widget.Id, WidgetSubscriptionEvent.SubjectContextSelected, now, patientRecord.Value, cancellationToken).ConfigureAwait(false);
                 if (requiresAlert)
                 {
                     widgetsThatRequireAlerts.Add(widget);

@@ -35,7 +35,7 @@ public class WidgetStore
     public IReadOnlyCollection<Widget> Apply(params Widget[] widgets) => Apply(widgets.AsEnumerable());
 
     /// <summary>
-    /// The alert list replaces the previous one whole; widgets not in it are flagged NoAlert.
+    /// The alert list replaces the previous one whole; widgets not in it are flagged None.
     /// </summary>
     [MethodImpl(MethodImplOptions.Synchronized)]
     public IReadOnlyCollection<Widget> SetWidgetsWithAlerts(IEnumerable<Widget> values)
@@ -89,7 +89,7 @@ public class WidgetStore
         {
             // Contains uses Widget equality; with reference equality, a freshly downloaded
             // instance does not match one tracked from an earlier set.
-            var requiresAlert = _widgetsThatRequireAlerts.Contains(widget) ? WidgetAlertStatus.Alert : WidgetAlertStatus.NoAlert;
+            var requiresAlert = _widgetsThatRequireAlerts.Contains(widget) ? WidgetAlertStatus.Display : WidgetAlertStatus.None;
             widget.AlertStatus = requiresAlert;
         }
     }

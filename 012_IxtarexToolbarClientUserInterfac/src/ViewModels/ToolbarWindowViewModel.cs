@@ -269,7 +269,7 @@ public class ToolbarWindowViewModel : IViewModel, INotifyPropertyChanged
     // Copies Widgets first, so the loop does not enumerate the collection while the UI thread may
     // be rebuilding it.
     var currentWidgets = new List<WidgetViewModel>(Widgets);
-    var instanceWidgets = widgets.Where(x => x.AlertStatus == WidgetAlertStatus.DisplayAlert).ToList();
+    var instanceWidgets = widgets.Where(x => x.AlertStatus == WidgetAlertStatus.Display).ToList();
 
     foreach (var currentWidget in currentWidgets)
     {

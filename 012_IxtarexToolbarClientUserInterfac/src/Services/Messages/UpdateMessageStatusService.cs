@@ -26,13 +26,13 @@ public class UpdateMessageStatusService : IReportDocumentImportSuccess, IReportD
 
     public async Task<Result> ExecuteAsync(ToolbarUserPrincipal? user, ImportDocumentMetaData requestMetaData, CancellationToken cancellationToken)
     {
-        var message = new SetMessageStatusRequest(requestMetaData.MessageId, MessageStatus.Imported);
+        var message = new SetMessageStatusRequest(requestMetaData.MessageId, MessageStatus.Completed);
         return await SetMessageStatusOnServer(user, message, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<Result> ExecuteAsync(ToolbarUserPrincipal? user, AutomaticImportDocumentMetaData requestMetaData, CancellationToken cancellationToken)
     {
-        var message = new SetMessageStatusRequest(requestMetaData.MessageId, MessageStatus.Imported);
+        var message = new SetMessageStatusRequest(requestMetaData.MessageId, MessageStatus.Completed);
         return await SetMessageStatusOnServer(user, message, cancellationToken).ConfigureAwait(false);
     }
 
@@ -41,7 +41,7 @@ public class UpdateMessageStatusService : IReportDocumentImportSuccess, IReportD
         // A rejection made by the user with no reason sends the default of the reason type.
         var rejectionReason = rejectDocumentRequest.Reason.GetValueOrDefault();
 
-        var message = new SetMessageStatusRequest(rejectDocumentRequest.MessageId, MessageStatus.UserRejected, reason: rejectionReason);
+        var message = new SetMessageStatusRequest(rejectDocumentRequest.MessageId, MessageStatus.Rejected, Comment: rejectionReason);
         return await SetMessageStatusOnServer(user, message, cancellationToken).ConfigureAwait(false);
     }
 
@@ -51,9 +51,9 @@ public class UpdateMessageStatusService : IReportDocumentImportSuccess, IReportD
         // value.
         var rejectionReason = rejectAutomaticDocumentRequest.Reason.ToString();
 
-        // An automatic rejection is reported as a system rejection with the auto-import
+        // An automatic rejection is reported as a rejection with the auto-import
         // sub-status, so the server can tell it apart from a user rejection.
-        var message = new SetMessageStatusRequest(rejectAutomaticDocumentRequest.MessageId, MessageStatus.SystemRejected, MessageSubStatus.AutoImportRejected, reason: rejectionReason);
+        var message = new SetMessageStatusRequest(rejectAutomaticDocumentRequest.MessageId, MessageStatus.Rejected, MessageSubStatus.AutoImport, Comment: rejectionReason);
         return await SetMessageStatusOnServer(user, message, cancellationToken).ConfigureAwait(false);
     }
 
