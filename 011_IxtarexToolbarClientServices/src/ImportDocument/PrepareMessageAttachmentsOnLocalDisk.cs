@@ -87,7 +87,7 @@ public class PrepareMessageAttachmentsOnLocalDisk : IPrepareDocumentForImport,
         IEnumerable<(AttachmentDetails Value, int Count)> groupedAttachmentDetails = attachments.GroupBy(x => x.FileName.ToLower())
                                                                                                 .SelectMany(group => group.Select((item, index) => (item, index + 1)));
 
-        List<Task> downloadTasks = new List<Task>();
+        List<Task<Result>> downloadTasks = new List<Task<Result>>();
 
         foreach ((AttachmentDetails attachment, int count) in groupedAttachmentDetails)
         {
@@ -146,11 +146,17 @@ public class PrepareMessageAttachmentsOnLocalDisk : IPrepareDocumentForImport,
     /// the branch that normally runs. Any failure turns the whole batch into a single failed
     /// result.
     /// </summary>
-    private async Task<Result> DownloadFilesAsync(MessageId messageId, IEnumerable<Task> downloadTasks)
+    private async Task<Result> DownloadFilesAsync(MessageId messageId, IEnumerable<Task<Result>> downloadTasks)
     {
         try
         {
-            await Task.WhenAll(downloadTasks).ConfigureAwait(false);
+            Result combined = Result.Combine(await Task.WhenAll(downloadTasks).ConfigureAwait(false));
+            if (combined.IsFailure)
+            {
+                _logger.LogError("One or more attachments for message with Id {messageId} failed to download: {error}", messageId, combined.Error);
+
+                return combined;
+            }
 
             _logger.LogDebug("Successfully download all files for message with Id {messageId}", messageId);
 

@@ -1,0 +1,188 @@
+using System.IO.Abstractions;
+using CSharpFunctionalExtensions;
+using MediatR;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Ixtarex.Toolbar.Client.Authentication;
+using Ixtarex.Toolbar.Client.Events;
+using Ixtarex.Toolbar.Client.Integration;
+using Ixtarex.Toolbar.Client.Integration.AccessCredentials;
+using Ixtarex.Toolbar.Client.Integration.Authentication;
+using Ixtarex.Toolbar.Client.Registration;
+using Ixtarex.Toolbar.Client.Registration.Storage;
+using Ixtarex.Toolbar.Client.Registration.Web;
+using Ixtarex.Toolbar.Client.Services.Diagnostics;
+using Ixtarex.Toolbar.Client.Services.ImportDocument;
+using Ixtarex.Toolbar.Client.Services.License;
+using Ixtarex.Toolbar.Client.Services.PreApprovedMessaging;
+using Ixtarex.Toolbar.Client.Services.Server;
+using Ixtarex.Toolbar.Client.Services.Widgets;
+using Ixtarex.Toolbar.Client.UseCases.ImportDocument;
+using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
+using Ixtarex.Toolbar.Client.UseCases.Login;
+using Ixtarex.Toolbar.Client.UseCases.Registration;
+using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
+using ToolbarServer;
+
+namespace Ixtarex.Toolbar.Client.Services.Tests;
+
+/// <summary>
+/// The toolbar server stand-in on a free loopback port, and the client's services joined as the program
+/// joins them: 011's and 008's Add* methods, plus the few lines of 012's Add* methods (WPF code that tests
+/// cannot reference) for the parts these jobs use. The local clinical system is a fake.
+/// </summary>
+public sealed class ToolbarHarness : IAsyncDisposable
+{
+    private readonly WebApplication _server;
+
+    private ToolbarHarness(WebApplication server, ServiceProvider services, string folder)
+    {
+        _server = server;
+        Services = services;
+        Folder = folder;
+    }
+
+    public ServiceProvider Services { get; }
+
+    public string Folder { get; }
+
+    public FakeWidgetDisplay Display => Services.GetRequiredService<FakeWidgetDisplay>();
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public static async Task<ToolbarHarness> StartAsync()
+    {
+        var server = ToolbarServerApp.Build("http://127.0.0.1:0");
+        await server.StartAsync();
+        var folder = Directory.CreateTempSubdirectory("toolbar-tests").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "keys"));
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["conneQt:Server:BaseUrl"] = server.Urls.First() + "/",
+            ["conneQt:Server:RetryCount"] = "0",
+        }).Build();
+
+        var services = new ServiceCollection()
+            .AddLogging()
+            .AddSingleton<IConfiguration>(configuration)
+            .AddLegal()
+            .AddBackgroundWidgetRetrieval()
+            .AddDiagnosticCheckInstances()
+            .AddToolbarServer()
+            .AddLocalSystemContracts(x => configuration.GetSection(JwtAccessTokenSettings.ConfigurationKey).Bind(x));
+
+        // From 012 AddEvents, AddRegistrationServices, AddCoreUseCases, AddInstantMessaging, AddApplicationServices.
+        services.AddMediatR(x => x.RegisterServicesFromAssemblies(typeof(BackgroundWidgetRetrieval).Assembly, typeof(UserLoginEvent).Assembly));
+        services.AddSingleton<IFileSystem, FileSystem>();
+        services.AddSingleton<RegistrationWebClient>();
+        services.AddSingleton<IRegistrationService, RegistrationService>();
+        services.AddSingleton<IStoreMachineCredentials>(sp => new EncryptingKeyStore(
+            sp.GetRequiredService<IFileSystem>().DirectoryInfo.New(Path.Combine(folder, "keys")), sp.GetRequiredService<ILogger<EncryptingKeyStore>>()));
+        services.AddSingleton<LoggedInUserStore>();
+        services.AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>());
+        services.AddSingleton<LoginUseCase>();
+        services.AddSingleton<RegisterUseCase>();
+        services.AddSingleton<SelectWidgetUseCase>();
+        services.AddSingleton<IDisplayThirdPartySystem, DisplayThirdPartySystemAsWebContent>();
+        services.AddSingleton<QueryThirdPartyApplicationsUseCase>();
+        services.AddSingleton<RequestCodeUseCase>();
+        services.AddSingleton<RevokePermissionUseCase>();
+        services.AddSingleton<ICreateCodeForPreApprovedMessaging, PreApprovedMessagingService>();
+        services.AddSingleton<IQueryForApplicationsPermittedToUsePreApprovedMessaging, PreApprovedMessagingService>();
+        services.AddSingleton<IRevokePermissionForPreApprovedMessaging, PreApprovedMessagingService>();
+        services.AddSingleton<IPrepareDocumentForImport>(sp => new PrepareMessageAttachmentsOnLocalDisk(
+            sp.GetRequiredService<IServerCommunications>(),
+            sp.GetRequiredService<IFileSystem>().DirectoryInfo.New(Path.Combine(folder, "cache")),
+            sp.GetRequiredService<ILogger<PrepareMessageAttachmentsOnLocalDisk>>()));
+
+        // Window and desktop stand-ins.
+        services.AddSingleton<FakeWidgetDisplay>();
+        services.AddSingleton<IDisplayWebContentForWidgets>(sp => sp.GetRequiredService<FakeWidgetDisplay>());
+        services.AddSingleton<IConfirmTransferOfSubjectData, ConfirmAll>();
+        services.AddSingleton<IUserDataStore, MemoryUserDataStore>();
+        services.AddSingleton<ILocalSystemConnection, FakeClinicalSystem>();
+
+        return new ToolbarHarness(server, services.BuildServiceProvider(), folder);
+    }
+
+    /// <summary>Registers this machine with the keys of an organisation in the stand-in's data file.</summary>
+    public Task<Result> RegisterAsync(string organisation = "A81001", string key1 = "RIVER-1111", string key2 = "RIVER-2222") =>
+        Get<RegisterUseCase>().RegisterAsync(new RegistrationRequest { Key1 = key1, Key2 = key2, OrganisationCode = organisation }, CancellationToken.None);
+
+    /// <summary>Registers, then logs the clinical system's user in through the licence agreement.</summary>
+    public async Task<ToolbarUserPrincipal> LoginAsync()
+    {
+        Assert.True((await RegisterAsync()).IsSuccess);
+        var login = Get<LoginUseCase>();
+        var identity = (await login.GetUserAsync(CancellationToken.None)).Value;
+        var licence = (await login.QueryLicenseStatusAsync(identity, CancellationToken.None)).Value;
+        licence = (await login.AcceptLicenseAsync(identity, licence, CancellationToken.None)).Value;
+        await login.LoginAsync(identity, licence, CancellationToken.None);
+        return Get<ILoggedInUserStore>().GetUserPrincipal().Value;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        await _server.DisposeAsync();
+        Directory.Delete(Folder, true);
+    }
+}
+
+/// <summary>The clinical system on the desktop: one user, one open patient, credentials from the server.</summary>
+public class FakeClinicalSystem(ISystemAccessCredentialsService credentials)
+    : ILocalSystemConnection, IGetCurrentLocalSystemUser, IGetCurrentSubjectData, IVerifySupportedSystemSupplier
+{
+    public static readonly LocalPatientInstance Patient = new(new LocalPatientInstanceId("P-77", "Local"))
+    {
+        FirstName = new FirstName("Ada"),
+        LastName = new LastName("Lovelace"),
+        DateOfBirth = new DateOfBirth(new DateOnly(1980, 12, 10)),
+        ExternalIdentifiers = [new ExternalPatientIdentifier("9434765919", ExternalPatientIdentifierType.NhsNumber)],
+    };
+
+    public string GetLocalSystemStringName() => "TPP";
+
+    public Task<FaultableQueryResult<LocalSystemUserIdentity>> GetLocalSystemUserAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(FaultableQueryResult<LocalSystemUserIdentity>.Success(new LocalSystemUserIdentity(
+            new LocalSystemUser(new UserName("jsmith"), new Organisation(
+                new OrganisationId("A81001", new OrganisationIdType(OrganisationIdType.OdsOrganisationId)), new OrganisationName("Riverside Surgery")))
+            {
+                FirstName = new FirstName("Jo"),
+                LastName = new LastName("Smith"),
+            })));
+
+    public Task<FaultableQueryResult<LocalPatientInstance>> GetCurrentSubjectAsync(ToolbarUserPrincipal principalUser, ThirdPartyContext thirdPartyContext, CancellationToken cancellationToken) =>
+        Task.FromResult(FaultableQueryResult<LocalPatientInstance>.Success(Patient));
+
+    public async Task<bool> VerifySupportedSystemSupplierAsync(ThirdPartyContext thirdPartyContext, CancellationToken cancellationToken) =>
+        (await credentials.GetSystemAccessCredentialsAsync<object>(new IntegrationSystem("TPP"), thirdPartyContext, cancellationToken)).Value.HasValue;
+}
+
+public class FakeWidgetDisplay : IDisplayWebContentForWidgets
+{
+    public List<Uri> Shown { get; } = [];
+
+    public Task DisplayAsync(ToolbarUserPrincipal user, Uri launchUrl, Widget widget, Maybe<LocalPatientInstance> localSubjectDetails, CancellationToken cancellationToken)
+    {
+        Shown.Add(launchUrl);
+        return Task.CompletedTask;
+    }
+}
+
+public class ConfirmAll : IConfirmTransferOfSubjectData
+{
+    public Task<bool> ConfirmSubjectDataTransferAsync(ToolbarUserPrincipal user, LocalPatientInstance subject, Widget widget, CancellationToken cancellationToken) =>
+        Task.FromResult(true);
+}
+
+public class MemoryUserDataStore : IUserDataStore
+{
+    private readonly Dictionary<string, string> _values = [];
+
+    public bool TryGetValue(string key, out string? value) => _values.TryGetValue(key, out value);
+
+    public void SetValue(string key, string value) => _values[key] = value;
+}
