@@ -321,13 +321,13 @@ public static class ToolbarServerApp
             && string.Equals(Who(context).UserName, userName, StringComparison.OrdinalIgnoreCase);
 
         api.MapGet("legal/eula/{organisationId}/{userName}", (string organisationId, string userName, HttpContext context) =>
-            IsCaller(context, organisationId, userName) ? Answer(context.Request, organisationId, userName) : Results.Forbid());
+            IsCaller(context, organisationId, userName) ? Answer(context.Request, organisationId, userName) : Results.StatusCode(403));
 
         api.MapPost("legal/eula/{organisationId}/{userName}/{licence:guid}", (string organisationId, string userName, Guid licence, HttpContext context) =>
         {
             if (!IsCaller(context, organisationId, userName))
             {
-                return Results.Forbid();
+                return Results.StatusCode(403);
             }
 
             if (licence != state.Seed.Eula.Id)
