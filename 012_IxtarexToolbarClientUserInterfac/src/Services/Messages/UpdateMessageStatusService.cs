@@ -51,7 +51,7 @@ public class UpdateMessageStatusService : IReportDocumentImportSuccess, IReportD
         // value.
         var rejectionReason = rejectAutomaticDocumentRequest.Reason.ToString();
 
-        // An automatic rejection is reported as a system rejection with the auto-import
+        // An automatic rejection is reported as a rejection with the auto-import
         // sub-status, so the server can tell it apart from a user rejection.
         var message = new SetMessageStatusRequest(rejectAutomaticDocumentRequest.MessageId, MessageStatus.Rejected, MessageSubStatus.AutoImport, Comment: rejectionReason);
         return await SetMessageStatusOnServer(user, message, cancellationToken).ConfigureAwait(false);
