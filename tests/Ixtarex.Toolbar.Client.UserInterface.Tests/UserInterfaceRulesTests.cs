@@ -1,0 +1,66 @@
+using CSharpFunctionalExtensions;
+using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
+using Ixtarex.Toolbar.Client.UserInterface.Commands;
+using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
+using Ixtarex.Toolbar.Client.UserInterface.Properties;
+using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.ApiRequestMessages;
+using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.ApiResponseMessages;
+using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
+
+public class UserInterfaceRulesTests
+{
+    private static readonly UserMessages Messages = new(NullLogger<UserMessages>.Instance);
+
+    [Fact]
+    public void Import_error_reasons_and_tracking_states_have_their_own_texts()
+    {
+        Assert.Equal("The message that was to be imported could not be found",
+            Messages.GetMessage(AcceptMessageImportErrorReason.MessageNotFound));
+
+        var texts = Enum.GetValues<AcceptMessageImportErrorReason>().Select(r => Messages.GetMessage(r))
+            .Concat(Enum.GetValues<RejectMessageImportErrorReason>().Select(r => Messages.GetMessage(r)))
+            .Concat(new[] { TrackingState.None, TrackingState.Patient, TrackingState.OptedOut }.Select(s => Messages.GetMessage(s)))
+            .ToList();
+
+        Assert.DoesNotContain(Resources.FallbackMessage, texts);
+        Assert.Equal(texts.Count, texts.Distinct().Count());
+    }
+
+    [Fact]
+    public void Every_automatic_import_failure_reason_answers_the_widget_with_its_own_message()
+    {
+        var request = new ApiConnectionRequest { ConnectionId = "c", RequestId = "r1", Token = "t", EncryptionKey = "k" };
+
+        var responses = Enum.GetValues<AutomatedImportFailureReason>()
+            .Select(reason => ApiErrorResponseFactory.CreateAutomaticImportFailureResponse(request, reason))
+            .ToList();
+
+        Assert.All(responses, r => Assert.Equal(("r1", "automatic-document-import-error"), (r.RequestId, r.ErrorCode)));
+        Assert.Equal(responses.Count, responses.Select(r => r.ErrorMessage).Distinct().Count());
+    }
+
+    [Fact]
+    public void A_widget_window_showing_a_patient_closes_when_another_patient_or_none_is_selected()
+    {
+        var patient = Patient("1");
+
+        Assert.False(Selected(Maybe.From(patient), Maybe.From(Patient("1"))).ShouldClose);
+        Assert.True(Selected(Maybe.From(patient), Maybe.From(Patient("2"))).ShouldClose);
+        Assert.True(Selected(Maybe.From(patient), Maybe<LocalPatientInstance>.None).ShouldClose);
+        Assert.False(Selected(Maybe<LocalPatientInstance>.None, Maybe.From(Patient("2"))).ShouldClose);
+    }
+
+    private static LocalPatientInstance Patient(string id) => new(new LocalPatientInstanceId(id, "local"));
+
+    private static WidgetHostWindowViewModel Selected(Maybe<LocalPatientInstance> shown, Maybe<LocalPatientInstance> selected)
+    {
+        var widget = new Widget(1, new WidgetId("acme/notes"), new WidgetName("Notes"), new WidgetIcon("Clipboard"),
+            new WidgetRequirements(true, true), new WidgetThirdParty("acme"), []);
+        var viewModel = new WidgetHostWindowViewModel(widget, new Uri("https://widget.example/"), shown, Messages, new MessageBoxWrapper());
+        viewModel.HandlePatientRecordSelected(selected);
+        return viewModel;
+    }
+}
