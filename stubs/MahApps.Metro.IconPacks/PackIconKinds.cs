@@ -28,6 +28,7 @@ public enum PackIconBootstrapIconsKind
     HeartPulse,
     House,
     Link,
+    Newspaper,
     People,
     Person,
     Search,

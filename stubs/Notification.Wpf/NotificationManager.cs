@@ -10,16 +10,14 @@ namespace Notification.Wpf;
 
 public enum NotificationType
 {
-    None,
     Information,
-    Success,
     Warning,
     Error,
 }
 
 public interface INotificationManager
 {
-    void Show(string title, string message, NotificationType type = NotificationType.None, string areaName = "",
+    void Show(string title, string message, NotificationType type = NotificationType.Information, string areaName = "",
         TimeSpan? expirationTime = null, bool ShowXbtn = true, ImageSource? icon = null);
 }
 
@@ -31,7 +29,7 @@ public class NotificationManager : INotificationManager
     public NotificationManager(Dispatcher? dispatcher = null) =>
         _dispatcher = dispatcher ?? Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
 
-    public void Show(string title, string message, NotificationType type = NotificationType.None, string areaName = "",
+    public void Show(string title, string message, NotificationType type = NotificationType.Information, string areaName = "",
         TimeSpan? expirationTime = null, bool ShowXbtn = true, ImageSource? icon = null)
     {
         _dispatcher.BeginInvoke(() => ShowToast(title, message, type, expirationTime ?? DefaultExpiration, ShowXbtn, icon));
@@ -52,7 +50,6 @@ public class NotificationManager : INotificationManager
             {
                 NotificationType.Error => Brushes.Firebrick,
                 NotificationType.Warning => Brushes.DarkOrange,
-                NotificationType.Success => Brushes.ForestGreen,
                 _ => Brushes.SteelBlue,
             },
         };
