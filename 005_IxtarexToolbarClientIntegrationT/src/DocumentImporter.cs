@@ -109,7 +109,7 @@ public class DocumentImporter : IExecuteDocumentImport, IExecuteAutomaticDocumen
         // A success that left the user's open record in place becomes UserActionRequired, so the
         // user is told to look at the open record.
         var result = leavePatientRecordOpen
-            ? ImportDocumentOutcome.UserActionRequired(Resources.Resources.ImportDocumentLeavePatientRecordOpen)
+            ? ImportDocumentOutcome.UserActionRequired(string.Format(Resources.Resources.ImportDocumentLeavePatientRecordOpen, requestMetaData.Topic.Value))
             : ImportDocumentOutcome.Success();
 
         return result;
@@ -234,7 +234,7 @@ public class DocumentImporter : IExecuteDocumentImport, IExecuteAutomaticDocumen
         return createEncounterOutcome.IsFailure
             ? AutomaticImportDocumentOutcome.Failure(AutomatedImportFailureReason.ExternalSystemProcessingError)
             : leavePatientRecordOpen
-                ? AutomaticImportDocumentOutcome.UserActionRequired(Resources.Resources.AutomaticImportDocumentLeavePatientRecordOpen)
+                ? AutomaticImportDocumentOutcome.UserActionRequired(string.Format(Resources.Resources.AutomaticImportDocumentLeavePatientRecordOpen, requestMetaData.Topic.Value))
                 : AutomaticImportDocumentOutcome.Success();
     }
 

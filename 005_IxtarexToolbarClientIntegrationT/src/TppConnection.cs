@@ -144,7 +144,7 @@ public class TppConnection
         {
             _logger.LogError(ex, "Failed to successfully communicate with SystmOne");
 
-            return Result.Failure<TppXmlReader, Error>(new Error(ErrorType.CommunicationError, Localisation.TppMessagingParseError));
+            return Result.Failure<TppXmlReader, Error>(new Error(ErrorType.CommunicationError, Localisation.TppMessagingCommunicationError));
         }
     }
 
