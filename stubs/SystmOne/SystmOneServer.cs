@@ -171,7 +171,7 @@ public sealed class SystmOneServer : IAsyncDisposable
             parameters.Element("Filter")?.Element("Demographics") is null ? null : patient.Demographics);
     }
 
-    /// <summary>Files the posted parameters into the patient's record once every document it names exists.</summary>
+    /// <summary>Files the posted parameters into the patient's record once every document it names (Document/@path) exists.</summary>
     private XElement UpdatePatientRecord(XElement parameters)
     {
         var (patient, error) = FindPatient(parameters);
@@ -180,7 +180,8 @@ public sealed class SystmOneServer : IAsyncDisposable
             return Error(error);
         }
 
-        var missing = parameters.Descendants("DocumentPath").Select(x => x.Value).FirstOrDefault(path => !File.Exists(path));
+        var missing = parameters.Descendants("Document").Select(x => (string?)x.Attribute("path") ?? string.Empty)
+            .FirstOrDefault(path => !File.Exists(path));
         if (missing is not null)
         {
             return Error($"The document {missing} could not be found");
@@ -190,11 +191,11 @@ public sealed class SystmOneServer : IAsyncDisposable
         return new XElement("Response");
     }
 
-    /// <summary>Finds the patient named by the first NhsNumber (or NHSNumber) or PseudoNumber in the parameters.</summary>
+    /// <summary>Finds the patient named by the first non-empty NhsNumber (or NHSNumber) or PseudoNumber in the parameters.</summary>
     private (SystmOnePatient? Patient, string Error) FindPatient(XElement parameters)
     {
         var identity = parameters.Descendants()
-            .FirstOrDefault(x => x.Name.LocalName is "NhsNumber" or "NHSNumber" or "PseudoNumber" && !x.HasElements);
+            .FirstOrDefault(x => x.Name.LocalName is "NhsNumber" or "NHSNumber" or "PseudoNumber" && !x.HasElements && x.Value.Trim().Length > 0);
         if (identity is null)
         {
             return (null, "The request names no patient");

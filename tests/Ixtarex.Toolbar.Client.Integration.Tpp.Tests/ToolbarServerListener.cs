@@ -54,14 +54,13 @@ internal sealed class ToolbarServerListener : IAsyncDisposable
                 new XElement("Function", "UpdatePatientRecord"),
                 new XElement("FunctionVersion", "1.0"),
                 new XElement("FunctionParameters",
-                    new XElement("Identity",
-                        body["patientNhsNumber"] is { } nhs ? new XElement("NhsNumber", (string?)nhs) : null,
-                        body["patientPseudoNumber"] is { } pseudo ? new XElement("PseudoNumber", (string?)pseudo) : null),
-                    new XElement("Topic", (string?)body["topic"]),
-                    (bool?)body["leaveRecordOpen"] == true ? new XElement("LeaveRecordOpen") : null,
-                    body["documents"]!.AsArray().Select(d => new XElement("Document", new XElement("DocumentPath", (string?)d!["documentPath"]))),
-                    body["notes"]!.AsArray().Select(n => new XElement("Note", (string?)n))));
-            return Results.Text(xml.ToString(SaveOptions.DisableFormatting), "application/xml");
+                    new XElement("Patient", new XElement("NHSNumber", (string?)body["patientNhsNumber"]), new XElement("PseudoNumber", (string?)body["patientPseudoNumber"])),
+                    new XElement("Encounter",
+                        new XAttribute("topic", (string?)body["topic"] ?? ""),
+                        new XAttribute("leaveRecordOpen", (bool?)body["leaveRecordOpen"] == true),
+                        body["documents"]!.AsArray().Select(d => new XElement("Document", new XAttribute("path", (string?)d!["documentPath"] ?? ""))),
+                        body["notes"]!.AsArray().Select(n => new XElement("Note", (string?)n)))));
+            return Results.Text(xml.ToString(), "application/xml");
         });
 
         await app.StartAsync();

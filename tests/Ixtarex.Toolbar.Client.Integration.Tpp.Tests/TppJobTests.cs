@@ -146,10 +146,11 @@ public class TppJobTests
             ManualMetaData(OtherNhsNumber), [document], [], CancellationToken.None);
         Assert.Equal(ImportDocumentStatus.Success, closedOutcome.Status);
 
-        var filed = host.SystmOne.Data.Find("NHSNumber", OtherNhsNumber)!.Record.Single();
-        Assert.Equal(document.SourceFile.FullName, filed.Descendants("DocumentPath").Single().Value);
-        Assert.Null(filed.Element("LeaveRecordOpen"));
-        Assert.NotNull(host.SystmOne.Data.Find("NHSNumber", OpenNhsNumber)!.Record.Single().Element("LeaveRecordOpen"));
+        var filed = host.SystmOne.Data.Find("NHSNumber", OtherNhsNumber)!.Record.Single().Element("Encounter")!;
+        Assert.Equal(document.SourceFile.FullName, (string?)filed.Element("Document")!.Attribute("path"));
+        Assert.Equal("false", (string?)filed.Attribute("leaveRecordOpen"));
+        var leftOpen = host.SystmOne.Data.Find("NHSNumber", OpenNhsNumber)!.Record.Single().Element("Encounter")!;
+        Assert.Equal("true", (string?)leftOpen.Attribute("leaveRecordOpen"));
     }
 
     [Fact]
@@ -176,7 +177,7 @@ public class TppJobTests
 
         var filed = await importer.ExecuteAsync(user, Context, AutomaticMetaData(OtherNhsNumber), [note], [], CancellationToken.None);
         Assert.Equal(AutomaticImportDocumentStatus.Success, filed.Status);
-        Assert.Equal("Seen in clinic.", host.SystmOne.Data.Find("NHSNumber", OtherNhsNumber)!.Record.Single().Element("Note")!.Value);
+        Assert.Equal("Seen in clinic.", host.SystmOne.Data.Find("NHSNumber", OtherNhsNumber)!.Record.Single().Descendants("Note").Single().Value);
 
         var open = await importer.ExecuteAsync(user, Context, AutomaticMetaData(OpenNhsNumber), [note], [], CancellationToken.None);
         Assert.Equal(AutomaticImportDocumentStatus.UserActionRequired, open.Status);
