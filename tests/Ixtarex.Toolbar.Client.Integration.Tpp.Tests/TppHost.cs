@@ -5,9 +5,9 @@ using Ixtarex.Toolbar.Client.Events;
 using Ixtarex.Toolbar.Client.Integration.Auditing;
 using Ixtarex.Toolbar.Client.Integration.Authentication;
 using Ixtarex.Toolbar.Client.Integration.Events;
+using Ixtarex.Tests.Shared;
 using Ixtarex.Toolbar.Client.Registration;
 using Ixtarex.Toolbar.Client.Registration.Storage;
-using Ixtarex.Toolbar.Client.Registration.Web;
 using MediatR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -45,12 +45,10 @@ internal sealed class TppHost : IAsyncDisposable
         var systmOne = SystmOneServer.Start(0, SystmOneData.Load());
         var server = await ToolbarServerListener.StartAsync();
         var directory = Directory.CreateTempSubdirectory("tpp-tests-");
-        var fileSystem = new FileSystem();
-        var dataDirectory = fileSystem.DirectoryInfo.New(directory.FullName);
         if (registered)
         {
             var credentials = new MachineCredentials(PublicPrivateKeyPair.CreateNew(), "client-1", "A12345");
-            await new EncryptingKeyStore(dataDirectory, null).StoreAsync(credentials, CancellationToken.None);
+            await new EncryptingKeyStore(new FileSystem().DirectoryInfo.New(directory.FullName), null).StoreAsync(credentials, CancellationToken.None);
         }
 
         var builder = new HostApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
@@ -62,18 +60,11 @@ internal sealed class TppHost : IAsyncDisposable
             ["conneQt:localUserPolling:PollingFrequency"] = "00:00:00.2",
         });
         var services = builder.Services;
-        services.AddLogging();
-        services.AddHttpClient();
-        services.ConfigureHttpClientDefaults(x => x.ConfigureHttpClient(c => c.BaseAddress = server.BaseUrl));
+        services.AddRegistrationServices(directory.FullName, server.BaseUrl);
         services.AddMediatR(x => x.RegisterServicesFromAssemblies(typeof(UserLoginEvent).Assembly));
-        services.AddSingleton<IFileSystem>(fileSystem);
         services.AddSingleton<IUserDataStore, MemoryUserDataStore>();
-        services.AddSingleton(new UserDataDirectory(dataDirectory));
         services.AddSingleton<LoggedInUserStore>();
         services.AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>());
-        services.AddSingleton<RegistrationWebClient>();
-        services.AddSingleton<IRegistrationService, RegistrationService>();
-        services.AddSingleton<IStoreMachineCredentials>(_ => new EncryptingKeyStore(dataDirectory, null));
         services.AddSingleton<IAuditEventService, AuditEventService>();
         services.AddLocalSystemContracts(x => builder.Configuration.GetSection(JwtAccessTokenSettings.ConfigurationKey).Bind(x));
         ((IRegisterLocalSystemConnection)new TppSystmOnePasRegistration()).Register(services, builder.Configuration);
