@@ -47,7 +47,7 @@ internal sealed class TppHost : IAsyncDisposable
         var directory = Directory.CreateTempSubdirectory("tpp-tests-");
         if (registered)
         {
-            var credentials = new MachineCredentials(PublicPrivateKeyPair.CreateNew(), "client-1", "A12345");
+            var credentials = new MachineCredentials(PublicPrivateKeyPair.CreateNew(), "client-1", "A81001");
             await new EncryptingKeyStore(new FileSystem().DirectoryInfo.New(directory.FullName), null).StoreAsync(credentials, CancellationToken.None);
         }
 

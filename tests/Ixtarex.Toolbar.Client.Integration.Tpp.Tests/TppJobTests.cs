@@ -27,8 +27,8 @@ public class TppJobTests
 
         var user = result.Value.Value;
         Assert.Equal("asmith", user.UserName.Value);
-        Assert.Equal("A12345", user.Organisation.Identifier.Value);
-        Assert.Equal("Riverside Medical Practice", user.Organisation.Name.Value);
+        Assert.Equal("A81001", user.Organisation.Identifier.Value);
+        Assert.Equal("Riverside Surgery", user.Organisation.Name.Value);
         Assert.Equal("Alex Smith", user.Name);
         Assert.Contains("TPP GetOrganisationMetaData End", host.Server.AuditEvents);
     }
