@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.IO.Abstractions;
 using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Events;
 using Ixtarex.Toolbar.Client.Integration.Auditing;
@@ -7,25 +6,26 @@ using Ixtarex.Toolbar.Client.Integration.Authentication;
 using Ixtarex.Toolbar.Client.Integration.Events;
 using Ixtarex.Tests.Shared;
 using Ixtarex.Toolbar.Client.Registration;
-using Ixtarex.Toolbar.Client.Registration.Storage;
 using MediatR;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SystmOne;
+using ToolbarServer;
 
 namespace Ixtarex.Toolbar.Client.Integration.Tpp.Tests;
 
 /// <summary>
 /// The program's services as App.xaml.cs composes them (the parts' Add* methods and 012's registrations of
 /// 004/007/008 types), with TPP registered through TppSystmOnePasRegistration, pointed at a SystmOne stand-in
-/// and a toolbar server listener, both started here on free ports.
+/// and the toolbar server stand-in, both started here on free ports.
 /// </summary>
 internal sealed class TppHost : IAsyncDisposable
 {
     private readonly DirectoryInfo _directory;
 
-    private TppHost(SystmOneServer systmOne, ToolbarServerListener server, IHost host, DirectoryInfo directory)
+    private TppHost(SystmOneServer systmOne, WebApplication server, IHost host, DirectoryInfo directory)
     {
         SystmOne = systmOne;
         Server = server;
@@ -34,7 +34,8 @@ internal sealed class TppHost : IAsyncDisposable
     }
 
     public SystmOneServer SystmOne { get; }
-    public ToolbarServerListener Server { get; }
+    public WebApplication Server { get; }
+    public IEnumerable<string> AuditEvents => Server.Services.GetRequiredService<ServerState>().AuditEvents.Select(x => x.EventName);
     public IHost Host { get; }
     public ConcurrentQueue<INotification> Published => Host.Services.GetRequiredService<NotificationRecorder>().Published;
 
@@ -43,13 +44,9 @@ internal sealed class TppHost : IAsyncDisposable
     public static async Task<TppHost> StartAsync(bool registered = true)
     {
         var systmOne = SystmOneServer.Start(0, SystmOneData.Load());
-        var server = await ToolbarServerListener.StartAsync();
+        var server = ToolbarServerApp.Build("http://127.0.0.1:0");
+        await server.StartAsync();
         var directory = Directory.CreateTempSubdirectory("tpp-tests-");
-        if (registered)
-        {
-            var credentials = new MachineCredentials(PublicPrivateKeyPair.CreateNew(), "client-1", "A81001");
-            await new EncryptingKeyStore(new FileSystem().DirectoryInfo.New(directory.FullName), null).StoreAsync(credentials, CancellationToken.None);
-        }
 
         var builder = new HostApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
@@ -60,7 +57,7 @@ internal sealed class TppHost : IAsyncDisposable
             ["conneQt:localUserPolling:PollingFrequency"] = "00:00:00.2",
         });
         var services = builder.Services;
-        services.AddRegistrationServices(directory.FullName, server.BaseUrl);
+        services.AddRegistrationServices(directory.FullName, new Uri(server.Urls.First() + "/"));
         services.AddMediatR(x => x.RegisterServicesFromAssemblies(typeof(UserLoginEvent).Assembly));
         services.AddSingleton<IUserDataStore, MemoryUserDataStore>();
         services.AddSingleton<LoggedInUserStore>();
@@ -73,7 +70,14 @@ internal sealed class TppHost : IAsyncDisposable
         services.AddSingleton<INotificationHandler<SubjectContextChangedEvent>>(sp => sp.GetRequiredService<NotificationRecorder>());
         services.AddSingleton<INotificationHandler<LocalSystemUserSessionEnded>>(sp => sp.GetRequiredService<NotificationRecorder>());
 
-        return new TppHost(systmOne, server, builder.Build(), directory);
+        var host = new TppHost(systmOne, server, builder.Build(), directory);
+        if (registered)
+        {
+            var keys = new RegistrationRequest { Key1 = "RIVER-1111", Key2 = "RIVER-2222", OrganisationCode = "A81001" };
+            Assert.True((await host.Get<IRegistrationService>().RegisterAsync(keys, CancellationToken.None)).IsSuccess);
+        }
+
+        return host;
     }
 
     /// <summary>Logs the desktop user in to the toolbar, as the login use case does.</summary>

@@ -30,7 +30,7 @@ public class TppJobTests
         Assert.Equal("A81001", user.Organisation.Identifier.Value);
         Assert.Equal("Riverside Surgery", user.Organisation.Name.Value);
         Assert.Equal("Alex Smith", user.Name);
-        Assert.Contains("TPP GetOrganisationMetaData End", host.Server.AuditEvents);
+        Assert.Contains("TPP GetOrganisationMetaData End", host.AuditEvents);
     }
 
     [Fact]
