@@ -1091,7 +1091,7 @@ public class DesktopClientProxy : IDisposable
 
             _pipeClient.NotificationReceived += async response =>
             {
-                if (response.BroadcastType == BroadcastType.ChangeOfPatient)
+                if (response.BroadcastType == BroadcastType.PatientChanged)
                 {
                     _logger.LogDebug("Patient Changed Notification received from ALTATEC PAS");
                     // CancellationToken.None is passed because this runs from a pipe notification,
@@ -1100,7 +1100,7 @@ public class DesktopClientProxy : IDisposable
                         CancellationToken.None).ConfigureAwait(false);
                 }
 
-                if (response.BroadcastType == BroadcastType.ChangeOfStatus)
+                if (response.BroadcastType == BroadcastType.SessionStatusChanged)
                 {
                     _logger.LogDebug(
                         "Session Status Changed Notification received from ALTATEC PAS, clearing ALTATEC session cache");

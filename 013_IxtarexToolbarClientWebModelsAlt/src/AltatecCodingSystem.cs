@@ -1,10 +1,11 @@
 namespace Ixtarex.Toolbar.Client.Web.Models.Altatec
 {
     /// <summary>
-    /// SNOMED is the only member, so it is also the default value, zero, of this enum.
+    /// SNOMED is the default value, zero, of this enum; NotSpecified leaves the scheme to the server.
     /// </summary>
     public enum AltatecCodingSystem
     {
-        SNOMED
+        SNOMED,
+        NotSpecified
     }
 }

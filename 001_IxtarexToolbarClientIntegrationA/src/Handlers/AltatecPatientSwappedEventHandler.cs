@@ -50,11 +50,11 @@ public class AltatecPatientSwappedEventHandler : INotificationHandler<AltatecPat
         // always learn the new context.
         switch (notification.SwapPatientNotificationChangeType)
         {
-            case SwapPatientNotificationChangeType.PatientChanged:
+            case SwapPatientNotificationChangeType.PatientRecordSelected:
                 await HandlePatientRecordSelectedAsync(cancellationToken).ConfigureAwait(false);
                 break;
 
-            case SwapPatientNotificationChangeType.PatientRecordDeselected:
+            case SwapPatientNotificationChangeType.NoPatientRecordSelected:
                 await HandleNoPatientRecordSelected(cancellationToken).ConfigureAwait(false);
                 break;
 
@@ -118,7 +118,7 @@ public class AltatecPatientSwappedEventHandler : INotificationHandler<AltatecPat
 
         // The lookup runs as the logged-in toolbar user, so without a user principal no patient is
         // fetched.
-        Result<Authentication.ToolbarUserPrincipal> currentUserResult = _userPrincipalProvider.GetUserPrincipal();
+        Result<Ixtarex.Toolbar.Client.Authentication.ToolbarUserPrincipal> currentUserResult = _userPrincipalProvider.GetUserPrincipal();
         if (currentUserResult.IsFailure)
         {
             _logger.LogWarning(

@@ -52,8 +52,8 @@ public class AltatecStaThreadDispatcher : IPatientAccessALTATECWebV4_3, IDisposa
         };
         
         // The apartment state must be set before Start; it cannot be changed once the thread is
-        // running.
-        _staThread.SetApartmentState(ApartmentState.STA);
+        // running. Apartments exist only on Windows; elsewhere the thread runs without one.
+        if (OperatingSystem.IsWindows()) _staThread.SetApartmentState(ApartmentState.STA);
         _staThread.Start();
 
         // Wait until COM object is created

@@ -52,7 +52,7 @@ internal static class AltatecEncounterRequestV3Factory
                         Description = altatecUserModel.Category.GetValueOrDefault()?.Description
                     }
                 },
-                Organisation = new Organisation
+                Organisation = new Web.Models.Altatec.v3.Organisation
                 {
                     DbId = altatecUserModel.Organisation.DatabaseId,
                     RefId = altatecUserModel.Organisation.RefId,

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -35,7 +36,7 @@ namespace ALTATEC.Integration.NamedPipes.Client
         /// <summary>
         /// The file stream for reading and writing messages
         /// </summary>
-        private FileStream? _stream;
+        private Stream? _stream;
 
         /// <summary>
         /// The pointer to the unmanaged pipe resource
@@ -297,7 +298,7 @@ namespace ALTATEC.Integration.NamedPipes.Client
                 Connect();
             }
 
-            if (_stream == null || _handle!.IsInvalid)
+            if (_stream == null || _handle?.IsInvalid == true)
             {
                 _logger.LogError("Error occurred while connecting to the NamedPipe, encountered error code `{ErrorCode}`, ensure the pipe name is valid or AltatecWeb client is listening to the pipe", Marshal.GetLastWin32Error());
                 return;
@@ -325,17 +326,27 @@ namespace ALTATEC.Integration.NamedPipes.Client
         private void Connect()
         {
             _logger.LogDebug("Connecting to the named pipe named `{PipeName}`", _pipeName);
-            _handle = CreateFile(_pipeName, GenericRead | GenericWrite, 0, IntPtr.Zero, OpenExisting, FileFlagOverlapped, IntPtr.Zero);
-
-            if (_handle.IsInvalid)
+            if (!OperatingSystem.IsWindows())
             {
-                var errorCode = Marshal.GetLastPInvokeError();
-                var errorMessage = Marshal.GetLastPInvokeErrorMessage();
-                _logger.LogError("Error occurred while connecting to the NamedPipe `{PipeName}`, error Code `{PipeErrorCode}` and error message `{PipeErrorMessage}`", _pipeName, errorCode, errorMessage);
-                throw new InvalidOperationException($"Could not create named pipe, encountered error `{errorMessage}` when connecting to `{_pipeName}`.");
+                // kernel32 exists only on Windows; elsewhere .NET's pipe client opens the pipe of the same name.
+                var pipe = new NamedPipeClientStream(".", _pipeName[(_pipeName.LastIndexOf('\\') + 1)..], PipeDirection.InOut, PipeOptions.Asynchronous);
+                pipe.Connect(_timeout);
+                _stream = pipe;
             }
+            else
+            {
+                _handle = CreateFile(_pipeName, GenericRead | GenericWrite, 0, IntPtr.Zero, OpenExisting, FileFlagOverlapped, IntPtr.Zero);
 
-            _stream = new FileStream(_handle, FileAccess.ReadWrite, BufferSize, true);
+                if (_handle.IsInvalid)
+                {
+                    var errorCode = Marshal.GetLastPInvokeError();
+                    var errorMessage = Marshal.GetLastPInvokeErrorMessage();
+                    _logger.LogError("Error occurred while connecting to the NamedPipe `{PipeName}`, error Code `{PipeErrorCode}` and error message `{PipeErrorMessage}`", _pipeName, errorCode, errorMessage);
+                    throw new InvalidOperationException($"Could not create named pipe, encountered error `{errorMessage}` when connecting to `{_pipeName}`.");
+                }
+
+                _stream = new FileStream(_handle, FileAccess.ReadWrite, BufferSize, true);
+            }
             _cancellationTokenSource = new CancellationTokenSource();
 
             _readThread = new Thread(() => Read(_cancellationTokenSource.Token))

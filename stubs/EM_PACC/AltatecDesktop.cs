@@ -1,0 +1,90 @@
+// Stand-in for the ALTATEC desktop behind EM_PACC and the TransactionIM pipe: who is logged on, the
+// organisation, the patients, the open record, the session lock and what was filed. Loaded from
+// desktop.xml beside this assembly; tests may set Shared to a copy of their own.
+using System.Xml.Linq;
+
+namespace EM_PACC;
+
+public sealed class AltatecDesktop
+{
+    public static readonly XNamespace Ns = "http://www.e-mis.com/emisopen/MedicalRecord";
+
+    public static AltatecDesktop Shared { get; set; } = Load();
+
+    private readonly XElement _data;
+    private readonly HashSet<string> _sessions = new();
+    private readonly List<FiledRecord> _filed = new();
+    private string? _openPatientId;
+    private bool _sessionLocked;
+
+    private AltatecDesktop(XElement data)
+    {
+        _data = data;
+        _openPatientId = (string?)data.Element(Ns + "OpenPatient");
+    }
+
+    public static AltatecDesktop Load(string? path = null) =>
+        new(XDocument.Load(path ?? Path.Combine(Path.GetDirectoryName(typeof(AltatecDesktop).Assembly.Location)!, "desktop.xml")).Root!);
+
+    public event Action? OpenPatientChanged;
+    public event Action? SessionStatusChanged;
+
+    public string DatabaseName => (string)_data.Element(Ns + "Database")!.Attribute("Name")!;
+    public string SupplierId => (string)_data.Element(Ns + "Supplier")!.Attribute("ID")!;
+    public string ApiKey => (string)_data.Element(Ns + "Supplier")!.Attribute("ApiKey")!;
+    public XElement UserDetails => _data.Element(Ns + "UserDetails")!;
+    public string UserId => (string)UserDetails.Element(Ns + "Person")!.Element(Ns + "DBID")!;
+    public string UserDisplayName => string.Join(" ", UserDetails.Element(Ns + "Person")!.Elements()
+        .Where(e => e.Name == Ns + "Title" || e.Name == Ns + "FirstNames" || e.Name == Ns + "LastName").Select(e => e.Value));
+    public XElement Organisation => _data.Element(Ns + "OrganisationInformationV2")!;
+    public IEnumerable<XElement> Patients => _data.Element(Ns + "PatientList")!.Elements(Ns + "Patient");
+    public IReadOnlyList<FiledRecord> Filed { get { lock (_filed) return _filed.ToList(); } }
+
+    public XElement? Patient(string databaseId) =>
+        Patients.FirstOrDefault(p => (string?)p.Element(Ns + "DBID") == databaseId);
+
+    public XElement? OpenPatient => _openPatientId is null ? null : Patient(_openPatientId);
+
+    /// <summary>The DBID of the record open on the desktop, or null; a change is broadcast.</summary>
+    public string? OpenPatientId
+    {
+        get => _openPatientId;
+        set
+        {
+            if (_openPatientId == value) return;
+            _openPatientId = value;
+            OpenPatientChanged?.Invoke();
+        }
+    }
+
+    /// <summary>Whether the user has locked the desktop session; a change is broadcast.</summary>
+    public bool SessionLocked
+    {
+        get => _sessionLocked;
+        set
+        {
+            if (_sessionLocked == value) return;
+            _sessionLocked = value;
+            SessionStatusChanged?.Invoke();
+        }
+    }
+
+    public string StartSession()
+    {
+        var id = Guid.NewGuid().ToString("N");
+        lock (_sessions) _sessions.Add(id);
+        return id;
+    }
+
+    public bool IsSession(string sessionId)
+    {
+        lock (_sessions) return _sessions.Contains(sessionId);
+    }
+
+    public void File(FiledRecord record)
+    {
+        lock (_filed) _filed.Add(record);
+    }
+}
+
+public sealed record FiledRecord(string PatientId, XElement Xml, string AttachmentPath);
