@@ -12,7 +12,7 @@ public sealed class AltatecDesktop
     public static AltatecDesktop Shared { get; set; } = Load();
 
     private readonly XElement _data;
-    private readonly HashSet<string> _sessions = new();
+    private readonly Dictionary<string, string> _sessions = new();
     private readonly List<FiledRecord> _filed = new();
     private string? _openPatientId;
     private bool _sessionLocked;
@@ -30,8 +30,10 @@ public sealed class AltatecDesktop
     public event Action? SessionStatusChanged;
 
     public string DatabaseName => (string)_data.Element(Ns + "Database")!.Attribute("Name")!;
-    public string SupplierId => (string)_data.Element(Ns + "Supplier")!.Attribute("ID")!;
-    public string ApiKey => (string)_data.Element(Ns + "Supplier")!.Attribute("ApiKey")!;
+
+    /// <summary>The access password of a partner supplier the desktop knows, or null.</summary>
+    public string? ApiKey(string supplierId) => (string?)_data.Elements(Ns + "Supplier")
+        .FirstOrDefault(s => (string?)s.Attribute("ID") == supplierId)?.Attribute("ApiKey");
     public XElement UserDetails => _data.Element(Ns + "UserDetails")!;
     public string UserId => (string)UserDetails.Element(Ns + "Person")!.Element(Ns + "DBID")!;
     public string UserDisplayName => string.Join(" ", UserDetails.Element(Ns + "Person")!.Elements()
@@ -69,16 +71,22 @@ public sealed class AltatecDesktop
         }
     }
 
-    public string StartSession()
+    public string StartSession(string supplierId)
     {
         var id = Guid.NewGuid().ToString("N");
-        lock (_sessions) _sessions.Add(id);
+        lock (_sessions) _sessions.Add(id, supplierId);
         return id;
     }
 
     public bool IsSession(string sessionId)
     {
-        lock (_sessions) return _sessions.Contains(sessionId);
+        lock (_sessions) return _sessions.ContainsKey(sessionId);
+    }
+
+    /// <summary>The supplier that started the session, or null.</summary>
+    public string? SessionSupplier(string sessionId)
+    {
+        lock (_sessions) return _sessions.GetValueOrDefault(sessionId);
     }
 
     public void File(FiledRecord record)

@@ -23,14 +23,14 @@ public class PatientAccessALTATECWebV4_3Class : IPatientAccessALTATECWebV4_3
     {
         (CDB, productName, version, loginID, sessionID, error) = (databaseName, "ALTATEC Web", "4.3", string.Empty, string.Empty, string.Empty);
         _address = address;
-        if (SupplierID != Desktop.SupplierId)
+        if (Desktop.ApiKey(SupplierID) is null)
             return Fail(3, $"Supplier {SupplierID} is not authorised", out error, out outcome);
         if (databaseName != Desktop.DatabaseName)
             return Fail(0, $"Database {databaseName} not found", out error, out outcome);
         if (Desktop.SessionLocked)
             return Fail(1, "The session is locked; the user must log in", out error, out outcome, result: 1);
         loginID = Desktop.UserId;
-        sessionID = _sessionId = Desktop.StartSession();
+        sessionID = _sessionId = Desktop.StartSession(SupplierID);
         outcome = 4;
         return 1;
     }
@@ -82,11 +82,11 @@ public class PatientAccessALTATECWebV4_3Class : IPatientAccessALTATECWebV4_3
         return Ok(out error, out outcome);
     }
 
-    /// <summary>Files the XML into the patient's record; outcome 2 when the access password is not the supplier's key.</summary>
+    /// <summary>Files the XML into the patient's record; outcome 2 when the access password is not the session supplier's key.</summary>
     public object FileRecord(string sessionID, string accessPassword, string patientID, string xml, string attachmentPath, out object error, out object outcome)
     {
         if (!Desktop.IsSession(sessionID)) return InvalidSession(sessionID, out error, out outcome);
-        if (accessPassword != Desktop.ApiKey) return Fail(2, "Access denied: invalid access password", out error, out outcome, result: 1);
+        if (accessPassword != Desktop.ApiKey(Desktop.SessionSupplier(sessionID)!)) return Fail(2, "Access denied: invalid access password", out error, out outcome, result: 1);
         if (Desktop.Patient(patientID) is null) return Fail(0, $"Patient {patientID} not found", out error, out outcome, result: 1);
         XElement record;
         try { record = XElement.Parse(xml); }

@@ -1,0 +1,129 @@
+using System.Collections.Concurrent;
+using EM_PACC;
+using Ixtarex.Toolbar.Client.Authentication;
+using Ixtarex.Toolbar.Client.Events;
+using Ixtarex.Toolbar.Client.Integration.Auditing;
+using Ixtarex.Toolbar.Client.Integration.Authentication;
+using Ixtarex.Toolbar.Client.Integration.Events;
+using Ixtarex.Toolbar.Client.Registration;
+using Ixtarex.Toolbar.Client.Registration.Storage;
+using Ixtarex.Toolbar.Client.Registration.Web;
+using MediatR;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using TransactionIM;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ixtarex.Toolbar.Client.Integration.Altatec.Tests;
+
+/// <summary>
+/// The program's ALTATEC services, joined as the program joins them (AltatecPasRegistration and the
+/// Add* methods of the parts it needs), against the toolbar server, EM_PACC and TransactionIM
+/// stand-ins. One per test: the desktop data is fresh and the pipe has a name of its own.
+/// </summary>
+public sealed class AltatecHost : IAsyncDisposable
+{
+    private readonly TransactionImServer? _pipeServer;
+    private readonly string _keyFolder = Directory.CreateTempSubdirectory("altatec-tests").FullName;
+
+    private AltatecHost(bool pipe, string? desktopFile, Dictionary<string, string?> settings)
+    {
+        Desktop = AltatecDesktop.Shared = AltatecDesktop.Load(desktopFile);
+        var pipeName = $@"\\.\pipe\altatec-tests-{Guid.NewGuid():N}";
+        if (pipe) _pipeServer = new TransactionImServer(pipeName, Desktop);
+
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["conneQt:altatec:DatabaseName"] = "ALTATEC_TEST",
+            ["conneQt:altatec:PipeName"] = pipeName,
+            ["conneQt:altatec:Timeout"] = "00:00:02",
+            ["conneQt:jwtAccessToken:IssuerName"] = "https://dalrirel.io",
+        }.Concat(settings).ToDictionary()).Build();
+
+        var services = new ServiceCollection()
+            .AddLogging(x => x.SetMinimumLevel(LogLevel.Warning))
+            .AddSingleton<IConfiguration>(configuration)
+            .AddSingleton<Recorded>()
+            .AddMediatR(x => x.RegisterServicesFromAssemblyContaining<AltatecHost>())
+            .AddLocalSystemContracts(x => configuration.GetSection(JwtAccessTokenSettings.ConfigurationKey).Bind(x))
+            .AddSingleton<RegistrationWebClient>()
+            .AddSingleton<IRegistrationService, RegistrationService>()
+            .AddSingleton<IStoreMachineCredentials>(sp => new EncryptingKeyStore(new System.IO.Abstractions.FileSystem().DirectoryInfo.New(_keyFolder), sp.GetRequiredService<ILogger<EncryptingKeyStore>>()))
+            .AddSingleton<IAuditEventService, AuditEventService>()
+            .AddSingleton<LoggedInUserStore>()
+            .AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>());
+        ToolbarServer.AddClient(services);
+        new AltatecPasRegistration().Register(services, configuration);
+        // Not disposed: DesktopClientProxy's entry lock is static, and disposing one proxy would
+        // dispose it for every later test.
+        Services = services.BuildServiceProvider();
+    }
+
+    public AltatecDesktop Desktop { get; }
+    public IServiceProvider Services { get; }
+    public Recorded Recorded => Services.GetRequiredService<Recorded>();
+    public AltatecLocalSystemConnection Connection => (AltatecLocalSystemConnection)Services.GetRequiredService<ILocalSystemConnection>();
+
+    /// <param name="register">Registers this machine with the toolbar server first.</param>
+    /// <param name="pipe">Starts the TransactionIM pipe server.</param>
+    /// <param name="desktopFile">Desktop data other than the EM_PACC stand-in's own.</param>
+    public static async Task<AltatecHost> StartAsync(bool register = true, bool pipe = true, string? desktopFile = null, Dictionary<string, string?>? settings = null)
+    {
+        var host = new AltatecHost(pipe, desktopFile, settings ?? []);
+        if (register)
+        {
+            var registered = await host.Services.GetRequiredService<IRegistrationService>().RegisterAsync(
+                new RegistrationRequest { Key1 = "RIVER-1111", Key2 = "RIVER-2222", OrganisationCode = "A81001" }, CancellationToken.None);
+            Assert.True(registered.IsSuccess, registered.IsFailure ? registered.Error : null);
+        }
+        return host;
+    }
+
+    /// <summary>Looks up the ALTATEC user (which subscribes to the pipe) and logs them in to the toolbar.</summary>
+    public async Task<ToolbarUserPrincipal> LogInAsync()
+    {
+        var user = await Connection.GetLocalSystemUserAsync(CancellationToken.None);
+        Assert.True(user.IsSuccess, user.Error);
+        return Services.GetRequiredService<LoggedInUserStore>().LogInLocalUser(user.Value.Value);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_pipeServer is not null) await _pipeServer.DisposeAsync();
+        Directory.Delete(_keyFolder, true);
+    }
+}
+
+/// <summary>The notifications the program published, in order.</summary>
+public sealed class Recorded
+{
+    private readonly BlockingCollection<object> _events = new();
+
+    public void Add(object notification) => _events.Add(notification);
+
+    /// <summary>The next notification of type T, skipping others; null when none comes in time.</summary>
+    public T? Next<T>(int milliseconds = 5000) where T : class
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (_events.TryTake(out var item, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
+        {
+            if (item is T found) return found;
+        }
+        return null;
+    }
+}
+
+public sealed class RecordingHandler(Recorded recorded) :
+    INotificationHandler<SubjectContextChangedEvent>, INotificationHandler<LocalSystemUserSessionEnded>
+{
+    public Task Handle(SubjectContextChangedEvent notification, CancellationToken cancellationToken) => Record(notification);
+    public Task Handle(LocalSystemUserSessionEnded notification, CancellationToken cancellationToken) => Record(notification);
+
+    private Task Record(object notification)
+    {
+        recorded.Add(notification);
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,49 @@
+using Ixtarex.Toolbar.Client.Integration.Altatec.Resources;
+
+namespace Ixtarex.Toolbar.Client.Integration.Altatec.Tests;
+
+public class CurrentUserTests
+{
+    [Fact]
+    public async Task The_logged_on_ALTATEC_user_and_practice_identify_the_toolbar_user()
+    {
+        await using var host = await AltatecHost.StartAsync();
+
+        var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+
+        Assert.True(user.IsSuccess, user.Error);
+        var identity = user.Value.Value;
+        Assert.Equal("2101", identity.UserName.Value);
+        Assert.Equal("Alice", identity.FirstName.Value.Value);
+        Assert.Equal("A81001", identity.Organisation.Identifier.Value);
+        Assert.Equal("Riverside Surgery", identity.Organisation.Name.Value);
+    }
+
+    [Fact]
+    public async Task Without_the_TransactionIM_pipe_the_user_lookup_fails()
+    {
+        await using var host = await AltatecHost.StartAsync(pipe: false);
+
+        var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+
+        Assert.Equal(Resources.Resources.AltatecTransactionApiUnavailableMessage, user.Error);
+    }
+
+    [Fact]
+    public async Task A_supplier_unknown_to_ALTATEC_is_refused_and_an_unregistered_machine_asks_nothing()
+    {
+        var desktopFile = Path.GetTempFileName();
+        File.WriteAllText(desktopFile, File.ReadAllText("desktop.xml").Replace("dalrirel-altatec-uid", "someone-else"));
+        await using (var host = await AltatecHost.StartAsync(desktopFile: desktopFile))
+        {
+            var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+            Assert.Equal(Resources.Resources.AltatecPartnerApiUnauthorisedAccess, user.Error);
+        }
+
+        await using (var host = await AltatecHost.StartAsync(register: false))
+        {
+            var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+            Assert.Equal(Resources.Resources.UnregisteredMachine, user.Error);
+        }
+    }
+}
