@@ -316,8 +316,8 @@ public class DesktopClientProxy : IDisposable
             {
                 _logger.LogError(e, "Error occurred when attempting to subscribe to ALTATEC Transaction API Events");
 
-                return FaultableQueryResult<DesktopUser>.Failure(Resources.Resources
-                    .AltatecTransactionApiUnavailableMessage);
+                return FaultableQueryResult<DesktopUser>.Failure(string.Format(Resources.Resources
+                    .AltatecTransactionApiUnavailableMessage, _desktopConfiguration.CurrentValue.PipeName));
             }
 
             return userDetailsResult;
@@ -383,7 +383,7 @@ public class DesktopClientProxy : IDisposable
 
             if (importXml.IsFailure)
             {
-                return Result.Failure(Resources.Resources.ImportFileFailedToCreateXml);
+                return Result.Failure(string.Format(Resources.Resources.ImportFileFailedToCreateXml, importXml.Error));
             }
 
             try
@@ -1036,8 +1036,8 @@ public class DesktopClientProxy : IDisposable
             // the generic init-failure message.
             var errorMessage = initResult.Outcome == 3 // Access denied.
                 ? Resources.Resources.AltatecPartnerApiUnauthorisedAccess
-                : Resources.Resources
-                    .AltatecPartnerApiInitializeSessionResultCodeNotSuccess;
+                : string.Format(Resources.Resources
+                    .AltatecPartnerApiInitializeSessionResultCodeNotSuccess, initResult.Result);
 
             return Result.Failure<AltatecSession>(errorMessage);
         }
@@ -1065,8 +1065,8 @@ public class DesktopClientProxy : IDisposable
             "Failed auto-login for the current user (if available), outcome code from ALTATEC web was {Outcome}",
             initResult.Outcome);
 
-        return Result.Failure<AltatecSession>(Resources.Resources
-            .AltatecPartnerApiInitializeSessionOutcomeNotAutoLoginSuccess);
+        return Result.Failure<AltatecSession>(string.Format(Resources.Resources
+            .AltatecPartnerApiInitializeSessionOutcomeNotAutoLoginSuccess, initResult.Outcome));
     }
 
     private async Task SubscribeToAltatecTransactionApiEventsAsync(string userId, string applicationId,

@@ -31,13 +31,12 @@ public sealed class AltatecHost : IAsyncDisposable
     private AltatecHost(bool pipe, string? desktopFile, Dictionary<string, string?> settings)
     {
         Desktop = AltatecDesktop.Shared = AltatecDesktop.Load(desktopFile);
-        var pipeName = $@"\\.\pipe\altatec-tests-{Guid.NewGuid():N}";
-        if (pipe) _pipeServer = new TransactionImServer(pipeName, Desktop);
+        if (pipe) _pipeServer = new TransactionImServer(PipeName, Desktop);
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["conneQt:altatec:DatabaseName"] = "ALTATEC_TEST",
-            ["conneQt:altatec:PipeName"] = pipeName,
+            ["conneQt:altatec:PipeName"] = PipeName,
             ["conneQt:altatec:Timeout"] = "00:00:02",
             ["conneQt:jwtAccessToken:IssuerName"] = "https://dalrirel.io",
         }.Concat(settings).ToDictionary()).Build();
@@ -62,6 +61,7 @@ public sealed class AltatecHost : IAsyncDisposable
     }
 
     public AltatecDesktop Desktop { get; }
+    public string PipeName { get; } = $@"\\.\pipe\altatec-tests-{Guid.NewGuid():N}";
     public IServiceProvider Services { get; }
     public Recorded Recorded => Services.GetRequiredService<Recorded>();
     public AltatecLocalSystemConnection Connection => (AltatecLocalSystemConnection)Services.GetRequiredService<ILocalSystemConnection>();

@@ -50,7 +50,7 @@ public class CurrentPatientTests
         await Task.Delay(500);
 
         var subject = await host.Connection.GetCurrentSubjectAsync(user, Acme, CancellationToken.None);
-        Assert.False(subject.IsSuccess);
+        Assert.Equal(string.Format(Resources.Resources.AltatecPartnerApiInitializeSessionOutcomeNotAutoLoginSuccess, 1), subject.Error);
     }
 
     [Fact]

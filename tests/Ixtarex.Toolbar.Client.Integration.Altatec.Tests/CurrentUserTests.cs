@@ -26,7 +26,7 @@ public class CurrentUserTests
 
         var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
 
-        Assert.Equal(Resources.Resources.AltatecTransactionApiUnavailableMessage, user.Error);
+        Assert.Equal(string.Format(Resources.Resources.AltatecTransactionApiUnavailableMessage, host.PipeName), user.Error);
     }
 
     [Fact]
