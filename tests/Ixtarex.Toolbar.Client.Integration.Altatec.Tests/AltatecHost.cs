@@ -12,6 +12,8 @@ using MediatR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Ixtarex.Toolbar.Client.Services.Server;
+using ToolbarServer;
 using TransactionIM;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,15 +22,23 @@ namespace Ixtarex.Toolbar.Client.Integration.Altatec.Tests;
 
 /// <summary>
 /// The program's ALTATEC services, joined as the program joins them (AltatecPasRegistration and the
-/// Add* methods of the parts it needs), against the toolbar server, EM_PACC and TransactionIM
-/// stand-ins. One per test: the desktop data is fresh and the pipe has a name of its own.
+/// Add* methods of the parts it needs, and the few lines of 012's that tests cannot reference), against
+/// the toolbar server, EM_PACC and TransactionIM stand-ins. One per test: the desktop data is fresh and
+/// the pipe has a name of its own; the toolbar server is shared.
 /// </summary>
 public sealed class AltatecHost : IAsyncDisposable
 {
     private readonly TransactionImServer? _pipeServer;
     private readonly string _keyFolder = Directory.CreateTempSubdirectory("altatec-tests").FullName;
 
-    private AltatecHost(bool pipe, string? desktopFile, Dictionary<string, string?> settings)
+    private static readonly Lazy<Task<string>> ToolbarServerUrl = new(async () =>
+    {
+        var server = ToolbarServerApp.Build("http://127.0.0.1:0");
+        await server.StartAsync();
+        return server.Urls.First() + "/";
+    });
+
+    private AltatecHost(bool pipe, string? desktopFile, Dictionary<string, string?> settings, string serverUrl)
     {
         Desktop = AltatecDesktop.Shared = AltatecDesktop.Load(desktopFile);
         if (pipe) _pipeServer = new TransactionImServer(PipeName, Desktop);
@@ -39,6 +49,8 @@ public sealed class AltatecHost : IAsyncDisposable
             ["conneQt:altatec:PipeName"] = PipeName,
             ["conneQt:altatec:Timeout"] = "00:00:02",
             ["conneQt:jwtAccessToken:IssuerName"] = "https://dalrirel.io",
+            ["conneQt:Server:BaseUrl"] = serverUrl,
+            ["conneQt:Server:RetryCount"] = "0",
         }.Concat(settings).ToDictionary()).Build();
 
         var services = new ServiceCollection()
@@ -46,14 +58,15 @@ public sealed class AltatecHost : IAsyncDisposable
             .AddSingleton<IConfiguration>(configuration)
             .AddSingleton<Recorded>()
             .AddMediatR(x => x.RegisterServicesFromAssemblyContaining<AltatecHost>())
+            .AddToolbarServer()
             .AddLocalSystemContracts(x => configuration.GetSection(JwtAccessTokenSettings.ConfigurationKey).Bind(x))
             .AddSingleton<RegistrationWebClient>()
             .AddSingleton<IRegistrationService, RegistrationService>()
             .AddSingleton<IStoreMachineCredentials>(sp => new EncryptingKeyStore(new System.IO.Abstractions.FileSystem().DirectoryInfo.New(_keyFolder), sp.GetRequiredService<ILogger<EncryptingKeyStore>>()))
             .AddSingleton<IAuditEventService, AuditEventService>()
             .AddSingleton<LoggedInUserStore>()
-            .AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>());
-        ToolbarServer.AddClient(services);
+            .AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>())
+            .AddSingleton<IUserDataStore, MemoryUserDataStore>();
         new AltatecPasRegistration().Register(services, configuration);
         // Not disposed: DesktopClientProxy's entry lock is static, and disposing one proxy would
         // dispose it for every later test.
@@ -64,14 +77,15 @@ public sealed class AltatecHost : IAsyncDisposable
     public string PipeName { get; } = $@"\\.\pipe\altatec-tests-{Guid.NewGuid():N}";
     public IServiceProvider Services { get; }
     public Recorded Recorded => Services.GetRequiredService<Recorded>();
-    public AltatecLocalSystemConnection Connection => (AltatecLocalSystemConnection)Services.GetRequiredService<ILocalSystemConnection>();
+    /// <summary>The selected local system, as the program's capabilities reach it (the first one registered).</summary>
+    public LocalSystemConnectionProxy Connection => Services.GetRequiredService<LocalSystemConnectionProxy>();
 
     /// <param name="register">Registers this machine with the toolbar server first.</param>
     /// <param name="pipe">Starts the TransactionIM pipe server.</param>
     /// <param name="desktopFile">Desktop data other than the EM_PACC stand-in's own.</param>
     public static async Task<AltatecHost> StartAsync(bool register = true, bool pipe = true, string? desktopFile = null, Dictionary<string, string?>? settings = null)
     {
-        var host = new AltatecHost(pipe, desktopFile, settings ?? []);
+        var host = new AltatecHost(pipe, desktopFile, settings ?? [], await ToolbarServerUrl.Value);
         if (register)
         {
             var registered = await host.Services.GetRequiredService<IRegistrationService>().RegisterAsync(
@@ -94,6 +108,16 @@ public sealed class AltatecHost : IAsyncDisposable
         if (_pipeServer is not null) await _pipeServer.DisposeAsync();
         Directory.Delete(_keyFolder, true);
     }
+}
+
+/// <summary>The user's saved settings (012 keeps them in a file).</summary>
+public sealed class MemoryUserDataStore : IUserDataStore
+{
+    private readonly Dictionary<string, string> _values = [];
+
+    public bool TryGetValue(string key, out string? value) => _values.TryGetValue(key, out value);
+
+    public void SetValue(string key, string value) => _values[key] = value;
 }
 
 /// <summary>The notifications the program published, in order.</summary>

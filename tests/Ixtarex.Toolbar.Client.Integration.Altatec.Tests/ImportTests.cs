@@ -39,7 +39,9 @@ public class ImportTests
         Assert.Equal(ImportDocumentStatus.Success, outcome.Status);
         var filed = Assert.Single(host.Desktop.Filed);
         Assert.Equal("3001", filed.PatientId);
-        Assert.Contains("Discharge summary", filed.Xml.ToString());
+        Assert.Equal("Discharge summary", (string?)filed.Xml.Attribute("topic"));
+        Assert.Equal("letter.txt", (string?)filed.Xml.Element("Document")?.Attribute("fileName"));
+        Assert.Equal("Seen on the ward; no follow-up needed.", (string?)filed.Xml.Element("Comment"));
         Assert.Equal(attachments[0].SourceFile.DirectoryName + Path.DirectorySeparatorChar, filed.AttachmentPath);
     }
 
