@@ -47,7 +47,7 @@ public sealed class AltatecHost : IAsyncDisposable
         {
             ["conneQt:altatec:DatabaseName"] = "ALTATEC_TEST",
             ["conneQt:altatec:PipeName"] = PipeName,
-            ["conneQt:altatec:Timeout"] = "00:00:02",
+            ["conneQt:altatec:Timeout"] = "00:00:05",
             ["conneQt:jwtAccessToken:IssuerName"] = "https://dalrirel.io",
             ["conneQt:Server:BaseUrl"] = serverUrl,
             ["conneQt:Server:RetryCount"] = "0",
