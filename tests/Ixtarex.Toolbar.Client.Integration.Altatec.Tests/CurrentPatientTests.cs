@@ -44,20 +44,20 @@ public class CurrentPatientTests
     public async Task A_session_status_notification_drops_the_session_so_a_locked_desktop_is_asked_again()
     {
         await using var host = await AltatecHost.StartAsync();
-        var user = await host.LogInAsync();
+        await host.LogInAsync();
 
         host.Desktop.SessionLocked = true;
         await Task.Delay(500);
 
-        var subject = await host.Connection.GetCurrentSubjectAsync(user, Acme, CancellationToken.None);
-        Assert.Equal(string.Format(Resources.Resources.AltatecPartnerApiInitializeSessionOutcomeNotAutoLoginSuccess, 1), subject.Error);
+        var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+        Assert.Equal(string.Format(Resources.Resources.AltatecPartnerApiInitializeSessionOutcomeNotAutoLoginSuccess, 1), user.Error);
     }
 
     [Fact]
     public async Task Logout_clears_the_session_and_closes_the_pipe()
     {
         await using var host = await AltatecHost.StartAsync();
-        var user = await host.LogInAsync();
+        await host.LogInAsync();
 
         await host.Services.GetRequiredService<LoggedInUserStore>().LogoutAsync(CancellationToken.None);
 
@@ -65,6 +65,6 @@ public class CurrentPatientTests
         host.Desktop.OpenPatientId = "3002";
         Assert.Null(host.Recorded.Next<SubjectContextChangedEvent>(500));
         host.Desktop.SessionLocked = true;
-        Assert.False((await host.Connection.GetCurrentSubjectAsync(user, Acme, CancellationToken.None)).IsSuccess);
+        Assert.False((await host.Connection.GetLocalSystemUserAsync(CancellationToken.None)).IsSuccess);
     }
 }
