@@ -49,8 +49,8 @@ public partial class App : Application
     private readonly IHost _host;
 
     /// <summary>
-    /// Set from the constructor; static members such as CheckRegistration resolve through it, so
-    /// they must not run before an App instance exists.
+    /// Set from the constructor; the start-up steps and the views resolve through it, so they must
+    /// not run before an App instance exists.
     /// </summary>
     public static IServiceProvider ServiceProvider { get; private set; }
 
@@ -148,7 +148,7 @@ public partial class App : Application
                 .Bind)
             .AddBackgroundInstantMessageDownload(context.Configuration.GetSection(InstantMessagingConfiguration.ConfigurationKey).Bind);
 
-        RegisterImplementationsOfLocalSystemConnectionContract(services, context.Configuration);
+        AppStartup.RegisterImplementationsOfLocalSystemConnectionContract(services, context.Configuration);
     }
 
     /// <summary>
@@ -178,36 +178,10 @@ public partial class App : Application
         // the single-instance check.
         singleInstanceManager.EnsureFirstInstance(this);
 
-        if (IsUnregister(e.Args))
+        if (await AppStartup.HandleSwitchesAsync(e.Args, ServiceProvider))
         {
-            var registrationService = ServiceProvider.GetRequiredService<IRegistrationService>();
-            await registrationService.RemoveRegistrationAsync(CancellationToken.None);
-
-            Console.WriteLine("conneQt toolbar has been unregistered successfully.");
             Shutdown();
             return;
-        }
-
-        if (IsRegistration(e.Args))
-        {
-            await RegisterAsync(e.Args, CancellationToken.None);
-
-            Shutdown();
-            return;
-        }
-
-        // Auto-run on an unregistered machine exits quietly instead of showing the window and the
-        // registration prompt.
-        if (IsAutoRun(e.Args))
-        {
-            var registrationService = ServiceProvider.GetRequiredService<IRegistrationService>();
-
-            var isRegistered = await registrationService.IsRegisteredAsync(CancellationToken.None);
-            if (!isRegistered)
-            {
-                Shutdown();
-                return;
-            }
         }
 
         await _host.StartAsync();
@@ -218,118 +192,7 @@ public partial class App : Application
         window.Show();
         // Runs after the window is shown, so a registration prompt can have the main window as its
         // owner.
-        await CheckRegistration(e.Args, CancellationToken.None);
-    }
-
-    private static void RegisterImplementationsOfLocalSystemConnectionContract(IServiceCollection services, IConfiguration configuration)
-    {
-        // Only assemblies already loaded whose full name starts with "Ixtarex" are scanned; the
-        // typeof references in the static constructor make sure the Altatec and Tpp assemblies are
-        // among them.
-        var assembliesInTheApplicationFolder = AppDomain.CurrentDomain.GetAssemblies()
-            .Where(assembly => assembly.GetName().FullName.StartsWith(nameof(Ixtarex)));
-
-        foreach (var type in assembliesInTheApplicationFolder
-                     .SelectMany(SafeRetrieveTypesFromAssembly)
-                     .Where(type => typeof(IRegisterLocalSystemConnection).IsAssignableFrom(type) &&
-                                           type is { IsAbstract: false, IsInterface: false }).ToArray())
-        {
-            // Each implementation needs a public parameterless constructor; an instance that does
-            // not cast is skipped.
-            if (!(Activator.CreateInstance(type) is IRegisterLocalSystemConnection register))
-            {
-                continue;
-            }
-
-            register.Register(services, configuration);
-        }
-
-        if (services.All(x => x.ServiceType != typeof(ILocalSystemConnection)))
-        {
-            services.AddSingleton<ILocalSystemConnection, NoOpLocalSystemConnectionImpl>();
-        }
-    }
-
-    /// <summary>
-    /// Returns the text after "/key=", or null when the switch is absent. For "/key1=ab" and key
-    /// "key1" the result is "ab"; "/key1=" gives an empty string, not null.
-    /// </summary>
-    private static string ReadArgument(string[] args, string key)
-    {
-        var value = args.FirstOrDefault(x => x.StartsWith($"/{key}="));
-        return value?[$"/{key}=".Length ..];
-    }
-
-    /// <summary>
-    /// Only the first argument is checked, with case ignored, so "/AUTO" matches but "/x /auto"
-    /// does not.
-    /// </summary>
-    private static bool IsAutoRun(ICollection<string> args) =>
-        string.Equals(args.FirstOrDefault(), "/auto", StringComparison.OrdinalIgnoreCase);
-
-    private static bool IsUnregister(ICollection<string> args) =>
-        string.Equals(args.FirstOrDefault(), "/unregister", StringComparison.OrdinalIgnoreCase);
-
-    private static bool IsRegistration(ICollection<string> args) =>
-        string.Equals(args.FirstOrDefault(), "/register", StringComparison.OrdinalIgnoreCase);
-
-    /// <summary>
-    /// args are not passed to IsRegisteredAsync.
-    /// </summary>
-    internal static async Task CheckRegistration(string[] args, CancellationToken cancellationToken)
-    {
-        var registrationService = ServiceProvider.GetRequiredService<IRegistrationService>();
-        var isRegistered = await registrationService.IsRegisteredAsync(cancellationToken);
-
-        if (isRegistered)
-        {
-            return;
-        }
-
-        var mediator = ServiceProvider.GetRequiredService<IMediator>();
-        await mediator.Publish(new RegistrationRequiredEvent(), cancellationToken);
-    }
-
-    private static async Task RegisterAsync(string[] args, CancellationToken cancellationToken)
-    {
-        var key1 = ReadArgument(args, "key1");
-        var key2 = ReadArgument(args, "key2");
-        var organisationCode = ReadArgument(args, "organisationCode");
-
-        // Every missing switch is reported before returning, so one run lists all that are absent.
-        if (key1 == null)
-        {
-            await Console.Out.WriteLineAsync("/key1=<key1> is required");
-        }
-
-        if (key2 == null)
-        {
-            await Console.Out.WriteLineAsync("/key2=<key2> is required");
-        }
-
-        if (organisationCode == null)
-        {
-            await Console.Out.WriteLineAsync("/organisationCode=<organisationCode> is required");
-        }
-
-        if (key1 == null || key2 == null || organisationCode == null)
-        {
-            return;
-        }
-
-        var request = new RegistrationRequest()
-        {
-            Key1 = key1,
-            Key2 = key2,
-            OrganisationCode = organisationCode
-        };
-
-        var registerUseCase = ServiceProvider.GetRequiredService<RegisterUseCase>();
-        var result = await registerUseCase.RegisterAsync(request, cancellationToken);
-        if (result.IsFailure)
-        {
-            await Console.Out.WriteLineAsync(result.Error);
-        }
+        await AppStartup.CheckRegistration(ServiceProvider, e.Args, CancellationToken.None);
     }
 
     private static void EnsureDirectoryExists(string path)
@@ -337,28 +200,6 @@ public partial class App : Application
         if (!Directory.Exists(path))
         {
             Directory.CreateDirectory(path);
-        }
-    }
-
-    /// <summary>
-    /// Returns the loadable types of a partly broken assembly and an empty array on any other
-    /// failure, so one bad assembly does not stop the scan.
-    /// </summary>
-    private static Type[] SafeRetrieveTypesFromAssembly(Assembly assembly)
-    {
-        // Can throw ReflectionTypeLoadException if assembly cannot be found - which can happen dynamically or otherwise,
-        // this implementation will provide a guarantee that out of bad assembly references, useful types will still be retrieved.
-        try
-        {
-            return assembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException ex)
-        {
-            return ex.Types.Where(t => t != null).ToArray()!;
-        }
-        catch
-        {
-            return Array.Empty<Type>();
         }
     }
 }

@@ -27,7 +27,7 @@ public static class ServiceRegistrationExtensions
         // Every concrete class in this assembly that implements the handler interface is
         // registered, so a new handler needs no entry here. Abstract classes and interfaces are
         // skipped because they cannot be constructed.
-        foreach (var sutType in typeof(ServiceRegistrationExtensions).Assembly.GetTypes().Where(t => handlerType.IsAssignableFrom(t) && t is { IsClass: true, IsAbstract: false }))
+        foreach (var sutType in AppStartup.SafeRetrieveTypesFromAssembly(typeof(ServiceRegistrationExtensions).Assembly).Where(t => handlerType.IsAssignableFrom(t) && t is { IsClass: true, IsAbstract: false }))
         {
             services.AddSingleton(handlerType, sutType);
         }
