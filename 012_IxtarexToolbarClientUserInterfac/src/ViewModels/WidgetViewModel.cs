@@ -47,7 +47,7 @@ public class WidgetViewModel : System.ComponentModel.INotifyPropertyChanged
     /// <summary>
     /// Gets the bitmap image for the custom icon.
     /// </summary>
-    public System.Windows.Media.ImageSource? CustomIconSource { get; }
+    public System.Windows.Media.ImageSource? CustomIconSource { get; private set; }
 
     /// <summary>
     /// Gets a value indicating whether the widget has a custom icon.
@@ -134,20 +134,8 @@ public class WidgetViewModel : System.ComponentModel.INotifyPropertyChanged
         {
             try
             {
-                using var stream = new System.IO.MemoryStream(widget.CustomIcon.Content);
-
-                var bitmap = new System.Windows.Media.Imaging.BitmapImage();
-                bitmap.BeginInit();
-                bitmap.StreamSource = stream;
-                // OnLoad reads the whole image during EndInit, which is what lets the stream be
-                // disposed at the end of this block without breaking the bitmap.
-                bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                bitmap.EndInit();
-                // Freezing makes the bitmap read-only so it can be used from threads other than
-                // the one that created it.
-                bitmap.Freeze();
-
-                CustomIconSource = bitmap;
+                // Decoded in a method of its own, so that without WPF (as in tests) only this call fails.
+                DecodeIcon(widget.CustomIcon.Content);
             }
             catch (Exception)
             {
@@ -157,6 +145,24 @@ public class WidgetViewModel : System.ComponentModel.INotifyPropertyChanged
     }
 
     #endregion Constructors
+
+    private void DecodeIcon(byte[] content)
+    {
+        using var stream = new System.IO.MemoryStream(content);
+
+        var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+        bitmap.BeginInit();
+        bitmap.StreamSource = stream;
+        // OnLoad reads the whole image during EndInit, which is what lets the stream be
+        // disposed at the end of this block without breaking the bitmap.
+        bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        bitmap.EndInit();
+        // Freezing makes the bitmap read-only so it can be used from threads other than
+        // the one that created it.
+        bitmap.Freeze();
+
+        CustomIconSource = bitmap;
+    }
 
     #region Events
 
