@@ -36,6 +36,8 @@ using Ixtarex.Toolbar.Client.UserInterface.SingleInstance;
 using Ixtarex.Toolbar.Client.UserInterface.Views;
 using Ixtarex.Toolbar.Client.UserInterface.WebHost;
 using MediatR;
+using Ixtarex.Msi.Update.Client;
+using Ixtarex.Toolbar.Client.UserInterface.Views.Dialogs;
 
 namespace Ixtarex.Toolbar.Client.UserInterface;
 
@@ -189,10 +191,46 @@ public partial class App : Application
         // Needs the host started, since it reads version and machine credentials from services.
         await Metadata.ApplyAsync(ServiceProvider);
 
+        // A newer version is offered before the window opens; once it is installing, this one exits.
+        if (await UpdateAsync())
+        {
+            Shutdown();
+            return;
+        }
+
         window.Show();
         // Runs after the window is shown, so a registration prompt can have the main window as its
         // owner.
         await AppStartup.CheckRegistration(ServiceProvider, e.Args, CancellationToken.None);
+    }
+
+    private static async Task<bool> UpdateAsync()
+    {
+        const string title = "conneQt Toolbar";
+        var updateService = ServiceProvider.GetRequiredService<ClientUpdateService>();
+        var messageBox = ServiceProvider.GetRequiredService<MessageBoxWrapper>();
+        var update = await updateService.CheckForUpdateAsync(CancellationToken.None);
+        if (update == null || messageBox.ShowYesNoDialog(new ShowMessageBoxOptions(UserInterface.Properties.Resources.ClientUpdate_UpdateAvailablePrompt, title)) == YesNoMessageBoxResponse.No)
+        {
+            return false;
+        }
+
+        try
+        {
+            // The dialog downloads the package into the stream and closes when it is done.
+            var started = await updateService.InstallAsync(update, stream =>
+            {
+                new DownloadingUpdateDialog(update.Location, stream, TimeSpan.FromMinutes(5)).ShowDialog();
+                return Task.CompletedTask;
+            });
+            messageBox.ShowMessageBox(new ShowMessageBoxOptions(UserInterface.Properties.Resources.ClientUpdate_PackageDownloadSuccess, title));
+            return started;
+        }
+        catch (Exception ex) when (ex is PackageValidationException or IOException)
+        {
+            messageBox.ShowMessageBox(new ShowMessageBoxOptions(UserInterface.Properties.Resources.ClientUpdate_PackageDownloadError, title));
+            return false;
+        }
     }
 
     private static void EnsureDirectoryExists(string path)

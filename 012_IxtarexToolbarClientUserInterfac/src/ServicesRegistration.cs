@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using NodaTime;
+using Ixtarex.Msi.Update.Client;
 using Ixtarex.Toolbar.Client.Registration;
 using Ixtarex.Toolbar.Client.Registration.Storage;
 using Ixtarex.Toolbar.Client.Registration.Web;
@@ -71,6 +72,9 @@ public static class ServicesRegistration
 
         // Version Checking
         services.AddApplicationVersionServices();
+        services.AddSingleton<ICheckForUpdates>(sp => new UpdateChecker(sp.GetRequiredService<IOptions<ServerConfiguration>>().Value.BaseUrl));
+        services.AddSingleton<IPackageRunner, PackageRunner>();
+        services.AddSingleton<ClientUpdateService>();
 
         // Javascript callbacks
         services.AddJavascriptInteropServices();
@@ -335,9 +339,8 @@ public static class ServicesRegistration
     public static IServiceCollection AddBackgroundNotifications(this IServiceCollection services)
     {
         services.AddSingleton<IDisplayNotificationsToUsers, WpfToastDisplayNotifications>();
-        // The string argument is used as the options name, not a configuration section, so nothing
-        // is bound from configuration here.
-        services.AddOptions<WpfToastDisplayNotificationsSettings>(WpfToastDisplayNotificationsSettings.ConfigurationKey);
+        services.AddOptions<WpfToastDisplayNotificationsSettings>()
+            .BindConfiguration(WpfToastDisplayNotificationsSettings.ConfigurationKey);
         return services;
     }
 }
