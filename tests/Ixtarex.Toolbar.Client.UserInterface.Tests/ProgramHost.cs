@@ -13,6 +13,7 @@ using Ixtarex.Toolbar.Client.Services.Versioning;
 using Ixtarex.Toolbar.Client.Services.Widgets;
 using Ixtarex.Toolbar.Client.UseCases.Login;
 using Ixtarex.Toolbar.Client.UseCases.Registration;
+using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
 using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
 using Ixtarex.Toolbar.Client.UserInterface.Services;
@@ -20,6 +21,7 @@ using Ixtarex.Toolbar.Client.UserInterface.Services.BackgroundNotifications;
 using Ixtarex.Toolbar.Client.UserInterface.Services.InstantMessaging;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Messages;
 using Ixtarex.Toolbar.Client.UserInterface.Services.UserOptions;
+using Ixtarex.Toolbar.Client.UserInterface.Services.Widgets;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs.PreApprovedMessaging;
@@ -31,6 +33,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using SystmOne;
 using ToolbarServer;
 
@@ -210,6 +214,10 @@ public sealed class ProgramHost : IAsyncDisposable
         services.Replace(ServiceDescriptor.Singleton<UserInterfaceHelper, InlineUserInterfaceHelper>());
         services.Replace(ServiceDescriptor.Singleton<IDisplayNotificationsToUsers, RecordToast>());
         services.Replace(ServiceDescriptor.Singleton<IDisplayWebContentForWidgets, RecordWidgetWindow>());
+        // AddCoreUseCases' decorator, around the user's answer in place of the message box.
+        services.Replace(ServiceDescriptor.Singleton<IConfirmTransferOfSubjectData>(sp => new ConfirmTransferOfSubjectDataUsingConfigurationDecorator(
+            new AskUser(sp.GetRequiredService<Recorded>()), sp.GetRequiredService<IOptionsMonitor<WidgetDataTransferConfiguration>>(),
+            sp.GetRequiredService<ILogger<ConfirmTransferOfSubjectDataUsingConfigurationDecorator>>())));
     }
 
     /// <summary>Registers this machine with the keys of an organisation in the stand-in's data file.</summary>
@@ -246,6 +254,9 @@ public sealed class ProgramHost : IAsyncDisposable
         public List<INotification> Events { get; } = [];
         public List<UserNotification> Toasts { get; } = [];
         public List<(Widget Widget, Uri LaunchUri, Maybe<LocalPatientInstance> Patient)> Widgets { get; } = [];
+        public List<Widget> DataTransferQuestions { get; } = [];
+        /// <summary>The user's answer when asked to confirm a patient-data transfer.</summary>
+        public bool ConfirmDataTransfer { get; set; } = true;
 
         public T[] Of<T>() { lock (this) return Events.OfType<T>().ToArray(); }
         internal void Add(Action add) { lock (this) add(); }
@@ -275,6 +286,15 @@ public sealed class ProgramHost : IAsyncDisposable
         {
             recorded.Add(() => recorded.Widgets.Add((widget, launchUri, localSubjectDetails)));
             return Task.CompletedTask;
+        }
+    }
+
+    private sealed class AskUser(Recorded recorded) : IConfirmTransferOfSubjectData
+    {
+        public Task<bool> ConfirmSubjectDataTransferAsync(ToolbarUserPrincipal user, LocalPatientInstance subject, Widget widget, CancellationToken cancellationToken)
+        {
+            recorded.Add(() => recorded.DataTransferQuestions.Add(widget));
+            return Task.FromResult(recorded.ConfirmDataTransfer);
         }
     }
 
