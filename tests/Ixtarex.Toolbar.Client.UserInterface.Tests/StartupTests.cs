@@ -1,3 +1,6 @@
+using System.Net.Http;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Ixtarex.Toolbar.Client.Integration;
 using Ixtarex.Toolbar.Client.Integration.Altatec;
 using Ixtarex.Toolbar.Client.Integration.Tpp;
@@ -18,5 +21,15 @@ public class StartupTests
 
         await AppStartup.CheckRegistration(program.Services, [], CancellationToken.None);
         Assert.Single(program.Windows.Of<RegistrationRequiredEvent>());
+    }
+
+    [Fact]
+    public async Task With_kestrel_enabled_the_program_answers_on_its_test_endpoint()
+    {
+        await using var program = await ProgramHost.StartAsync(start: true, settings: new Dictionary<string, string?> { ["conneQt:enableKestrel"] = "true" });
+        var address = program.Get<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
+
+        using var http = new HttpClient();
+        Assert.Contains("is listening for requests", await http.GetStringAsync(address + "/test"));
     }
 }
