@@ -26,7 +26,8 @@ namespace Ixtarex.Msi.Update.Client
             }
 
             var process = new Process() {
-                StartInfo = new ProcessStartInfo(target.FullName)
+                // An .msi is not an executable: the shell opens it with its installer.
+                StartInfo = new ProcessStartInfo(target.FullName) { UseShellExecute = true }
             };
 
             return process.Start();
