@@ -51,9 +51,10 @@ public class DocumentListDialogViewModel : IViewModel
     {
     }
 
-    public DocumentListDialogViewModel(IMediator mediator, ILogger<DocumentListDialogViewModel>? logger)
+    public DocumentListDialogViewModel(IMediator mediator, UserInterfaceHelper userInterfaceHelper, ILogger<DocumentListDialogViewModel>? logger)
     {
         _mediator = Guard.Against.Null(mediator);
+        _userInterfaceHelper = Guard.Against.Null(userInterfaceHelper);
         // A missing logger falls back to a no-op logger, so logging calls never need a null check.
         _logger = logger ?? new Microsoft.Extensions.Logging.Abstractions.NullLogger<DocumentListDialogViewModel>();
 
