@@ -1,0 +1,111 @@
+using System.Text.Json;
+using System.Web;
+using Ixtarex.Toolbar.Client.Events;
+using Ixtarex.Toolbar.Client.Services.Server;
+using Ixtarex.Toolbar.Client.Services.Widgets;
+using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
+using Ixtarex.Toolbar.Client.UserInterface.Events;
+using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.Services;
+using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.Services.Rules;
+using MediatR;
+using Microsoft.Extensions.Options;
+
+namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
+
+/// <summary>
+/// The widget page's JavaScript bridge: WidgetMessagingInteropService with the rules WidgetHostWindowService gives
+/// it, the program's WebMessageHandler, the token the server signed into the widget's launch URL.
+/// </summary>
+public class WidgetBridgeTests
+{
+    [Fact]
+    public async Task A_widget_page_connects_with_its_token_and_imports_documents()
+    {
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
+        await program.LoginAsync();
+        var (bridge, page, token) = await OpenAsync(program, "Notes");
+
+        var connected = Json(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", token, "encryptionKey", "k")));
+        Assert.Equal(("v1/connection.create.success", "r-v1/connection.create", token),
+            (connected.GetProperty("$type").GetString(), connected.GetProperty("requestId").GetString(), connected.GetProperty("accessToken").GetString()));
+
+        var automatic = Json(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.documents.import.automatic", token, "messageId", "im-1")));
+        Assert.Equal("v1/connection.documents.import.automatic.success", automatic.GetProperty("$type").GetString());
+        Assert.Equal("COMPLETED", program.ServerState.Seed.Messages.Single(x => x.MessageId == "im-1").Status);
+
+        // A standard import opens the preview for the user and answers nothing.
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.documents.import.standard", token, "messageId", "m-1")));
+        Assert.Equal("m-1", Assert.Single(program.Windows.Of<MessageSelectedForPreviewEvent>()).Message.Id.Value);
+    }
+
+    [Fact]
+    public async Task Messaging_stops_for_insecure_or_foreign_resources_until_the_next_page_and_never_starts_for_widgets_without_it()
+    {
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
+        await program.LoginAsync();
+        var (bridge, page, token) = await OpenAsync(program, "Notes");
+        var connect = Request("v1/connection.create", token, "encryptionKey", "k");
+
+        bridge.HandleWebScriptResourceRequested("https://scripts.elsewhere.example/x.js");
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, connect));
+        bridge.HandleWebPageNavigation(page);
+        Assert.NotNull(await bridge.HandleWebMessageReceivedAsync(page, connect));
+
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page.Replace("https:", "http:"), connect));
+        Assert.False(bridge.GetCanSendWebMessages());
+        bridge.HandleWebPageNavigation("not a uri");
+        Assert.False(bridge.GetCanSendWebMessages());
+
+        // The server's widgets do not ask for web messaging.
+        var plain = program.Get<IWidgetService>().GetAvailableWidgets().Single(x => x.Name.Value == "Notes");
+        var closed = Bridge(program, plain, new Uri(page));
+        closed.HandleWebPageNavigation(page);
+        Assert.Null(await closed.HandleWebMessageReceivedAsync(page, connect));
+    }
+
+    [Fact]
+    public async Task Tokens_of_another_widget_or_page_requests_before_connecting_and_requests_without_a_user_get_no_answer_or_an_error()
+    {
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
+        var user = await program.LoginAsync();
+        var (bridge, page, token) = await OpenAsync(program, "Notes");
+        var (_, _, newsToken) = await OpenAsync(program, "News");
+
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", newsToken, "encryptionKey", "k")));
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", token[..^4] + "AAAA", "encryptionKey", "k")));
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.documents.import.automatic", token, "messageId", "im-1")));
+        Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, """{ "$type": "v1/unknown", "requestId": "r" }"""));
+        Assert.Equal("PENDING", program.ServerState.Seed.Messages.Single(x => x.MessageId == "im-1").Status);
+
+        await program.Get<IMediator>().Publish(new UserLogoutEvent(user));
+        var noUser = Json(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", token, "encryptionKey", "k")));
+        Assert.Equal(("v1/error", "no-logged-in-user"), (noUser.GetProperty("$type").GetString(), noUser.GetProperty("errorCode").GetString()));
+    }
+
+    /// <summary>Selects the widget as the toolbar does and opens its page with web messaging on.</summary>
+    private static async Task<(WidgetMessagingInteropService Bridge, string Page, string Token)> OpenAsync(ProgramHost program, string name)
+    {
+        var widget = program.Get<IWidgetService>().GetAvailableWidgets().Single(x => x.Name.Value == name);
+        Assert.True((await program.Get<SelectWidgetUseCase>().ExecuteAsync(widget, CancellationToken.None)).IsSuccess);
+        var launch = program.Windows.Widgets.Last().LaunchUri;
+        var bridge = Bridge(program, widget with { Requirements = widget.Requirements with { RequiresWebMessaging = true } }, launch);
+        bridge.HandleWebPageNavigation(launch.ToString());
+        return (bridge, launch.GetLeftPart(UriPartial.Path), HttpUtility.ParseQueryString(launch.Query)["token"]!);
+    }
+
+    /// <summary>The interop service as WidgetHostWindowService builds it.</summary>
+    private static WidgetMessagingInteropService Bridge(ProgramHost program, Widget widget, Uri launch)
+    {
+        var baseUri = program.Get<IOptionsMonitor<ServerConfiguration>>().CurrentValue.BaseUrl;
+        IDetermineWebMessagingPermitted[] Rules(params Uri[] hosts) => [new WebResourceMustBeSecure(), new WebResourceDomainHostMustBeInPermittedList(hosts)];
+        return new WidgetMessagingInteropService(widget, program.Get<IWebMessageHandler>(), Rules(launch), Rules(launch, baseUri), Rules(launch));
+    }
+
+    private static string Request(string type, string token, string member, string value) =>
+        JsonSerializer.Serialize(new Dictionary<string, string>
+        {
+            ["$type"] = type, ["connectionId"] = "c-1", ["requestId"] = "r-" + type, ["token"] = token, [member] = value,
+        });
+
+    private static JsonElement Json(string? reply) => JsonDocument.Parse(Assert.IsType<string>(reply)).RootElement;
+}
