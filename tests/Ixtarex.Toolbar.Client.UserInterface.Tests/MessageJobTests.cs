@@ -1,5 +1,4 @@
 using CSharpFunctionalExtensions;
-using Ixtarex.Toolbar.Client.Events;
 using Ixtarex.Toolbar.Client.Services.Server;
 using Ixtarex.Toolbar.Client.UseCases.ImportDocument;
 using Ixtarex.Toolbar.Client.UserInterface.Commands;
@@ -91,20 +90,18 @@ public class MessageJobTests
         var box = new AnsweringMessageBox { RejectReason = "Not ours" };
         await using var program = await ProgramHost.StartAsync(systmOne: true, configure: s => s.Replace(ServiceDescriptor.Singleton<MessageBoxWrapper>(box)));
         await program.LoginAsync();
-        var bare = new AvailableMessage(new PendingMessage
+        AvailableMessage Bare(string id) => new(new PendingMessage
         {
-            MessageId = "m-1", Topic = "Note", Sender = new Client.Services.Server.Sender { Id = new Id { Value = "acme", Type = "ClientId" } },
+            MessageId = id, Topic = "Note", Sender = new Client.Services.Server.Sender { Id = new Id { Value = "acme", Type = "ClientId" } },
+            Subject = new Subject { Id = new Id { Value = OpenNhsNumber, Type = "VerifiedNhsNumber" } },
         });
 
-        var accepted = await program.Get<IMediator>().Send(new AcceptImportMessageCommand(bare, new LocalPatientInstanceId(OpenNhsNumber, "NhsNumber")));
+        var accepted = await program.Get<IMediator>().Send(new AcceptImportMessageCommand(Bare("m-1"), new LocalPatientInstanceId(OpenNhsNumber, "NhsNumber")));
         Assert.Equal((ImportDocumentStatus.Failure, Resources.AcceptMessageImportErrorReason_AttachmentNotFound), (accepted.Outcome.Status, accepted.Outcome.UserFacingMessage));
         Assert.Empty(program.SystmOne!.Data.Find("NHSNumber", OpenNhsNumber)!.Record);
 
         var preview = program.Get<DocumentPreviewDialogViewModel>();
-        await preview.InitializeViewModelCommand.ExecuteAsync(new AvailableMessage(new PendingMessage
-        {
-            MessageId = "m-404", Topic = "Gone", Sender = new Client.Services.Server.Sender { Id = new Id { Value = "acme", Type = "ClientId" } },
-        }));
+        await preview.InitializeViewModelCommand.ExecuteAsync(Bare("m-404"));
         await preview.RejectAttachmentCommand.ExecuteAsync();
         Assert.False(preview.ShouldClose);
         Assert.Equal(Resources.RejectMessageImportErrorReason_Unknown, preview.UserMessage.Message);
@@ -114,12 +111,12 @@ public class MessageJobTests
     public async Task Logging_out_empties_the_message_list()
     {
         await using var program = await ProgramHost.StartAsync(systmOne: true);
-        var user = await program.LoginAsync();
+        await program.LoginAsync();
         var mediator = program.Get<IMediator>();
         await mediator.Publish(new DownloadLatestMessagesCommand());
         Assert.Single(program.Get<DocumentListDialogViewModel>().DownloadedMessages);
 
-        await mediator.Publish(new UserLogoutEvent(user));
+        await program.Get<LoggedInUserStore>().LogoutAsync(CancellationToken.None);
 
         Assert.Empty(program.Get<DocumentListDialogViewModel>().DownloadedMessages);
         Assert.Equal(0, program.Get<MessageStore>().GetCount());
@@ -127,19 +124,15 @@ public class MessageJobTests
 
     private static ToolbarServer.MessageSeed Message(ProgramHost program, string id) =>
         program.ServerState.Seed.Messages.Single(x => x.MessageId == id);
-}
 
-/// <summary>The message boxes the program shows, answered as the user would (only those without WPF types in their signature).</summary>
-public class AnsweringMessageBox : MessageBoxWrapper
-{
-    public bool ImportAnswer { get; set; } = true;
+    /// <summary>The rejection dialog, answered as the user would (its signature names no WPF type).</summary>
+    private sealed class AnsweringMessageBox : MessageBoxWrapper
+    {
+        public string? RejectReason { get; set; }
 
-    public string? RejectReason { get; set; }
-
-    public override bool ShowImportDocumentDialog(LocalPatientInstance subject, bool hasMultipleAttachments) => ImportAnswer;
-
-    public override (bool Success, Maybe<string> Reason) ShowRejectAttachmentsDialog(LocalPatientInstance subject, bool hasMultipleAttachments, string defaultReason) =>
-        (RejectReason is not null, RejectReason ?? Maybe<string>.None);
+        public override (bool Success, Maybe<string> Reason) ShowRejectAttachmentsDialog(LocalPatientInstance subject, bool hasMultipleAttachments, string defaultReason) =>
+            (RejectReason is not null, RejectReason ?? Maybe<string>.None);
+    }
 }
 
 public static class Wait

@@ -1,6 +1,5 @@
 using System.IO.Abstractions;
 using System.Text;
-using Ixtarex.Toolbar.Client.Events;
 using Ixtarex.Toolbar.Client.Integration;
 using Ixtarex.Toolbar.Client.UserInterface.Services;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
@@ -131,12 +130,12 @@ public class ToolbarDialogTests
     public async Task User_details_show_the_logged_in_user_and_clear_at_logout()
     {
         await using var program = await ProgramHost.StartAsync(systmOne: true);
-        var user = await program.LoginAsync();
+        await program.LoginAsync();
         var details = program.Get<UserDetailsDialogViewModel>();
 
         Assert.Equal(("asmith", "SMITH, Alex", "Riverside Surgery"), (details.UserName, details.FullName, details.Organisation));
 
-        await program.Get<IMediator>().Publish(new UserLogoutEvent(user));
+        await program.Get<LoggedInUserStore>().LogoutAsync(CancellationToken.None);
         Assert.Equal((null, null, null), (details.UserName, details.FullName, details.Organisation));
     }
 

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Web;
-using Ixtarex.Toolbar.Client.Events;
+using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Services.Server;
 using Ixtarex.Toolbar.Client.Services.Widgets;
 using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
@@ -8,6 +8,8 @@ using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.Services;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.Services.Rules;
 using MediatR;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
@@ -21,7 +23,7 @@ public class WidgetBridgeTests
     [Fact]
     public async Task A_widget_page_connects_with_its_token_and_imports_documents()
     {
-        await using var program = await ProgramHost.StartAsync(systmOne: true);
+        await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
         await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
 
@@ -41,7 +43,7 @@ public class WidgetBridgeTests
     [Fact]
     public async Task Messaging_stops_for_insecure_or_foreign_resources_until_the_next_page_and_never_starts_for_widgets_without_it()
     {
-        await using var program = await ProgramHost.StartAsync(systmOne: true);
+        await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
         await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
         var connect = Request("v1/connection.create", token, "encryptionKey", "k");
@@ -66,8 +68,8 @@ public class WidgetBridgeTests
     [Fact]
     public async Task Tokens_of_another_widget_or_page_requests_before_connecting_and_requests_without_a_user_get_no_answer_or_an_error()
     {
-        await using var program = await ProgramHost.StartAsync(systmOne: true);
-        var user = await program.LoginAsync();
+        await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
+        await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
         var (_, _, newsToken) = await OpenAsync(program, "News");
 
@@ -77,9 +79,19 @@ public class WidgetBridgeTests
         Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, """{ "$type": "v1/unknown", "requestId": "r" }"""));
         Assert.Equal("PENDING", program.ServerState.Seed.Messages.Single(x => x.MessageId == "im-1").Status);
 
-        await program.Get<IMediator>().Publish(new UserLogoutEvent(user));
+        await program.Get<LoggedInUserStore>().LogoutAsync(CancellationToken.None);
         var noUser = Json(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", token, "encryptionKey", "k")));
         Assert.Equal(("v1/error", "no-logged-in-user"), (noUser.GetProperty("$type").GetString(), noUser.GetProperty("errorCode").GetString()));
+    }
+
+    /// <summary>The message box asking to share patient data can't show here; these tests are not about it.</summary>
+    private static void ConfirmAll(IServiceCollection services) =>
+        services.Replace(ServiceDescriptor.Singleton<IConfirmTransferOfSubjectData, Confirm>());
+
+    private sealed class Confirm : IConfirmTransferOfSubjectData
+    {
+        public Task<bool> ConfirmSubjectDataTransferAsync(ToolbarUserPrincipal user, LocalPatientInstance subject, Widget widget, CancellationToken cancellationToken) =>
+            Task.FromResult(true);
     }
 
     /// <summary>Selects the widget as the toolbar does and opens its page with web messaging on.</summary>
@@ -102,9 +114,10 @@ public class WidgetBridgeTests
     }
 
     private static string Request(string type, string token, string member, string value) =>
-        JsonSerializer.Serialize(new Dictionary<string, string>
+        JsonSerializer.Serialize(new Dictionary<string, object>
         {
-            ["$type"] = type, ["connectionId"] = "c-1", ["requestId"] = "r-" + type, ["token"] = token, [member] = value,
+            // Longer than the 5 s minimum, for loaded test machines.
+            ["$type"] = type, ["connectionId"] = "c-1", ["requestId"] = "r-" + type, ["token"] = token, [member] = value, ["timeout"] = 60,
         });
 
     private static JsonElement Json(string? reply) => JsonDocument.Parse(Assert.IsType<string>(reply)).RootElement;
