@@ -20,10 +20,11 @@ public class PreApprovedMessagingTests
 
         await selection.ShowCodeGeneratorCommand.ExecuteAsync();
         var code = Assert.IsType<PreApprovedMessageCodeViewModel>(dialog.CurrentUserControl);
-        await code.CreateNewTokenIfNeededAsync();
-        code.RotateNextTokenIfRequired();
+        await code.StartCommand.ExecuteAsync();
+        await Wait.UntilAsync(() => !code.IsCodePending);
         Assert.Matches("^[A-Z]{4}-[0-9]{4}$", code.CurrentCode);
-        Assert.False(code.IsCodePending || code.CodeLifetime.HasExpired());
+        Assert.False(code.CodeLifetime.HasExpired());
+        await code.StopCommand.ExecuteAsync();
 
         await selection.ShowApprovedThirdPartyApplicationsCommand.ExecuteAsync();
         var applications = Assert.IsType<ApprovedThirdPartyApplicationsListControlViewModel>(dialog.CurrentUserControl);

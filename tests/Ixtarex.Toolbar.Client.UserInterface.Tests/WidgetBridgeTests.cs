@@ -66,12 +66,13 @@ public class WidgetBridgeTests
     }
 
     [Fact]
-    public async Task Tokens_of_another_widget_or_page_requests_before_connecting_and_requests_without_a_user_get_no_answer_or_an_error()
+    public async Task Bad_tokens_and_requests_before_connecting_get_no_answer_and_failures_after_it_get_their_error()
     {
         await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
         await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
         var (_, _, newsToken) = await OpenAsync(program, "News");
+        var connect = Request("v1/connection.create", token, "encryptionKey", "k");
 
         Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", newsToken, "encryptionKey", "k")));
         Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", token[..^4] + "AAAA", "encryptionKey", "k")));
@@ -79,10 +80,17 @@ public class WidgetBridgeTests
         Assert.Null(await bridge.HandleWebMessageReceivedAsync(page, """{ "$type": "v1/unknown", "requestId": "r" }"""));
         Assert.Equal("PENDING", program.ServerState.Seed.Messages.Single(x => x.MessageId == "im-1").Status);
 
+        Assert.NotNull(await bridge.HandleWebMessageReceivedAsync(page, connect));
+        Assert.Equal("internal-error", Error(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.documents.import.automatic", token, "messageId", "m-404"))));
+        await program.SystmOne!.DisposeAsync();
+        await Task.Delay(300); // past the desktop user cache (0.1 s in ProgramHost)
+        Assert.Equal("local-system-connection-error", Error(await bridge.HandleWebMessageReceivedAsync(page, connect)));
         await program.Get<LoggedInUserStore>().LogoutAsync(CancellationToken.None);
-        var noUser = Json(await bridge.HandleWebMessageReceivedAsync(page, Request("v1/connection.create", token, "encryptionKey", "k")));
-        Assert.Equal(("v1/error", "no-logged-in-user"), (noUser.GetProperty("$type").GetString(), noUser.GetProperty("errorCode").GetString()));
+        Assert.Equal("no-logged-in-user", Error(await bridge.HandleWebMessageReceivedAsync(page, connect)));
     }
+
+    private static string? Error(string? reply) =>
+        Json(reply) is var json && json.GetProperty("$type").GetString() == "v1/error" ? json.GetProperty("errorCode").GetString() : null;
 
     /// <summary>The message box asking to share patient data can't show here; these tests are not about it.</summary>
     private static void ConfirmAll(IServiceCollection services) =>
