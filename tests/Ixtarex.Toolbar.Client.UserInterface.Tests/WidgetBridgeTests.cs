@@ -1,15 +1,11 @@
 using System.Text.Json;
 using System.Web;
-using Ixtarex.Toolbar.Client.Authentication;
 using Ixtarex.Toolbar.Client.Services.Server;
 using Ixtarex.Toolbar.Client.Services.Widgets;
 using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
 using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.Services;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.Services.Rules;
-using MediatR;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
@@ -23,7 +19,7 @@ public class WidgetBridgeTests
     [Fact]
     public async Task A_widget_page_connects_with_its_token_and_imports_documents()
     {
-        await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
         await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
 
@@ -43,7 +39,7 @@ public class WidgetBridgeTests
     [Fact]
     public async Task Messaging_stops_for_insecure_or_foreign_resources_until_the_next_page_and_never_starts_for_widgets_without_it()
     {
-        await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
         await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
         var connect = Request("v1/connection.create", token, "encryptionKey", "k");
@@ -68,7 +64,7 @@ public class WidgetBridgeTests
     [Fact]
     public async Task Bad_tokens_and_requests_before_connecting_get_no_answer_and_failures_after_it_get_their_error()
     {
-        await using var program = await ProgramHost.StartAsync(systmOne: true, configure: ConfirmAll);
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
         await program.LoginAsync();
         var (bridge, page, token) = await OpenAsync(program, "Notes");
         var (_, _, newsToken) = await OpenAsync(program, "News");
@@ -91,16 +87,6 @@ public class WidgetBridgeTests
 
     private static string? Error(string? reply) =>
         Json(reply) is var json && json.GetProperty("$type").GetString() == "v1/error" ? json.GetProperty("errorCode").GetString() : null;
-
-    /// <summary>The message box asking to share patient data can't show here; these tests are not about it.</summary>
-    private static void ConfirmAll(IServiceCollection services) =>
-        services.Replace(ServiceDescriptor.Singleton<IConfirmTransferOfSubjectData, Confirm>());
-
-    private sealed class Confirm : IConfirmTransferOfSubjectData
-    {
-        public Task<bool> ConfirmSubjectDataTransferAsync(ToolbarUserPrincipal user, LocalPatientInstance subject, Widget widget, CancellationToken cancellationToken) =>
-            Task.FromResult(true);
-    }
 
     /// <summary>Selects the widget as the toolbar does and opens its page with web messaging on.</summary>
     private static async Task<(WidgetMessagingInteropService Bridge, string Page, string Token)> OpenAsync(ProgramHost program, string name)
