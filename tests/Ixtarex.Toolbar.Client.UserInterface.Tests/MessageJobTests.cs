@@ -5,6 +5,7 @@ using Ixtarex.Toolbar.Client.UserInterface.Commands;
 using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Properties;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Messages;
+using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Patient;
 using MediatR;
@@ -13,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
 
-/// <summary>Pending messages: background download, list, preview, accept into the open record, reject (TPP's SystmOne).</summary>
+/// <summary>Pending messages: background download, toolbar badge and list, preview, accept into the open record, reject (TPP's SystmOne).</summary>
 public class MessageJobTests
 {
     private const string OpenNhsNumber = "9434765919";
@@ -27,6 +28,10 @@ public class MessageJobTests
         var list = program.Get<DocumentListDialogViewModel>();
 
         await Wait.UntilAsync(() => list.DownloadedMessages.Count == 1);
+        var toolbar = program.Get<ToolbarWindowViewModel>();
+        Assert.True(toolbar.DisplayMessagesNotification);
+        await toolbar.ShowMessagesCommand.ExecuteAsync();
+        Assert.Single(program.Windows.Of<MessageListRequestedEvent>());
 
         // globex holds no credentials for TPP: its message is rejected on the server, silently.
         var row = Assert.Single(list.DownloadedMessages);
