@@ -95,12 +95,6 @@ public class MessageJobTests
         var box = new AnsweringMessageBox { RejectReason = "Not ours" };
         await using var program = await ProgramHost.StartAsync(systmOne: true, configure: s => s.Replace(ServiceDescriptor.Singleton<MessageBoxWrapper>(box)));
         await program.LoginAsync();
-        AvailableMessage Bare(string id) => new(new PendingMessage
-        {
-            MessageId = id, Topic = "Note", Sender = new Client.Services.Server.Sender { Id = new Id { Value = "acme", Type = "ClientId" } },
-            Subject = new Subject { Id = new Id { Value = OpenNhsNumber, Type = "VerifiedNhsNumber" } },
-        });
-
         var accepted = await program.Get<IMediator>().Send(new AcceptImportMessageCommand(Bare("m-1"), new LocalPatientInstanceId(OpenNhsNumber, "NhsNumber")));
         Assert.Equal((ImportDocumentStatus.Failure, Resources.AcceptMessageImportErrorReason_AttachmentNotFound), (accepted.Outcome.Status, accepted.Outcome.UserFacingMessage));
         Assert.Empty(program.SystmOne!.Data.Find("NHSNumber", OpenNhsNumber)!.Record);
@@ -126,6 +120,35 @@ public class MessageJobTests
         Assert.Empty(program.Get<DocumentListDialogViewModel>().DownloadedMessages);
         Assert.Equal(0, program.Get<MessageStore>().GetCount());
     }
+
+    [Fact]
+    public async Task A_preview_whose_patient_is_not_found_can_use_the_open_patient_instead()
+    {
+        await using var program = await ProgramHost.StartAsync(systmOne: true);
+        await program.LoginAsync();
+        var preview = program.Get<DocumentPreviewDialogViewModel>();
+        var attachment = new Attachment { Id = "a-1", MimeType = "text/plain", FileName = "a.txt", _links = new Links { Self = new Link { Href = new Uri("https://x.example/a") } } };
+
+        await preview.InitializeViewModelCommand.ExecuteAsync(Bare("m-9", "9999999999", attachment));
+        Assert.IsType<PatientNotFoundUserControlViewModel>(preview.PatientContext);
+        Assert.False(preview.ImportAttachmentCommand.CanExecute(null));
+
+        await preview.UseCurrentSubjectCommand.ExecuteAsync();
+        Assert.Equal(OpenNhsNumber, Assert.IsType<PatientPreviewUserControlViewModel>(preview.PatientContext).LocalSystemPatientIdentifier!.Value);
+        Assert.True(preview.ImportAttachmentCommand.CanExecute(null));
+
+        program.SystmOne!.Data.OpenPatient = null;
+        await Task.Delay(300); // past the TPP cache lifetime (0.1 s in ProgramHost)
+        await preview.UseCurrentSubjectCommand.ExecuteAsync();
+        Assert.IsType<PatientNotFoundUserControlViewModel>(preview.PatientContext);
+        Assert.Equal(Resources.DocumentPreview_UseCurrentPatient_NoValue, preview.UserMessage.Message);
+    }
+
+    private static AvailableMessage Bare(string id, string nhsNumber = OpenNhsNumber, params Attachment[] attachments) => new(new PendingMessage
+    {
+        MessageId = id, Topic = "Note", Sender = new Client.Services.Server.Sender { Id = new Id { Value = "acme", Type = "ClientId" } },
+        Subject = new Subject { Id = new Id { Value = nhsNumber, Type = "VerifiedNhsNumber" } }, Attachments = attachments,
+    });
 
     private static ToolbarServer.MessageSeed Message(ProgramHost program, string id) =>
         program.ServerState.Seed.Messages.Single(x => x.MessageId == id);
