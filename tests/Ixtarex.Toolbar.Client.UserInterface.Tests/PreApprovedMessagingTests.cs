@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
+using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Services.InstantMessaging;
+using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs.PreApprovedMessaging;
 using MediatR;
 using ToolbarServer;
@@ -15,6 +17,8 @@ public class PreApprovedMessagingTests
     {
         await using var program = await ProgramHost.StartAsync(systmOne: true);
         var user = await program.LoginAsync();
+        await program.Get<ToolbarWindowViewModel>().ShowPreApprovedMessagesCommand.ExecuteAsync();
+        Assert.Single(program.Windows.Of<PreApprovedMessagesShowEvent>());
         var dialog = program.Get<PreApprovedMessagesDialogViewModel>();
         var selection = Assert.IsType<PreApprovedMessageSelectionViewModel>(dialog.CurrentUserControl);
 

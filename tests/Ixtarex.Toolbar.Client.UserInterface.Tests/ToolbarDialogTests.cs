@@ -1,6 +1,7 @@
 using System.IO.Abstractions;
 using System.Text;
 using Ixtarex.Toolbar.Client.Integration;
+using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Services;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs;
@@ -83,7 +84,13 @@ public class ToolbarDialogTests
         var store = new MemoryStore();
         await using var program = await ProgramHost.StartAsync(systmOne: true, settings: Options,
             configure: s => s.Replace(ServiceDescriptor.Singleton<IUserDataStore>(store)));
+        await program.Get<ToolbarWindowViewModel>().ShowAboutCommand.ExecuteAsync();
+        Assert.Single(program.Windows.Of<AboutToolbarShowEvent>());
         Assert.Equal(Tpp, program.Get<AboutDialogViewModel>().PasImplementation);
+        var main = program.Get<MainWindowViewModel>();
+        Assert.True(main.SupportsChangingLocalSystemConnection);
+        await main.LaunchLocalSystemSelectionCommand.ExecuteAsync();
+        Assert.Single(program.Windows.Of<LocalSystemSelectionRequestedEvent>());
         var dialog = program.Get<SelectLocalSystemProviderDialogViewModel>();
         Assert.Equal([Altatec, Tpp], dialog.LocalSystemNames);
         Assert.Equal(Tpp, dialog.CurrentLocalSystemName);
@@ -106,6 +113,8 @@ public class ToolbarDialogTests
     public async Task Diagnostics_run_the_checks_that_registration_allows_and_report_each_result()
     {
         await using var program = await ProgramHost.StartAsync(systmOne: true);
+        await program.Get<MainWindowViewModel>().LaunchDiagnosticsCommand.ExecuteAsync();
+        Assert.Single(program.Windows.Of<DiagnosticsRequestedEvent>());
         var unregistered = program.Get<DiagnosticsViewModel>();
         await unregistered.StartDiagnosticsCommand.ExecuteAsync();
         var platform = Assert.Single(unregistered.DiagnosticSteps);
@@ -131,11 +140,14 @@ public class ToolbarDialogTests
     {
         await using var program = await ProgramHost.StartAsync(systmOne: true);
         await program.LoginAsync();
+        var toolbar = program.Get<ToolbarWindowViewModel>();
+        await toolbar.UserDetailsCommand.ExecuteAsync();
+        Assert.Single(program.Windows.Of<UserDetailsRequestedEvent>());
         var details = program.Get<UserDetailsDialogViewModel>();
 
         Assert.Equal(("asmith", "SMITH, Alex", "Riverside Surgery"), (details.UserName, details.FullName, details.Organisation));
 
-        await program.Get<LoggedInUserStore>().LogoutAsync(CancellationToken.None);
+        await toolbar.LogoutCommand.ExecuteAsync();
         Assert.Equal((null, null, null), (details.UserName, details.FullName, details.Organisation));
     }
 
