@@ -49,6 +49,10 @@ public class MessageJobTests
         Assert.Equal(new Uri(program.Server.Urls.First() + "/api/v1/messages/m-1/attachments/a-1"), preview.AttachmentContentLocation);
         Assert.Equal(("letter.txt", true, true), (preview.PreviewedFileName, preview.HasMultipleContent, preview.ImportAttachmentCommand.CanExecute(null)));
         Assert.NotEmpty(preview.ServerAccessTokens);
+        await preview.MoveBackwardsCommand.ExecuteAsync();
+        Assert.Equal(("consultation.txt", "/api/v1/messages/m-1/attachments/a-2"), (preview.PreviewedFileName, preview.AttachmentContentLocation.AbsolutePath));
+        await preview.MoveForwardsCommand.ExecuteAsync();
+        Assert.Equal("letter.txt", preview.PreviewedFileName);
     }
 
     [Fact]
