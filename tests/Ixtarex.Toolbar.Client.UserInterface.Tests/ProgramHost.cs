@@ -38,6 +38,9 @@ using Microsoft.Extensions.Options;
 using SystmOne;
 using ToolbarServer;
 
+// Every host shares the program's user data store file (a fixed path in the local application data folder).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
 
 /// <summary>
