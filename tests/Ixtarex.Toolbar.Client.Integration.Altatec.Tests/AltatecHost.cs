@@ -1,3 +1,4 @@
+using Ixtarex.Tests.Shared;
 using System.Collections.Concurrent;
 using EM_PACC;
 using Ixtarex.Toolbar.Client.Authentication;
@@ -111,14 +112,6 @@ public sealed class AltatecHost : IAsyncDisposable
 }
 
 /// <summary>The user's saved settings (012 keeps them in a file).</summary>
-public sealed class MemoryUserDataStore : IUserDataStore
-{
-    private readonly Dictionary<string, string> _values = [];
-
-    public bool TryGetValue(string key, out string? value) => _values.TryGetValue(key, out value);
-
-    public void SetValue(string key, string value) => _values[key] = value;
-}
 
 /// <summary>The notifications the program published, in order.</summary>
 public sealed class Recorded

@@ -111,14 +111,6 @@ internal sealed class TppHost : IAsyncDisposable
         _directory.Delete(true);
     }
 
-    private sealed class MemoryUserDataStore : IUserDataStore
-    {
-        private readonly ConcurrentDictionary<string, string> _values = new();
-
-        public bool TryGetValue(string key, out string? value) => _values.TryGetValue(key, out value);
-
-        public void SetValue(string key, string value) => _values[key] = value;
-    }
 
     private sealed class NotificationRecorder :
         INotificationHandler<SubjectContextChangedEvent>,

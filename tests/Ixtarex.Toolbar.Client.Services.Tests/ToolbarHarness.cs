@@ -1,3 +1,4 @@
+using Ixtarex.Tests.Shared;
 using System.IO.Abstractions;
 using CSharpFunctionalExtensions;
 using MediatR;
@@ -178,11 +179,3 @@ public class ConfirmAll : IConfirmTransferOfSubjectData
         Task.FromResult(true);
 }
 
-public class MemoryUserDataStore : IUserDataStore
-{
-    private readonly Dictionary<string, string> _values = [];
-
-    public bool TryGetValue(string key, out string? value) => _values.TryGetValue(key, out value);
-
-    public void SetValue(string key, string value) => _values[key] = value;
-}
