@@ -108,21 +108,11 @@ public sealed class ToolbarHarness : IAsyncDisposable
         return new ToolbarHarness(server, services.BuildServiceProvider(), folder);
     }
 
-    /// <summary>Registers this machine with the keys of an organisation in the stand-in's data file.</summary>
     public Task<Result> RegisterAsync(string organisation = "A81001", string key1 = "RIVER-1111", string key2 = "RIVER-2222") =>
-        Get<RegisterUseCase>().RegisterAsync(new RegistrationRequest { Key1 = key1, Key2 = key2, OrganisationCode = organisation }, CancellationToken.None);
+        Services.RegisterAsync(organisation, key1, key2);
 
     /// <summary>Registers, then logs the clinical system's user in through the licence agreement.</summary>
-    public async Task<ToolbarUserPrincipal> LoginAsync()
-    {
-        Assert.True((await RegisterAsync()).IsSuccess);
-        var login = Get<LoginUseCase>();
-        var identity = (await login.GetUserAsync(CancellationToken.None)).Value;
-        var licence = (await login.QueryLicenseStatusAsync(identity, CancellationToken.None)).Value;
-        licence = (await login.AcceptLicenseAsync(identity, licence, CancellationToken.None)).Value;
-        await login.LoginAsync(identity, licence, CancellationToken.None);
-        return Get<ILoggedInUserStore>().GetUserPrincipal().Value;
-    }
+    public Task<ToolbarUserPrincipal> LoginAsync() => Services.LoginAsync();
 
     public async ValueTask DisposeAsync()
     {
