@@ -191,14 +191,15 @@ public partial class App : Application
         // Needs the host started, since it reads version and machine credentials from services.
         await Metadata.ApplyAsync(ServiceProvider);
 
-        // A newer version is offered before the window opens; once it is installing, this one exits.
+        window.Show();
+        // A newer version is offered once the window is shown, so the prompt can have the main window
+        // as its owner; once it is installing, this one exits.
         if (await UpdateAsync())
         {
             Shutdown();
             return;
         }
 
-        window.Show();
         // Runs after the window is shown, so a registration prompt can have the main window as its
         // owner.
         await AppStartup.CheckRegistration(ServiceProvider, e.Args, CancellationToken.None);

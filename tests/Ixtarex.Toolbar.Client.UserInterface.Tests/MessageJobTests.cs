@@ -74,6 +74,7 @@ public class MessageJobTests
         Assert.Equal(("Discharge summary", 2, 1), ((string?)encounter.Attribute("topic"),
             encounter.Elements("Document").Count() + encounter.Elements("Note").Count(), encounter.Elements("CodedEntry").Count()));
         Assert.Equal("COMPLETED", Message(program, "m-1").Status);
+        Assert.DoesNotContain(program.Get<DocumentListDialogViewModel>().DownloadedMessages, m => m.Message.Id == message.Id);
     }
 
     [Fact]

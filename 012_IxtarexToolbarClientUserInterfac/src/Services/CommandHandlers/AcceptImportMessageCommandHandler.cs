@@ -72,11 +72,13 @@ public class AcceptImportMessageCommandHandler
         ImportDocumentRequest import = CreateImportModel(message.Value, attachments, codedDataItems, request.PatientIdentifier);
         ImportDocumentOutcome importResult = await _useCase.ExecuteAsync(import, cancellationToken);
 
-        // Only success triggers a refresh; any other status returns the outcome without
+        // Only the two success statuses (Success, and UserActionRequired, which the use case also
+        // counts as success) trigger a refresh; any other status returns the outcome without
         // republishing.
         switch (importResult.Status)
         {
             case ImportDocumentStatus.Success:
+            case ImportDocumentStatus.UserActionRequired:
                 // Publishing a refresh after a successful import lets the message lists reload
                 // without the accepted message.
                 await _mediator.Publish(new DownloadLatestMessagesCommand(), cancellationToken);

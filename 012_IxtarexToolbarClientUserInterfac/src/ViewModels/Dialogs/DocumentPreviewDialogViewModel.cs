@@ -434,14 +434,13 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
             IsLoading = true;
 
             HasMultipleContent = _numberOfAttachments > 1;
-            RejectLabelString = HasMultipleContent ? DocumentPreviewDialogResources.RejectMultipleAttachments : DocumentPreviewDialogResources.RejectSingleAttachment;
-            ImportLabelString = HasMultipleContent ? DocumentPreviewDialogResources.ImportMultipleAttachments : DocumentPreviewDialogResources.ImportSingleAttachment;
         }
-        else
-        {
-            RejectLabelString = DocumentPreviewDialogResources.RejectSingleAttachment;
-            ImportLabelString = DocumentPreviewDialogResources.ImportSingleAttachment;
-        }
+
+        // The labels name the message's patient and either the number of documents or the
+        // message's topic.
+        var patient = availableMessage.Subject.GetValueOrDefault()?.Value;
+        RejectLabelString = HasMultipleContent ? string.Format(DocumentPreviewDialogResources.RejectMultipleAttachments, _numberOfAttachments) : string.Format(DocumentPreviewDialogResources.RejectSingleAttachment, availableMessage.Topic.Value);
+        ImportLabelString = HasMultipleContent ? string.Format(DocumentPreviewDialogResources.ImportMultipleAttachments, patient, _numberOfAttachments) : string.Format(DocumentPreviewDialogResources.ImportSingleAttachment, patient, availableMessage.Topic.Value);
 
         var findPatientCommand = new FindLocalPatientLinkedToMessageCommand(availableMessage);
         var findPatientCommandResult = await _mediator.Send(findPatientCommand);
@@ -644,7 +643,7 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
                 _isCurrentlySelectedPatient = true;
 
                 SetLocalPatientInstance(queryResult.Value.Value);
-                UserMessage.Set(Resources.DocumentPreview_UseCurrentPatient_SuccessfulRead, UserMessageType.Success);
+                UserMessage.Set(string.Format(Resources.DocumentPreview_UseCurrentPatient_SuccessfulRead, queryResult.Value.Value.GetDisplayName()), UserMessageType.Success);
 
                 return;
             }
