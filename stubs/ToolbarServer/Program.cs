@@ -180,7 +180,7 @@ public static class ToolbarServerApp
         {
             widgets = state.Seed.Widgets.Select(w => new
             {
-                w.Id, w.DisplayName, w.Icon, w.RequiresUserData, w.RequiresPatientData, w.CallbackRegisteredEvents, w.CustomIcon,
+                w.Id, w.DisplayName, w.Icon, w.RequiresUserData, w.RequiresPatientData, w.RequiresWebMessaging, w.CallbackRegisteredEvents, w.CustomIcon,
             }),
         }));
 

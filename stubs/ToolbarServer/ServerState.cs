@@ -59,6 +59,7 @@ public class WidgetSeed
     public string Icon { get; set; } = "";
     public bool RequiresUserData { get; set; }
     public bool RequiresPatientData { get; set; }
+    public bool RequiresWebMessaging { get; set; }
     public string[] CallbackRegisteredEvents { get; set; } = [];
     public Uri LaunchUrl { get; set; } = null!;
     public string[] AlertForPatients { get; set; } = [];

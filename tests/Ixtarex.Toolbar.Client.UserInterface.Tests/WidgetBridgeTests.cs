@@ -54,8 +54,8 @@ public class WidgetBridgeTests
         bridge.HandleWebPageNavigation("not a uri");
         Assert.False(bridge.GetCanSendWebMessages());
 
-        // The server's widgets do not ask for web messaging.
-        var plain = program.Get<IWidgetService>().GetAvailableWidgets().Single(x => x.Name.Value == "Notes");
+        // The server's News widget does not ask for web messaging.
+        var plain = program.Get<IWidgetService>().GetAvailableWidgets().Single(x => x.Name.Value == "News");
         var closed = Bridge(program, plain, new Uri(page));
         closed.HandleWebPageNavigation(page);
         Assert.Null(await closed.HandleWebMessageReceivedAsync(page, connect));
@@ -88,13 +88,13 @@ public class WidgetBridgeTests
     private static string? Error(string? reply) =>
         Json(reply) is var json && json.GetProperty("$type").GetString() == "v1/error" ? json.GetProperty("errorCode").GetString() : null;
 
-    /// <summary>Selects the widget as the toolbar does and opens its page with web messaging on.</summary>
+    /// <summary>Selects the widget as the toolbar does and opens its page.</summary>
     private static async Task<(WidgetMessagingInteropService Bridge, string Page, string Token)> OpenAsync(ProgramHost program, string name)
     {
         var widget = program.Get<IWidgetService>().GetAvailableWidgets().Single(x => x.Name.Value == name);
         Assert.True((await program.Get<SelectWidgetUseCase>().ExecuteAsync(widget, CancellationToken.None)).IsSuccess);
         var launch = program.Windows.Widgets.Last().LaunchUri;
-        var bridge = Bridge(program, widget with { Requirements = widget.Requirements with { RequiresWebMessaging = true } }, launch);
+        var bridge = Bridge(program, widget, launch);
         bridge.HandleWebPageNavigation(launch.ToString());
         return (bridge, launch.GetLeftPart(UriPartial.Path), HttpUtility.ParseQueryString(launch.Query)["token"]!);
     }

@@ -18,6 +18,7 @@ public class Widget
     public string Icon { get; set; } = string.Empty;
     public bool RequiresUserData { get; set; }
     public bool RequiresPatientData { get; set; }
+    public bool RequiresWebMessaging { get; set; }
     public string[]? CallbackRegisteredEvents { get; set; }
     public CustomIcon? CustomIcon { get; set; }
 }

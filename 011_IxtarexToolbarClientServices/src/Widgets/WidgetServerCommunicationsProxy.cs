@@ -85,7 +85,7 @@ public class WidgetServerCommunicationsProxy : IWidgetServerCommunicationsProxy
                                 Icon: new(source.Icon),
                                 Requirements: new(RequiresUserData: source.RequiresUserData,
                                                   RequiresPatientData: source.RequiresPatientData,
-                                                  RequiresWebMessaging: false),
+                                                  RequiresWebMessaging: source.RequiresWebMessaging),
                                 ThirdParty: new(source.Id.Split('/').First()),
                                 SubscribedEvents: subscriptionsToPersist)
                      {
