@@ -1,4 +1,7 @@
+using EM_PACC;
 using Ixtarex.Toolbar.Client.Integration.Altatec.Resources;
+using Ixtarex.Toolbar.Client.Events;
+using TransactionIM;
 
 namespace Ixtarex.Toolbar.Client.Integration.Altatec.Tests;
 
@@ -27,6 +30,20 @@ public class CurrentUserTests
         var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
 
         Assert.Equal(string.Format(Resources.Resources.AltatecTransactionApiUnavailableMessage, host.PipeName), user.Error);
+    }
+
+    [Fact]
+    public async Task A_refused_subscription_ends_the_session_at_once_rather_than_at_the_timeout()
+    {
+        await using var host = await AltatecHost.StartAsync(pipe: false);
+        var otherUser = Path.GetTempFileName();
+        File.WriteAllText(otherUser, File.ReadAllText("desktop.xml").Replace("<DBID>2101</DBID>", "<DBID>2102</DBID>"));
+        await using var pipe = new TransactionImServer(host.PipeName, AltatecDesktop.Load(otherUser));
+
+        var user = host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+
+        Assert.NotNull(host.Recorded.Next<LocalSystemUserSessionEnded>(3000)); // the pipe timeout is 5 s
+        Assert.True((await user).IsSuccess);
     }
 
     [Fact]

@@ -444,8 +444,8 @@ namespace ALTATEC.Integration.NamedPipes.Client
                     break;
                 
                 case MessageType.Error:
-                    RemoveAllEvents();
                     ErrorResponseReceived?.Invoke(response as TransactionIMErrorResponse);
+                    RemoveAllEvents();
                     _logger.LogError("TransactionIM response: `{Message}`", message);
                     break;
                 
