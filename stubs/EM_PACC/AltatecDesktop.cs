@@ -1,6 +1,8 @@
 // Stand-in for the ALTATEC desktop behind EM_PACC and the TransactionIM pipe: who is logged on, the
-// organisation, the patients, the open record, the session lock and what was filed. Loaded from
-// desktop.xml beside this assembly; tests may set Shared to a copy of their own.
+// organisation, the patients, the open record, the session lock and what was filed. Loaded from the
+// file named by the environment variable ALTATEC_DESKTOP_FILE, else desktop.xml beside this assembly;
+// tests may set Shared to a copy of their own. The open record and the session lock are read from and
+// written to that file, so the TransactionIM stand-in's process and the program's EM_PACC share them.
 using System.Xml.Linq;
 
 namespace EM_PACC;
@@ -11,20 +13,20 @@ public sealed class AltatecDesktop
 
     public static AltatecDesktop Shared { get; set; } = Load();
 
+    private readonly string _path;
     private readonly XElement _data;
     private readonly Dictionary<string, string> _sessions = new();
     private readonly List<FiledRecord> _filed = new();
-    private string? _openPatientId;
-    private bool _sessionLocked;
 
-    private AltatecDesktop(XElement data)
+    private AltatecDesktop(string path)
     {
-        _data = data;
-        _openPatientId = (string?)data.Element(Ns + "OpenPatient");
+        _path = path;
+        _data = XDocument.Load(path).Root!;
     }
 
     public static AltatecDesktop Load(string? path = null) =>
-        new(XDocument.Load(path ?? Path.Combine(Path.GetDirectoryName(typeof(AltatecDesktop).Assembly.Location)!, "desktop.xml")).Root!);
+        new(path ?? Environment.GetEnvironmentVariable("ALTATEC_DESKTOP_FILE")
+            ?? Path.Combine(Path.GetDirectoryName(typeof(AltatecDesktop).Assembly.Location)!, "desktop.xml"));
 
     public event Action? OpenPatientChanged;
     public event Action? SessionStatusChanged;
@@ -45,16 +47,16 @@ public sealed class AltatecDesktop
     public XElement? Patient(string databaseId) =>
         Patients.FirstOrDefault(p => (string?)p.Element(Ns + "DBID") == databaseId);
 
-    public XElement? OpenPatient => _openPatientId is null ? null : Patient(_openPatientId);
+    public XElement? OpenPatient => OpenPatientId is { } id ? Patient(id) : null;
 
     /// <summary>The DBID of the record open on the desktop, or null; a change is broadcast.</summary>
     public string? OpenPatientId
     {
-        get => _openPatientId;
+        get => Read("OpenPatient");
         set
         {
-            if (_openPatientId == value) return;
-            _openPatientId = value;
+            if (OpenPatientId == value) return;
+            Write("OpenPatient", value);
             OpenPatientChanged?.Invoke();
         }
     }
@@ -62,12 +64,26 @@ public sealed class AltatecDesktop
     /// <summary>Whether the user has locked the desktop session; a change is broadcast.</summary>
     public bool SessionLocked
     {
-        get => _sessionLocked;
+        get => Read("SessionLocked") == "true";
         set
         {
-            if (_sessionLocked == value) return;
-            _sessionLocked = value;
+            if (SessionLocked == value) return;
+            Write("SessionLocked", value ? "true" : null);
             SessionStatusChanged?.Invoke();
+        }
+    }
+
+    private string? Read(string name) => (string?)XDocument.Load(_path).Root!.Element(Ns + name);
+
+    /// <summary>Sets (null: removes) an element of the data file, replacing the file whole so readers never see half of it.</summary>
+    private void Write(string name, string? value)
+    {
+        lock (_data)
+        {
+            var document = XDocument.Load(_path);
+            document.Root!.SetElementValue(Ns + name, value);
+            document.Save(_path + ".tmp");
+            System.IO.File.Move(_path + ".tmp", _path, overwrite: true);
         }
     }
 

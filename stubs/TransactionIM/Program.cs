@@ -1,6 +1,7 @@
 // Stand-in for the ALTATEC desktop system's TransactionIM named-pipe server, as a program: serves the
 // pipe named by conneQt:altatec:PipeName (environment with the Brightwave prefix, or the command
-// line) over the EM_PACC stand-in's desktop data, which the commands read from standard input change.
+// line) over the EM_PACC stand-in's desktop data (the file ALTATEC_DESKTOP_FILE names, else its desktop.xml),
+// which the commands read from standard input change.
 using EM_PACC;
 using Microsoft.Extensions.Configuration;
 using TransactionIM;

@@ -24,13 +24,14 @@ namespace Ixtarex.Toolbar.Client.Integration.Altatec.Tests;
 /// <summary>
 /// The program's ALTATEC services, joined as the program joins them (AltatecPasRegistration and the
 /// Add* methods of the parts it needs, and the few lines of 012's that tests cannot reference), against
-/// the toolbar server, EM_PACC and TransactionIM stand-ins. One per test: the desktop data is fresh and
-/// the pipe has a name of its own; the toolbar server is shared.
+/// the toolbar server, EM_PACC and TransactionIM stand-ins. One per test: the desktop data is a fresh copy
+/// (the desktop writes its open record and lock to it) and the pipe has a name of its own; the toolbar
+/// server is shared.
 /// </summary>
 public sealed class AltatecHost : IAsyncDisposable
 {
     private readonly TransactionImServer? _pipeServer;
-    private readonly string _keyFolder = Directory.CreateTempSubdirectory("altatec-tests").FullName;
+    private readonly string _folder = Directory.CreateTempSubdirectory("altatec-tests").FullName;
 
     private static readonly Lazy<Task<string>> ToolbarServerUrl = new(async () =>
     {
@@ -41,7 +42,8 @@ public sealed class AltatecHost : IAsyncDisposable
 
     private AltatecHost(bool pipe, string? desktopFile, Dictionary<string, string?> settings, string serverUrl)
     {
-        Desktop = AltatecDesktop.Shared = AltatecDesktop.Load(desktopFile);
+        File.Copy(desktopFile ?? "desktop.xml", DesktopFile = Path.Combine(_folder, "desktop.xml"));
+        Desktop = AltatecDesktop.Shared = AltatecDesktop.Load(DesktopFile);
         if (pipe) _pipeServer = new TransactionImServer(PipeName, Desktop);
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -63,7 +65,7 @@ public sealed class AltatecHost : IAsyncDisposable
             .AddLocalSystemContracts(x => configuration.GetSection(JwtAccessTokenSettings.ConfigurationKey).Bind(x))
             .AddSingleton<RegistrationWebClient>()
             .AddSingleton<IRegistrationService, RegistrationService>()
-            .AddSingleton<IStoreMachineCredentials>(sp => new EncryptingKeyStore(new System.IO.Abstractions.FileSystem().DirectoryInfo.New(_keyFolder), sp.GetRequiredService<ILogger<EncryptingKeyStore>>()))
+            .AddSingleton<IStoreMachineCredentials>(sp => new EncryptingKeyStore(new System.IO.Abstractions.FileSystem().DirectoryInfo.New(_folder), sp.GetRequiredService<ILogger<EncryptingKeyStore>>()))
             .AddSingleton<IAuditEventService, AuditEventService>()
             .AddSingleton<LoggedInUserStore>()
             .AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>())
@@ -75,6 +77,7 @@ public sealed class AltatecHost : IAsyncDisposable
     }
 
     public AltatecDesktop Desktop { get; }
+    public string DesktopFile { get; }
     public string PipeName { get; } = $@"\\.\pipe\altatec-tests-{Guid.NewGuid():N}";
     public IServiceProvider Services { get; }
     public Recorded Recorded => Services.GetRequiredService<Recorded>();
@@ -107,7 +110,7 @@ public sealed class AltatecHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_pipeServer is not null) await _pipeServer.DisposeAsync();
-        Directory.Delete(_keyFolder, true);
+        Directory.Delete(_folder, true);
     }
 }
 

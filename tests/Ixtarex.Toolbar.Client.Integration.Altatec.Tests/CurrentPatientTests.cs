@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Ixtarex.Toolbar.Client.Events;
 using Ixtarex.Toolbar.Client.Integration.Events;
@@ -38,6 +39,34 @@ public class CurrentPatientTests
         host.Desktop.OpenPatientId = null;
         changed = host.Recorded.Next<SubjectContextChangedEvent>();
         Assert.True(changed?.Subject.HasNoValue);
+    }
+
+    [Fact]
+    public async Task Commands_typed_into_the_TransactionIM_program_change_the_desktop_EM_PACC_answers_from()
+    {
+        await using var host = await AltatecHost.StartAsync(pipe: false);
+        // TransactionIM's own build output: the test's, with Microsoft.Extensions.* folded into ASP.NET Core, cannot run it.
+        var program = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Ixtarex.Toolbar.Client.Integration.Altatec.Tests"), Path.Combine("stubs", "TransactionIM"));
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(program, "TransactionIM.dll")]) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        (start.Environment["ALTATEC_DESKTOP_FILE"], start.Environment["BrightwaveconneQt__altatec__PipeName"]) = (host.DesktopFile, host.PipeName);
+        using var transactionIm = Process.Start(start)!;
+        try
+        {
+            await transactionIm.StandardOutput.ReadLineAsync();
+            await host.LogInAsync();
+
+            await transactionIm.StandardInput.WriteLineAsync("open 3002");
+            Assert.Equal("3002", host.Recorded.Next<SubjectContextChangedEvent>()?.Subject.Value.Id.Value);
+
+            await transactionIm.StandardInput.WriteLineAsync("lock");
+            await Task.Delay(500);
+            var user = await host.Connection.GetLocalSystemUserAsync(CancellationToken.None);
+            Assert.Equal(string.Format(Resources.Resources.AltatecPartnerApiInitializeSessionOutcomeNotAutoLoginSuccess, 1), user.Error);
+        }
+        finally
+        {
+            transactionIm.Kill();
+        }
     }
 
     [Fact]
