@@ -1,6 +1,5 @@
 using Ixtarex.Tests.Shared;
 using System.IO.Abstractions;
-using CSharpFunctionalExtensions;
 using MediatR;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
@@ -14,14 +13,11 @@ using Ixtarex.Toolbar.Client.Integration.Authentication;
 using Ixtarex.Toolbar.Client.Registration;
 using Ixtarex.Toolbar.Client.Registration.Storage;
 using Ixtarex.Toolbar.Client.Registration.Web;
-using Ixtarex.Toolbar.Client.Services.Diagnostics;
 using Ixtarex.Toolbar.Client.Services.ImportDocument;
 using Ixtarex.Toolbar.Client.Services.License;
-using Ixtarex.Toolbar.Client.Services.PreApprovedMessaging;
 using Ixtarex.Toolbar.Client.Services.Server;
 using Ixtarex.Toolbar.Client.Services.Widgets;
 using Ixtarex.Toolbar.Client.UseCases.ImportDocument;
-using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
 using Ixtarex.Toolbar.Client.UseCases.Login;
 using Ixtarex.Toolbar.Client.UseCases.Registration;
 using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
@@ -49,8 +45,6 @@ public sealed class ToolbarHarness : IAsyncDisposable
 
     public string Folder { get; }
 
-    public FakeWidgetDisplay Display => Services.GetRequiredService<FakeWidgetDisplay>();
-
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
     public static async Task<ToolbarHarness> StartAsync()
@@ -70,11 +64,10 @@ public sealed class ToolbarHarness : IAsyncDisposable
             .AddSingleton<IConfiguration>(configuration)
             .AddLegal()
             .AddBackgroundWidgetRetrieval()
-            .AddDiagnosticCheckInstances()
             .AddToolbarServer()
             .AddLocalSystemContracts(x => configuration.GetSection(JwtAccessTokenSettings.ConfigurationKey).Bind(x));
 
-        // From 012 AddEvents, AddRegistrationServices, AddCoreUseCases, AddInstantMessaging, AddApplicationServices.
+        // From 012 AddEvents, AddRegistrationServices, AddCoreUseCases, AddApplicationServices.
         services.AddMediatR(x => x.RegisterServicesFromAssemblies(typeof(BackgroundWidgetRetrieval).Assembly, typeof(UserLoginEvent).Assembly));
         services.AddSingleton<IFileSystem, FileSystem>();
         services.AddSingleton<RegistrationWebClient>();
@@ -85,31 +78,17 @@ public sealed class ToolbarHarness : IAsyncDisposable
         services.AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>());
         services.AddSingleton<LoginUseCase>();
         services.AddSingleton<RegisterUseCase>();
-        services.AddSingleton<SelectWidgetUseCase>();
-        services.AddSingleton<IDisplayThirdPartySystem, DisplayThirdPartySystemAsWebContent>();
-        services.AddSingleton<QueryThirdPartyApplicationsUseCase>();
-        services.AddSingleton<RequestCodeUseCase>();
-        services.AddSingleton<RevokePermissionUseCase>();
-        services.AddSingleton<ICreateCodeForPreApprovedMessaging, PreApprovedMessagingService>();
-        services.AddSingleton<IQueryForApplicationsPermittedToUsePreApprovedMessaging, PreApprovedMessagingService>();
-        services.AddSingleton<IRevokePermissionForPreApprovedMessaging, PreApprovedMessagingService>();
         services.AddSingleton<IPrepareDocumentForImport>(sp => new PrepareMessageAttachmentsOnLocalDisk(
             sp.GetRequiredService<IServerCommunications>(),
             sp.GetRequiredService<IFileSystem>().DirectoryInfo.New(Path.Combine(folder, "cache")),
             sp.GetRequiredService<ILogger<PrepareMessageAttachmentsOnLocalDisk>>()));
 
-        // Window and desktop stand-ins.
-        services.AddSingleton<FakeWidgetDisplay>();
-        services.AddSingleton<IDisplayWebContentForWidgets>(sp => sp.GetRequiredService<FakeWidgetDisplay>());
-        services.AddSingleton<IConfirmTransferOfSubjectData, ConfirmAll>();
+        // Desktop stand-ins.
         services.AddSingleton<IUserDataStore, MemoryUserDataStore>();
         services.AddSingleton<ILocalSystemConnection, FakeClinicalSystem>();
 
         return new ToolbarHarness(server, services.BuildServiceProvider(), folder);
     }
-
-    public Task<Result> RegisterAsync(string organisation = "A81001", string key1 = "RIVER-1111", string key2 = "RIVER-2222") =>
-        Services.RegisterAsync(organisation, key1, key2);
 
     /// <summary>Registers, then logs the clinical system's user in through the licence agreement.</summary>
     public Task<ToolbarUserPrincipal> LoginAsync() => Services.LoginAsync();
@@ -151,21 +130,3 @@ public class FakeClinicalSystem(ISystemAccessCredentialsService credentials)
     public async Task<bool> VerifySupportedSystemSupplierAsync(ThirdPartyContext thirdPartyContext, CancellationToken cancellationToken) =>
         (await credentials.GetSystemAccessCredentialsAsync<object>(new IntegrationSystem("TPP"), thirdPartyContext, cancellationToken)).Value.HasValue;
 }
-
-public class FakeWidgetDisplay : IDisplayWebContentForWidgets
-{
-    public List<Uri> Shown { get; } = [];
-
-    public Task DisplayAsync(ToolbarUserPrincipal user, Uri launchUrl, Widget widget, Maybe<LocalPatientInstance> localSubjectDetails, CancellationToken cancellationToken)
-    {
-        Shown.Add(launchUrl);
-        return Task.CompletedTask;
-    }
-}
-
-public class ConfirmAll : IConfirmTransferOfSubjectData
-{
-    public Task<bool> ConfirmSubjectDataTransferAsync(ToolbarUserPrincipal user, LocalPatientInstance subject, Widget widget, CancellationToken cancellationToken) =>
-        Task.FromResult(true);
-}
-

@@ -1,4 +1,5 @@
 using Ixtarex.Toolbar.Client.Events;
+using Ixtarex.Toolbar.Client.UseCases.Login;
 using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
 
@@ -20,6 +21,7 @@ public class LoginTests
         var required = Assert.Single(program.Windows.Of<LicenseAgreementRequiredEvent>());
         var eula = program.Get<EulaWindowViewModel>();
         Assert.Equal(required.License.CurrentLicense.ContentLocation, eula.LicenseSource);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => program.Get<LoginUseCase>().LoginAsync(required.Identity, required.License, CancellationToken.None));
 
         await eula.AcceptCommand.ExecuteAsync();
 

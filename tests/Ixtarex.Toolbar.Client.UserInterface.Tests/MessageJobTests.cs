@@ -73,6 +73,7 @@ public class MessageJobTests
         Assert.Equal("true", (string?)encounter.Attribute("leaveRecordOpen"));
         Assert.Equal(("Discharge summary", 2, 1), ((string?)encounter.Attribute("topic"),
             encounter.Elements("Document").Count() + encounter.Elements("Note").Count(), encounter.Elements("CodedEntry").Count()));
+        Assert.All(encounter.Elements("Document"), x => Assert.False(File.Exists((string?)x.Attribute("path"))));
         Assert.Equal("COMPLETED", Message(program, "m-1").Status);
     }
 

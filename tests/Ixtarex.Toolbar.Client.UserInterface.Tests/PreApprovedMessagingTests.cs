@@ -34,9 +34,12 @@ public class PreApprovedMessagingTests
         var applications = Assert.IsType<ApprovedThirdPartyApplicationsListControlViewModel>(dialog.CurrentUserControl);
         await applications.GetApplicationsCommand.ExecuteAsync();
         Assert.Equal(["Acme Monitor", "Globex Portal"], applications.ApprovedThirdPartyApplications.Select(x => x.ApplicationName));
+        Assert.Equal([new DateTime(2026, 5, 3, 8, 0, 0), null], applications.ApprovedThirdPartyApplications.Select(x => x.DateOfLastImport));
 
-        var revoked = await program.Get<RevokePermissionUseCase>().ExecuteAsync(user, applications.ApprovedThirdPartyApplications[0].DomainModel, CancellationToken.None);
-        Assert.True(revoked.IsSuccess);
+        var revoke = program.Get<RevokePermissionUseCase>();
+        var acme = applications.ApprovedThirdPartyApplications[0].DomainModel;
+        Assert.True((await revoke.ExecuteAsync(user, acme, CancellationToken.None)).IsSuccess);
+        Assert.True((await revoke.ExecuteAsync(user, acme, CancellationToken.None)).IsFailure);
         await applications.GetApplicationsCommand.ExecuteAsync();
         Assert.Equal(["Globex Portal"], applications.ApprovedThirdPartyApplications.Select(x => x.ApplicationName));
         Assert.Null(applications.ErrorMessage);

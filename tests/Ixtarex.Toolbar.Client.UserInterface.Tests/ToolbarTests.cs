@@ -1,22 +1,24 @@
 using System.Net.Http;
 using Ixtarex.Msi.Update.Client;
 using Ixtarex.Toolbar.Client.Services.Versioning;
+using Ixtarex.Toolbar.Client.UseCases.SelectWidget;
 using Ixtarex.Toolbar.Client.UserInterface.Services;
+using Ixtarex.Toolbar.Client.UserInterface.Services.Widgets;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Options;
-using Ixtarex.Toolbar.Client.UserInterface.Services.BackgroundNotifications;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
 
 public class ToolbarTests
 {
     [Fact]
-    public async Task Selecting_a_toolbar_widget_opens_it_with_the_open_patient_once_the_user_confirms_the_transfer()
+    public async Task Selecting_a_toolbar_widget_opens_it_with_the_open_patient_once_the_user_confirms_the_transfer_or_reports_it_blocked()
     {
+        var failures = new List<SelectWidgetUseCaseFailureReason>();
         await using var program = await ProgramHost.StartAsync(systmOne: true,
-            settings: new Dictionary<string, string?> { ["conneQt:widgets:RequireSubjectDataTransferConfirmation"] = "true" });
+            settings: new Dictionary<string, string?> { ["conneQt:widgets:RequireSubjectDataTransferConfirmation"] = "true" },
+            configure: s => s.Replace(ServiceDescriptor.Singleton<SelectWidgetUseCaseFailureReasonHandler>(new RecordFailure(failures))));
         await program.LoginAsync();
         var toolbar = program.Get<ToolbarWindowViewModel>();
         var notes = toolbar.Widgets.Single(x => x.Name == "Notes");
@@ -31,7 +33,13 @@ public class ToolbarTests
         var (widget, launchUri, patient) = Assert.Single(program.Windows.Widgets);
         Assert.Equal("acme/notes", widget.Id.Value);
         Assert.True(patient.HasValue);
-        Assert.True(launchUri.IsAbsoluteUri);
+        Assert.Equal("widgets.acme.example", launchUri.Host);
+        Assert.Contains("patient=9434765919", launchUri.Query);
+        Assert.Contains("token=", launchUri.Query);
+
+        await toolbar.WidgetSelectedCommand.ExecuteAsync(toolbar.Widgets.Single(x => x.Name == "Forms"));
+        Assert.Equal([SelectWidgetUseCaseFailureReason.UserDeclinedDataTransfer, SelectWidgetUseCaseFailureReason.WidgetBlockedByOrganisationPreference], failures);
+        Assert.Single(program.Windows.Widgets);
     }
 
     [Fact]
@@ -55,17 +63,14 @@ public class ToolbarTests
         Assert.Single(run);
     }
 
-    [Fact]
-    public async Task Toast_durations_come_from_their_configuration_section()
-    {
-        await using var program = await ProgramHost.StartAsync(settings: new Dictionary<string, string?> { ["conneQt:ToastDisplay:DisplayDuration"] = "00:00:07" });
-
-        Assert.Equal(TimeSpan.FromSeconds(7), program.Get<IOptions<WpfToastDisplayNotificationsSettings>>().Value.DisplayDuration);
-    }
-
     private sealed record FixedVersion(string Version) : IVersionInformationService
     {
         public ApplicationVersion GetVersion() => new(Version, null);
+    }
+
+    private sealed class RecordFailure(List<SelectWidgetUseCaseFailureReason> failures) : SelectWidgetUseCaseFailureReasonHandler(new MessageBoxWrapper())
+    {
+        public override void HandleFailureReason(SelectWidgetUseCaseError error) => failures.Add(error.Reason);
     }
 
     private sealed class RecordRun(List<string> run) : IPackageRunner

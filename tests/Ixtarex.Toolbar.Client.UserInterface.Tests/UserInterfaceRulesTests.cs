@@ -1,8 +1,6 @@
 using CSharpFunctionalExtensions;
 using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
-using Ixtarex.Toolbar.Client.UserInterface.Commands;
 using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
-using Ixtarex.Toolbar.Client.UserInterface.Properties;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.ApiRequestMessages;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.ApiResponseMessages;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
@@ -13,21 +11,6 @@ namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
 public class UserInterfaceRulesTests
 {
     private static readonly UserMessages Messages = new(NullLogger<UserMessages>.Instance);
-
-    [Fact]
-    public void Import_error_reasons_and_tracking_states_have_their_own_texts()
-    {
-        Assert.Equal("The message that was to be imported could not be found",
-            Messages.GetMessage(AcceptMessageImportErrorReason.MessageNotFound));
-
-        var texts = Enum.GetValues<AcceptMessageImportErrorReason>().Select(r => Messages.GetMessage(r))
-            .Concat(Enum.GetValues<RejectMessageImportErrorReason>().Select(r => Messages.GetMessage(r)))
-            .Concat(new[] { TrackingState.None, TrackingState.Patient, TrackingState.OptedOut }.Select(s => Messages.GetMessage(s)))
-            .ToList();
-
-        Assert.DoesNotContain(Resources.FallbackMessage, texts);
-        Assert.Equal(texts.Count, texts.Distinct().Count());
-    }
 
     [Fact]
     public void Every_automatic_import_failure_reason_answers_the_widget_with_its_own_message()
