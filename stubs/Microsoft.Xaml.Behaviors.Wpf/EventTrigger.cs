@@ -33,22 +33,7 @@ public class EventTrigger : Freezable, IAttachedObject
 
     public TriggerActionCollection Actions => (TriggerActionCollection)GetValue(ActionsProperty);
 
-    private string _eventName = "Loaded";
-
-    public string EventName
-    {
-        get => _eventName;
-        set
-        {
-            _eventName = value;
-            // Named after the trigger was attached: listen to the new event instead.
-            if (AssociatedObject is { } associatedObject)
-            {
-                Detach();
-                Attach(associatedObject);
-            }
-        }
-    }
+    public string EventName { get; set; } = "Loaded";
 
     public DependencyObject? AssociatedObject { get; private set; }
 

@@ -18,9 +18,9 @@ public static class ToolbarServerApp
 
     /// <summary>
     /// Builds the server on the given URL (port 0 picks a free one; read app.Urls after StartAsync),
-    /// seeded from the given data file, by default toolbar-server.json beside the program.
+    /// seeded from the DataFile setting, by default toolbar-server.json beside the program.
     /// </summary>
-    public static WebApplication Build(string? urls = null, string? dataFile = null, string[]? args = null)
+    public static WebApplication Build(string? urls = null, string[]? args = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -33,7 +33,7 @@ public static class ToolbarServerApp
             builder.WebHost.UseUrls(urls);
         }
 
-        var state = ServerState.Load(dataFile ?? builder.Configuration["DataFile"] ?? Path.Combine(AppContext.BaseDirectory, "toolbar-server.json"));
+        var state = ServerState.Load(builder.Configuration["DataFile"] ?? Path.Combine(AppContext.BaseDirectory, "toolbar-server.json"));
         builder.Services.AddSingleton(state);
         var app = builder.Build();
         MapPublicRoutes(app, state);
@@ -88,7 +88,7 @@ public static class ToolbarServerApp
                 return Results.Problem("publicKey is not a base64 PKCS#1 RSA public key", statusCode: 400);
             }
 
-            state.Register(new Registration(clientId, organisation.Id, Field("machineName") ?? "", localIdentifier, keyBytes));
+            state.Register(new Registration(clientId, organisation.Id, localIdentifier, keyBytes));
             return Results.Created($"client/registration/{clientId}", new { clientId, organisationId = organisation.Id });
         });
 
@@ -151,7 +151,7 @@ public static class ToolbarServerApp
                 : Results.Ok(new { apiKey = credentials.ApiKey, credentialsUniqueIdentifier = credentials.CredentialsUniqueIdentifier });
         });
 
-        api.MapPost("api/v1/audit-event", (JsonElement body, HttpContext context) =>
+        api.MapPost("api/v1/audit-event", (JsonElement body) =>
         {
             var name = body.TryGetProperty("eventName", out var n) ? n.GetString() : null;
             if (string.IsNullOrWhiteSpace(name))
@@ -159,10 +159,9 @@ public static class ToolbarServerApp
                 return Results.Problem("eventName is required", statusCode: 400);
             }
 
-            var correlationId = body.TryGetProperty("correlationId", out var id) ? id.GetString() : null;
             lock (state.AuditEvents)
             {
-                state.AuditEvents.Add(new AuditRecord(Who(context).Machine.ClientId, name, correlationId, body.Clone()));
+                state.AuditEvents.Add(name);
             }
 
             return Results.Accepted();

@@ -37,7 +37,6 @@ public class EulaSeed
 public class OrganisationSeed
 {
     public string Id { get; set; } = "";
-    public string Name { get; set; } = "";
     public string Key1 { get; set; } = "";
     public string Key2 { get; set; } = "";
     public List<CredentialSeed> Credentials { get; set; } = [];
@@ -109,7 +108,7 @@ public class UpdateSeed
 }
 
 /// <summary>A registered machine: its client id, organisation and the public key its tokens are signed with.</summary>
-public record Registration(string ClientId, string OrganisationId, string MachineName, string LocalIdentifier, byte[] PublicKey);
+public record Registration(string ClientId, string OrganisationId, string LocalIdentifier, byte[] PublicKey);
 
 /// <summary>The caller of an authenticated route: the machine, and the user named in its token, if any.</summary>
 public record Caller(Registration Machine, string OrganisationId, string? UserName);
@@ -133,7 +132,7 @@ public class ServerState
 
     public string SigningKeyId { get; } = Guid.NewGuid().ToString("N");
 
-    public List<AuditRecord> AuditEvents { get; } = [];
+    public List<string> AuditEvents { get; } = [];
 
     public static ServerState Load(string path) =>
         new(JsonSerializer.Deserialize<SeedData>(File.ReadAllText(path), ReadOptions)
@@ -272,5 +271,3 @@ public class ServerState
         : aud.ValueKind == JsonValueKind.Array ? aud.EnumerateArray().Select(x => x.GetString())
         : [aud.GetString()];
 }
-
-public record AuditRecord(string ClientId, string EventName, string? CorrelationId, JsonElement Event);

@@ -35,7 +35,7 @@ internal sealed class TppHost : IAsyncDisposable
 
     public SystmOneServer SystmOne { get; }
     public WebApplication Server { get; }
-    public IEnumerable<string> AuditEvents => Server.Services.GetRequiredService<ServerState>().AuditEvents.Select(x => x.EventName);
+    public IEnumerable<string> AuditEvents => Server.Services.GetRequiredService<ServerState>().AuditEvents;
     public IHost Host { get; }
     public ConcurrentQueue<INotification> Published => Host.Services.GetRequiredService<NotificationRecorder>().Published;
 
