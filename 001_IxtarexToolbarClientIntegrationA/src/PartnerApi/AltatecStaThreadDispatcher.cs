@@ -37,6 +37,11 @@ public class AltatecStaThreadDispatcher : IPatientAccessALTATECWebV4_3, IDisposa
     /// </summary>
     private volatile bool _running = true;
     private bool _disposed;
+    /// <summary>
+    /// Set on the STA thread when the COM object cannot be created, before the constructor is
+    /// released.
+    /// </summary>
+    private Exception? _initException;
 
     /// <summary>
     /// The constructor does not return until the STA thread has created the COM object.
@@ -58,6 +63,8 @@ public class AltatecStaThreadDispatcher : IPatientAccessALTATECWebV4_3, IDisposa
 
         // Wait until COM object is created
         _initialized.Wait();
+        if (_initException != null)
+            throw new InvalidOperationException("Failed to create the COM object.", _initException);
     }
 
     /// <summary>
@@ -88,7 +95,10 @@ public class AltatecStaThreadDispatcher : IPatientAccessALTATECWebV4_3, IDisposa
                         continue;
 
                     if (!_running) // Check again in case Dispose was called while waiting
+                    {
+                        action();
                         break;
+                    }
 
                     // Every queued action is a wrapper that hands its own exceptions to the
                     // waiting caller, so failures reaching the catch below come from the queue
@@ -102,11 +112,27 @@ public class AltatecStaThreadDispatcher : IPatientAccessALTATECWebV4_3, IDisposa
                     _logger.LogError(ex, "Failed to dequeue action");
                 }
             }
+
+            // Actions queued before CompleteAdding still run, so their callers are released.
+            try
+            {
+                foreach (var pending in _queue.GetConsumingEnumerable())
+                    pending();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to dequeue action");
+            }
+        }
+        catch (Exception ex) when (!_initialized.IsSet)
+        {
+            _initException = ex;
+            _initialized.Set();
         }
         finally
         {
             // Clean up COM object
-            if (Marshal.IsComObject(_altatec))
+            if (_altatec != null && Marshal.IsComObject(_altatec))
             {
                 try
                 {
