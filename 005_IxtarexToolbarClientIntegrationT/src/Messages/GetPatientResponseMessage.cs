@@ -29,12 +29,12 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
         {
             base.AddAdditionalAuditItems(auditItems);
 
-            // When a pseudo number was requested, the patient's NhsNumber property is logged under
+            // When a pseudo number was requested, the patient's LocalIdentifier property is logged under
             // the pseudo key.
             auditItems.Add("nhsNumber", _isPseudoNumber ? null : Patient?.NhsNumber);
             // The key is spelt "psuedoNumber" here, unlike "pseudoNumber" in the request and
             // activity messages. Anything querying audit data must use this exact key.
-            auditItems.Add("psuedoNumber", _isPseudoNumber ? Patient?.NhsNumber : null);
+            auditItems.Add("psuedoNumber", _isPseudoNumber ? Patient?.LocalIdentifier : null);
         }
 
         private static DesktopPatient ReadXmlPatient(TppXmlReader reader)
