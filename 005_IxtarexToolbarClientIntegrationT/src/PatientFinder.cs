@@ -39,8 +39,13 @@ public class PatientFinder(DesktopClientProxy desktopClient, SystmOneConnectionD
         }
         
         var localPatientMatch = await _desktopClient.FindPatientByNhsNumberAsync(user, credentialsResult.Value, query.ExternalIdentifier.Value, cancellationToken).ConfigureAwait(false);
-        // A failed search result is not checked for failure here; only whether a match is present
-        // is tested.
+        // A failed search result is returned as a failure before whether a match is present is
+        // tested.
+        if (!localPatientMatch.IsSuccess)
+        {
+            return FaultableQueryResult<LocalPatientInstance>.Failure(localPatientMatch.Error);
+        }
+
         if (localPatientMatch.Value.HasNoValue)
         {
             // No match is a success with no value, not a failure.
