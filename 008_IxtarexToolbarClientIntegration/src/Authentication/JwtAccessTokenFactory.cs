@@ -81,7 +81,7 @@ public class JwtAccessTokenFactory : ICreateApiAccessTokens
             };
 
             // Any incoming jti is dropped so every token carries a fresh unique id.
-            claims = claims.ExceptBy(external, x => x.Type).ToList();
+            claims = claims.Where(x => !external.Contains(x.Type)).ToList();
 
             claims.Add(new Claim("jti", Guid.NewGuid().ToString()));
 
