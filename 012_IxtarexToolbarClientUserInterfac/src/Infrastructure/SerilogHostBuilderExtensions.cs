@@ -136,7 +136,7 @@ internal static class SerilogHostBuilderExtensions
             
             var logger = loggerConfiguration.CreateLogger();
             
-            loggingBuilder.AddSerilog(logger);
+            loggingBuilder.AddSerilog(logger, dispose: true);
         });
 
         return builder;
