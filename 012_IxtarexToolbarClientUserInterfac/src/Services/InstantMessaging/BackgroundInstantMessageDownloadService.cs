@@ -36,9 +36,16 @@ public class BackgroundInstantMessageDownloadService : BackgroundService
             // resume on the next tick after sign-in.
             if (this._userStore.TryGetUserPrincipal(out var _))
             {
-                // Handlers run inside this await, so a slow or failing import delays or ends this
-                // loop.
-                await this._mediatr.Publish(new DownloadLatestInstantMessagesCommand(), stoppingToken);
+                // Handlers run inside this await, so a slow import delays this loop; a failing
+                // import is logged and the loop carries on.
+                try
+                {
+                    await this._mediatr.Publish(new DownloadLatestInstantMessagesCommand(), stoppingToken);
+                }
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+                {
+                    _logger.LogError(ex, "Instant message download failed.");
+                }
             }
 
             // Cancelling stoppingToken during the delay throws OperationCanceledException, which
