@@ -36,7 +36,14 @@ public class BackgroundMessageDownload : BackgroundService
       {
         // Published, not sent, so every registered handler of the command runs and this awaits
         // them.
-        await _mediatr.Publish(new DownloadLatestMessagesCommand(), stoppingToken);
+        try
+        {
+          await _mediatr.Publish(new DownloadLatestMessagesCommand(), stoppingToken);
+        }
+        catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+        {
+          _logger.LogError(ex, "Background message download failed.");
+        }
       }
       // The delay runs whether or not a user was present; cancellation here ends the loop by
       // throwing out of ExecuteAsync.
