@@ -50,7 +50,9 @@ public static class PersonAgeCalculator
             // the two readings for ambiguous times, so a birth time during a transition never
             // throws.
             birthDate = birthDate.InZoneLeniently(BritishDateTimeZone).LocalDateTime;
-            currentDate = currentDate.InZoneLeniently(BritishDateTimeZone).LocalDateTime;    
+            currentDate = referenceDate.Kind == DateTimeKind.Utc
+                ? Instant.FromDateTimeUtc(referenceDate).InZone(BritishDateTimeZone).LocalDateTime
+                : currentDate.InZoneLeniently(BritishDateTimeZone).LocalDateTime;    
         }
 
         // Whole years only, so a person one day short of their eighteenth birthday counts as 17
