@@ -30,7 +30,7 @@ public class DelimitedConfigurationSource : IConfigurationSource
     {
         // The physical provider is rooted at the directory, so the file name is resolved relative
         // to it.
-        var provider = new PhysicalFileProvider(_directory!);
+        var provider = new PhysicalFileProvider(System.IO.Path.GetFullPath(_directory!));
 
         return new DelimitedConfigurationProvider(provider, _fileName);
     }
