@@ -22,6 +22,6 @@ public class UserInterfaceSettings
     public string UserDataDirectoryParent { get; set; } =
         Path.Combine(Syroot.Windows.IO.KnownFolders.ProgramData.ExpandedPath, "Dalrirel", "conneQt Toolbar");
 
-    [Required] public string OrganisationPreferencesSite = "organisationpreferencesui/login";
+    [Required] public string OrganisationPreferencesSite { get; set; } = "organisationpreferencesui/login";
 
 }
