@@ -233,18 +233,23 @@ public class WidgetViewModel : System.ComponentModel.INotifyPropertyChanged
     }
 
     /// <summary>
-    /// IsBusy is cleared only after Publish returns normally; if a handler throws, IsBusy stays
-    /// true and the widget remains unselectable.
+    /// IsBusy is cleared once Publish completes, whether it returns normally or a handler throws,
+    /// so the widget becomes selectable again.
     /// </summary>
     private async Task OnSelectedAsync()
     {
         // Note: Set the IsBusy flag to true to prevent the widget from being selected multiple times.
         IsBusy = true;
 
-        await _mediator.Publish(new ToolbarWidgetSelectedEvent(_widget));
-
-        // Note: Set the IsBusy flag to false to allow the widget to be re-selected when the operation is complete.
-        IsBusy = false;
+        try
+        {
+            await _mediator.Publish(new ToolbarWidgetSelectedEvent(_widget));
+        }
+        finally
+        {
+            // Note: Set the IsBusy flag to false to allow the widget to be re-selected when the operation is complete.
+            IsBusy = false;
+        }
     }
 
     #endregion Methods
