@@ -11,6 +11,8 @@ namespace Ixtarex.Toolbar.Client.UserInterface.Views.Dialogs;
 public partial class DiagnosticsDialog : MetroWindow
 {
     
+    private bool initialized;
+
     public DiagnosticsDialog()
     {
         this.InitializeComponent();
@@ -19,13 +21,19 @@ public partial class DiagnosticsDialog : MetroWindow
         DataContext = ViewModelLocator.GetModelFor<DiagnosticsDialog>();
     }
 
-    protected override void OnActivated(EventArgs e)
+    protected override async void OnActivated(EventArgs e)
     {
         base.OnActivated(e);
+        if (initialized)
+        {
+            return;
+        }
+
+        initialized = true;
         
         // The cast relies on DataContext still holding the DiagnosticsViewModel set in the
         // constructor.
         var viewModel = (DiagnosticsViewModel)DataContext;
-        viewModel.InitializeAsync(CancellationToken.None);
+        await viewModel.InitializeAsync(CancellationToken.None);
     }
 }
