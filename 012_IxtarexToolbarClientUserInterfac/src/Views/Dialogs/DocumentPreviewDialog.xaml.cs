@@ -111,9 +111,10 @@ public partial class DocumentPreviewDialog : MetroWindow
         // Until the view model has an attachment location, every navigation is allowed through.
         if (viewModel.AttachmentContentLocation is null) return;
         
-        // A navigation the user did not start, such as a script or redirect, is cancelled and sent
-        // back to the attachment.
-        if (e.IsUserInitiated == false)
+        // A navigation the user did not start to another address, such as a script or redirect,
+        // is cancelled and sent back to the attachment.
+        if (e.IsUserInitiated == false &&
+            Uri.UnescapeDataString(e.Uri).Equals(viewModel.AttachmentContentLocation.ToString()) == false)
         {
             e.Cancel = true;
             DocumentWebView.CoreWebView2.Navigate(viewModel.AttachmentContentLocation.ToString());
