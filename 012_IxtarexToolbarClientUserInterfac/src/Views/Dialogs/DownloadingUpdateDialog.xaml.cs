@@ -21,21 +21,28 @@ public partial class DownloadingUpdateDialog : Window
         {
             // Task.Run keeps the request and the copy off the UI thread. ConfigureAwait(true)
             // returns to the UI thread for Close.
-            await Task.Run(async () =>
+            try
             {
-                // The timeout covers the whole request and copy, not just the connection.
-                var cancellationTokenSource = new CancellationTokenSource(maximumDuration);
-                var cancellationToken = cancellationTokenSource.Token;
+                await Task.Run(async () =>
+                {
+                    // The timeout covers the whole request and copy, not just the connection.
+                    var cancellationTokenSource = new CancellationTokenSource(maximumDuration);
+                    var cancellationToken = cancellationTokenSource.Token;
 
-                using var httpClient = new HttpClient();
-                using var response = await httpClient.GetAsync(packageSource, cancellationToken);
+                    using var httpClient = new HttpClient();
+                    using var response = await httpClient.GetAsync(packageSource, cancellationToken);
 
-                response.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
 
-                var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+                    var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
 
-                await stream.CopyToAsync(saveLocation, cancellationToken);
-            }).ConfigureAwait(true);
+                    await stream.CopyToAsync(saveLocation, cancellationToken);
+                }).ConfigureAwait(true);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException)
+            {
+                // A failed or timed-out download still closes the window; saveLocation may be incomplete.
+            }
             
             Close();
         };
