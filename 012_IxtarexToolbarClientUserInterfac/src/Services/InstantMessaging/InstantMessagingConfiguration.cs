@@ -14,12 +14,12 @@ public class InstantMessagingConfiguration
     /// <summary>
     /// Interval between updates to the UI to update details of how close we are to the expiration of the code
     /// </summary>
-    public TimeSpan CodeGenerationUserInterfaceUpdateFrequency = TimeSpan.FromSeconds(1);
+    public TimeSpan CodeGenerationUserInterfaceUpdateFrequency { get; set; } = TimeSpan.FromSeconds(1);
 
     /// <summary>
     /// Interval between background checks of the stored token to see if it is close to expiry and needs fetching / refreshing
     /// </summary>
-    public TimeSpan CodeGenerationBackgroundFetchFrequency = TimeSpan.FromSeconds(1);
+    public TimeSpan CodeGenerationBackgroundFetchFrequency { get; set; } = TimeSpan.FromSeconds(1);
     /// <summary>
     /// Delay between background download cycles; it is counted after each cycle finishes.
     /// </summary>
