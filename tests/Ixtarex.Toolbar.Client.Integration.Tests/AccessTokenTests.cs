@@ -1,4 +1,5 @@
 using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Ixtarex.Tests.Shared;
@@ -58,13 +59,16 @@ public sealed class AccessTokenTests : IDisposable
         Assert.Equal("OdsOrganisationId", Claim("https://dalrirel.io/org_id_type"));
         Assert.True(Guid.TryParse(Claim("jti"), out _));
 
-        // A logged-in user's own claims travel with the token, and the user's organisation wins.
-        var user = new ToolbarUserPrincipal(new LocalSystemUserIdentity(new LocalSystemUser(new UserName("jbloggs"),
-            new Organisation(new OrganisationId("B98765", new OrganisationIdType("OdsOrganisationId")), new OrganisationName("Surgery")))));
+        // A logged-in user's own claims travel with the token, each of a repeated type too, and the user's organisation wins.
+        var localUser = new LocalSystemUser(new UserName("jbloggs"),
+            new Organisation(new OrganisationId("B98765", new OrganisationIdType("OdsOrganisationId")), new OrganisationName("Surgery")));
+        localUser.AdditionalClaims.AddRange([new Claim("role", "gp"), new Claim("role", "admin")]);
+        var user = new ToolbarUserPrincipal(new LocalSystemUserIdentity(localUser));
         var userToken = new JwtSecurityTokenHandler().ReadJwtToken((await EnrichedRequestAsync(user)).Headers.Authorization!.Parameter);
         Assert.Equal("B98765", userToken.Claims.Single(x => x.Type == "https://dalrirel.io/org_id").Value);
         Assert.Equal("jbloggs", userToken.Claims.Single(x => x.Type == "https://dalrirel.io/username").Value);
         Assert.Equal(Posted("clientId"), userToken.Subject);
+        Assert.Equal(["gp", "admin"], userToken.Claims.Where(x => x.Type == "role").Select(x => x.Value));
     }
 
     [Fact]
