@@ -22,12 +22,16 @@ public class MessageJobTests
     [Fact]
     public async Task Background_download_lists_the_messages_of_known_senders_and_previews_one_with_its_patient()
     {
+        var failsOnce = new FailsOnce();
         await using var program = await ProgramHost.StartAsync(systmOne: true, start: true,
-            settings: new Dictionary<string, string?> { ["conneQt:messages:UpdateFrequency"] = "00:00:00.2" });
+            settings: new Dictionary<string, string?> { ["conneQt:messages:UpdateFrequency"] = "00:00:00.2" },
+            configure: s => s.AddSingleton<INotificationHandler<DownloadLatestMessagesCommand>>(failsOnce));
         await program.LoginAsync();
         var list = program.Get<DocumentListDialogViewModel>();
 
         await Wait.UntilAsync(() => list.DownloadedMessages.Count == 1);
+        // A download that throws once does not end the background download.
+        await Wait.UntilAsync(() => failsOnce.Calls > 1);
         var toolbar = program.Get<ToolbarWindowViewModel>();
         Assert.True(toolbar.DisplayMessagesNotification);
         await toolbar.ShowMessagesCommand.ExecuteAsync();
@@ -158,6 +162,15 @@ public class MessageJobTests
 
     private static ToolbarServer.MessageSeed Message(ProgramHost program, string id) =>
         program.ServerState.Seed.Messages.Single(x => x.MessageId == id);
+
+    /// <summary>A download handler that throws on its first run, as on a transient fault.</summary>
+    private sealed class FailsOnce : INotificationHandler<DownloadLatestMessagesCommand>
+    {
+        public int Calls;
+
+        public Task Handle(DownloadLatestMessagesCommand notification, CancellationToken cancellationToken) =>
+            Interlocked.Increment(ref Calls) == 1 ? throw new HttpRequestException("The server could not be reached") : Task.CompletedTask;
+    }
 
     /// <summary>The rejection dialog, answered as the user would (its signature names no WPF type).</summary>
     private sealed class AnsweringMessageBox : MessageBoxWrapper
