@@ -115,21 +115,21 @@ public static class OpenTelemetryTracingExtensions
                         // the exporter default stays. A timeout of "00:00:30" becomes 30000
                         // milliseconds.
                         if (!string.IsNullOrWhiteSpace(openTelemetryBatchTimeoutString) 
-                            && TimeSpan.TryParse(openTelemetryBatchTimeoutString, out var t))
+                            && TimeSpan.TryParse(openTelemetryBatchTimeoutString, out var batchTimeout))
                         {
-                            options.BatchExportProcessorOptions.ExporterTimeoutMilliseconds = (int)t.TotalMilliseconds;
+                            options.BatchExportProcessorOptions.ExporterTimeoutMilliseconds = (int)batchTimeout.TotalMilliseconds;
                         }
 
                         if (!string.IsNullOrWhiteSpace(openTelemetryBatchSizeString) 
-                            && int.TryParse(openTelemetryBatchSizeString, out var i))
+                            && int.TryParse(openTelemetryBatchSizeString, out var batchSize))
                         {
-                            options.BatchExportProcessorOptions.MaxExportBatchSize = i;
+                            options.BatchExportProcessorOptions.MaxExportBatchSize = batchSize;
                         }
 
                         if (!string.IsNullOrWhiteSpace(openTelemetryQueueSizeString) 
-                            && int.TryParse(openTelemetryQueueSizeString, out var j))
+                            && int.TryParse(openTelemetryQueueSizeString, out var queueSize))
                         {
-                            options.BatchExportProcessorOptions.MaxQueueSize = j;
+                            options.BatchExportProcessorOptions.MaxQueueSize = queueSize;
                         }
                     });});
         });

@@ -116,19 +116,19 @@ internal static class SerilogHostBuilderExtensions
                     options.RestrictedToMinimumLevel = Serilog.Events.LogEventLevel.Information;
 
                     // Configure batching options from OpenTelemetry environment
-                    if (TimeSpan.TryParse(openTelemetryBatchTimeoutString, out var t))
+                    if (TimeSpan.TryParse(openTelemetryBatchTimeoutString, out var batchTimeout))
                     {
-                        options.BatchingOptions.BufferingTimeLimit = t;
+                        options.BatchingOptions.BufferingTimeLimit = batchTimeout;
                     }
 
-                    if (int.TryParse(openTelemetryBatchSizeString, out var i))
+                    if (int.TryParse(openTelemetryBatchSizeString, out var batchSize))
                     {
-                        options.BatchingOptions.BatchSizeLimit = i;
+                        options.BatchingOptions.BatchSizeLimit = batchSize;
                     }
 
-                    if (int.TryParse(openTelemetryQueueSizeString, out var j))
+                    if (int.TryParse(openTelemetryQueueSizeString, out var queueSize))
                     {
-                        options.BatchingOptions.QueueLimit = j;
+                        options.BatchingOptions.QueueLimit = queueSize;
                     }
 
                 });
