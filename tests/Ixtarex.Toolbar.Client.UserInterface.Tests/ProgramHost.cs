@@ -84,7 +84,7 @@ public sealed class ProgramHost : IAsyncDisposable
         _ = new[] { typeof(AltatecConfiguration), typeof(TppConfiguration) }; // as App's static constructor
         var server = ToolbarServerApp.Build("http://127.0.0.1:0");
         await server.StartAsync();
-        var s1 = systmOne ? SystmOneServer.Start(0, SystmOneData.Load()) : null;
+        var systmOneServer = systmOne ? SystmOneServer.Start(0, SystmOneData.Load()) : null;
         var folder = Directory.CreateTempSubdirectory("program-tests").FullName;
         var configurationFolder = Directory.CreateDirectory(Path.Combine(folder, "Configuration")).FullName;
 
@@ -93,7 +93,7 @@ public sealed class ProgramHost : IAsyncDisposable
             ["conneQt:Server:BaseUrl"] = server.Urls.First() + "/",
             ["conneQt:Server:RetryCount"] = "0",
             ["conneQt:userInterface:UserDataDirectoryParent"] = folder,
-            ["conneQt:tpp:ClientPort"] = s1?.Port.ToString(),
+            ["conneQt:tpp:ClientPort"] = systmOneServer?.Port.ToString(),
             ["conneQt:tpp:CacheLifetime"] = "00:00:00.1",
         };
         foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) values[key] = value;
@@ -121,8 +121,8 @@ public sealed class ProgramHost : IAsyncDisposable
             .ConfigureOpenTelemetryTracing()
             .Build();
 
-        var program = new ProgramHost(server, s1, host, folder);
-        if (s1 != null)
+        var program = new ProgramHost(server, systmOneServer, host, folder);
+        if (systmOneServer != null)
         {
             var tpp = program.Get<IEnumerable<ILocalSystemConnection>>().OfType<TppLocalSystemConnection>().Single();
             program.Get<IUserDataStore>().SetValue("LocalSystemConnectionName", tpp.GetLocalSystemStringName());
