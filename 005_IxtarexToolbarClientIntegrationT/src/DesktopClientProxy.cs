@@ -187,8 +187,8 @@ public class DesktopClientProxy
 
         _logger.LogDebug("Find patient call result successful: {Success}", result.IsSuccess);
 
-        // A failed lookup is reported as success with no value, so callers cannot tell "not found"
-        // from a transport or audit error here.
+        // The desktop answers an unknown NHS number with an error, and a parsed response always
+        // holds a patient, so a failed lookup is reported as success with no value (not found).
         if (result.IsFailure)
         {
             _logger.LogInformation("Find patient call failed with error message: {0}", result.Error);

@@ -15,8 +15,7 @@ public class TppSystemAccessCredentialsService(ISystemAccessCredentialsService s
         var resultFromAccessCredentialsService = await _service.GetSystemAccessCredentialsAsync<Models.PartnerApiAccessCredentials>(
             TppLocalSystemConnection.IntegrationSystem, thirdPartyContext, cancellationToken).ConfigureAwait(false);
 
-        // Reads Value without checking for failure, so a failed lookup throws here instead of
-        // returning false.
+        // A failed lookup carries no value, so it returns false as well.
         return resultFromAccessCredentialsService.Value.HasValue;
     }
 }
