@@ -52,7 +52,7 @@ public class AuditingPartnerApiFacade
                 using Activity? instrumentActivity = AltatecTelemetry.ActivitySource.StartActivity(nameof(patientAccess.GetMatchedPatient), ActivityKind.Client);
                 // The partner call is synchronous and runs on the calling thread inside the
                 // callback; the cancellation token only reaches the audit saves, never this call.
-                var callResult = patientAccess.GetMatchedPatient(session.SessionId, matchTerm, out object demographicsXml, out object error, out object outcome);
+                var callResult = patientAccess.GetMatchedPatient(session.SessionId, matchTerm, out object matches, out object error, out object outcome);
 
                 // Stopped before logging so the logged and audited duration covers only the
                 // partner call; disposal at the end of the lambda would otherwise leave it
@@ -71,7 +71,7 @@ public class AuditingPartnerApiFacade
                 auditItems.Add("callResult", callResult.ToString() ?? string.Empty);
                 auditItems.Add("error", error?.ToString() ?? string.Empty);
                 auditItems.Add("outcome", outcomeCode.ToString());
-                return new(callResult, demographicsXml, error?.ToString(), outcomeCode);
+                return new(callResult, matches, error?.ToString(), outcomeCode);
             },
             cancellationToken
         ).ConfigureAwait(false);
@@ -103,23 +103,21 @@ public class AuditingPartnerApiFacade
                 logger.LogDebug("Attempting to file record for patientID {PatientId} with attachmentPath {AttachmentPath}:\n{ImportXml}", patientId, attachmentPath, xml);
 
                 using var instrumentActivity = AltatecTelemetry.ActivitySource.StartActivity(nameof(IPatientAccessALTATECWebV4_3.FileRecord), ActivityKind.Client);
-                var callResult = patientAccess.FileRecord(session.SessionId, accessPassword, patientId, xml, attachmentPath!, out var response, out var outcome);
+                var callResult = patientAccess.FileRecord(session.SessionId, accessPassword, patientId, xml, attachmentPath!, out var error, out var outcome);
 
 
                 instrumentActivity?.Stop();
                 LogPartnerApiCallDuration(nameof(patientAccess.FileRecord), instrumentActivity);
-                LogPartnerApiCallResult(nameof(patientAccess.FileRecord), callResult, outcome, response);
+                LogPartnerApiCallResult(nameof(patientAccess.FileRecord), callResult, outcome, error);
 
                 var outcomeCode = ReadAsInt32(outcome);
 
                 auditItems.Add("duration", instrumentActivity.GetDurationMilliseconds());
                 auditItems.Add("callResult", callResult.ToString() ?? string.Empty);
-                // FileRecord has no separate error output, so its response text is audited and
-                // logged under the error name.
-                auditItems.Add("error", response?.ToString() ?? string.Empty);
+                auditItems.Add("error", error?.ToString() ?? string.Empty);
                 auditItems.Add("outcome", outcomeCode.ToString());
 
-                return new(callResult, response?.ToString(), outcomeCode);
+                return new(callResult, error?.ToString(), outcomeCode);
 
             },
             cancellationToken
@@ -301,7 +299,7 @@ public class AuditingPartnerApiFacade
             auditItems =>
             {
                 using var instrumentActivity = AltatecTelemetry.ActivitySource.StartActivity(nameof(patientAccess.InitializeWithID), ActivityKind.Client);
-                var callResult = patientAccess.InitializeWithID(applicationType, address, uci, volumeGroup, databaseName, supplierId, out object accessAgreementPresent, out object availabilityText, out object smartcardPhotoMode, out object additionalInfo, out object error, out object outcome, out object sessionId);
+                var callResult = patientAccess.InitializeWithID(applicationType, address, uci, volumeGroup, databaseName, supplierId, out object cdb, out object productName, out object version, out object loginId, out object error, out object outcome, out object sessionId);
 
 
                 instrumentActivity?.Stop();
@@ -316,7 +314,7 @@ public class AuditingPartnerApiFacade
                 auditItems.Add("outcome", outcomeCode.ToString());
                 auditItems.Add("sessionId", sessionId?.ToString()!);
 
-                return new(callResult, accessAgreementPresent, availabilityText, smartcardPhotoMode, additionalInfo, sessionId?.ToString()!, error?.ToString()!, outcomeCode);
+                return new(callResult, cdb, productName, version, loginId, sessionId?.ToString()!, error?.ToString()!, outcomeCode);
             },
             cancellationToken
         ).ConfigureAwait(false);
