@@ -69,15 +69,15 @@ public class DelimitedConfigurationProvider : ConfigurationProvider
                             // the value "hi".
                             if (parts.Length == 2)
                             {
-                                var text1 = parts[0];
-                                var text2 = parts[1];
+                                var key = parts[0];
+                                var encodedValue = parts[1];
 
                                 // If the value part is not valid base64, Convert.FromBase64String
                                 // throws and the load stops at that line.
-                                var text2Decoded = _fileEncoding.GetString(Convert.FromBase64String(text2));
+                                var value = _fileEncoding.GetString(Convert.FromBase64String(encodedValue));
 
                                 // Data.Add throws when the same key appears twice in the file.
-                                Data.Add(text1, text2Decoded);
+                                Data.Add(key, value);
                             }
                         }
                     }
@@ -112,15 +112,15 @@ public class DelimitedConfigurationProvider : ConfigurationProvider
                 var writer = new StreamWriter(outputFileStream, _fileEncoding);
                 await using (writer.ConfigureAwait(false))
                 {
-                    foreach (var (text1, text2) in values)
+                    foreach (var (key, value) in values)
                     {
                         // Empty or whitespace-only values are not written, so after the reload
                         // those keys are absent.
-                        if (string.IsNullOrWhiteSpace(text2) is false)
+                        if (string.IsNullOrWhiteSpace(value) is false)
                         {
-                            var encodedText2 = Convert.ToBase64String(_fileEncoding.GetBytes(text2?.Trim() ?? String.Empty));
+                            var encodedValue = Convert.ToBase64String(_fileEncoding.GetBytes(value?.Trim() ?? String.Empty));
 
-                            var line = $"{text1.Trim()}{SplitCharacter}{encodedText2}";
+                            var line = $"{key.Trim()}{SplitCharacter}{encodedValue}";
 
                             await writer.WriteLineAsync(line).ConfigureAwait(false);
                         }
