@@ -82,13 +82,13 @@ public partial class App : Application
         // A throwaway host reads only environment variables to decide on Kestrel, because the web
         // host must be chosen before the real host builder is built.
         var enableKestrel = false;
-        using (var builder1 = Host.CreateDefaultBuilder().ConfigureAppConfiguration(
+        using (var environmentOnlyHost = Host.CreateDefaultBuilder().ConfigureAppConfiguration(
                 builder => { builder.AddEnvironmentVariables("Brightwave"); })
             .Build())
         {
             // A missing or unparsable value leaves enableKestrel false, so the web host stays off
             // by default.
-            _ = bool.TryParse(builder1.Services.GetRequiredService<IConfiguration>()["conneQt:enableKestrel"],
+            _ = bool.TryParse(environmentOnlyHost.Services.GetRequiredService<IConfiguration>()["conneQt:enableKestrel"],
                 out enableKestrel);
         }
 

@@ -85,9 +85,9 @@ public class JwtAccessTokenFactory : ICreateApiAccessTokens
 
             claims.Add(new Claim("jti", Guid.NewGuid().ToString()));
 
-            var orgIdIdClaim = claims.FirstOrDefault(x => x.Type == "https://dalrirel.io/org_id");
+            var orgIdClaim = claims.FirstOrDefault(x => x.Type == "https://dalrirel.io/org_id");
             // An org_id already on the user wins; the machine's organisation is only the fallback.
-            var orgId = orgIdIdClaim?.Value ?? credentials.OrganisationId;
+            var orgId = orgIdClaim?.Value ?? credentials.OrganisationId;
 
             // AddIfMissing keeps user-supplied values, so these only fill gaps.
             claims.AddIfMissing(new Claim("https://dalrirel.io/client_id", credentials.ClientId));

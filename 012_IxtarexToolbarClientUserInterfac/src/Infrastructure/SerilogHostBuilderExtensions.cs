@@ -101,7 +101,7 @@ internal static class SerilogHostBuilderExtensions
             {
                 loggerConfiguration.WriteTo.OpenTelemetry(options =>
                 {
-                    var serilogVersion = typeof(SerilogHostBuilderExtensions).Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
+                    var serviceVersion = typeof(SerilogHostBuilderExtensions).Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
                     
                     options.Endpoint = openTelemetryEndpoint;
                     options.Protocol = Serilog.Sinks.OpenTelemetry.OtlpProtocol.HttpProtobuf;
@@ -110,7 +110,7 @@ internal static class SerilogHostBuilderExtensions
                     options.ResourceAttributes.Add("service.name", "toolbar-desktop-client");
                     options.ResourceAttributes.Add("service.namespace", "conneQt");
                     options.ResourceAttributes.Add("service.instance.id", App.Metadata.RuntimeUniqueIdentifier);
-                    options.ResourceAttributes.Add("service.version", serilogVersion);
+                    options.ResourceAttributes.Add("service.version", serviceVersion);
                     // Only Information and above go to the OpenTelemetry sink; the file still
                     // receives Debug.
                     options.RestrictedToMinimumLevel = Serilog.Events.LogEventLevel.Information;

@@ -208,8 +208,8 @@ public class LogInUserControlViewModel : IViewModel
 
             // A single one-minute budget covers the identity lookup, the licence query and login
             // completion together.
-            var timeoutCancellationToken = new CancellationTokenSource(TimeSpan.FromMinutes(1));
-            var cancellationToken = timeoutCancellationToken.Token;
+            var timeoutSource = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+            var cancellationToken = timeoutSource.Token;
 
             var identityResult = await _loginUseCase.GetUserAsync(cancellationToken);
 

@@ -27,9 +27,9 @@ public static class ServiceRegistrationExtensions
         // Every concrete class in this assembly that implements the handler interface is
         // registered, so a new handler needs no entry here. Abstract classes and interfaces are
         // skipped because they cannot be constructed.
-        foreach (var sutType in AppStartup.SafeRetrieveTypesFromAssembly(typeof(ServiceRegistrationExtensions).Assembly).Where(t => handlerType.IsAssignableFrom(t) && t is { IsClass: true, IsAbstract: false }))
+        foreach (var implementationType in AppStartup.SafeRetrieveTypesFromAssembly(typeof(ServiceRegistrationExtensions).Assembly).Where(t => handlerType.IsAssignableFrom(t) && t is { IsClass: true, IsAbstract: false }))
         {
-            services.AddSingleton(handlerType, sutType);
+            services.AddSingleton(handlerType, implementationType);
         }
 
         return services;

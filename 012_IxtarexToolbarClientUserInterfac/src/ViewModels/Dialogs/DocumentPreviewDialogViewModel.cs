@@ -576,7 +576,7 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
 
         try
         {
-            var (userResultedInRejectingMessages, displayText) = _messageBoxWrapper
+            var (userResultedInRejectingMessages, reason) = _messageBoxWrapper
                 .ShowRejectAttachmentsDialog(_localPatientInstance,
                                              HasMultipleContent,
                                              UserMessage.Message);
@@ -586,7 +586,7 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
                 UserMessage.Clear();
                 IsBackgroundWorkInProgress = true;
 
-                var rejectMessageCommand = new RejectImportMessageCommand(_message.Id, displayText);
+                var rejectMessageCommand = new RejectImportMessageCommand(_message.Id, reason);
                 // Once the user has confirmed, the rejection is sent without any chance to cancel
                 // it.
                 var commandResult = await _mediator.Send(rejectMessageCommand); // intentionally not passing cancellation token

@@ -21,7 +21,7 @@ public class UserDetailsDialogViewModel : IViewModel, INotifyPropertyChanged
 {
     #region fields
     private readonly ILogger<UserDetailsDialogViewModel> _logger;
-    private readonly ILoggedInUserStore _getCurrentLocalUserData;
+    private readonly ILoggedInUserStore _userStore;
     private string? _userName;
     private string? _fullName;
     private string? _role;
@@ -39,10 +39,10 @@ public class UserDetailsDialogViewModel : IViewModel, INotifyPropertyChanged
     /// <summary>
     /// The logger is optional and falls back to a no-op logger. The store is required.
     /// </summary>
-    public UserDetailsDialogViewModel(ILoggedInUserStore getCurrentLocalUserData,
+    public UserDetailsDialogViewModel(ILoggedInUserStore userStore,
         ILogger<UserDetailsDialogViewModel>? logger)
     {
-        _getCurrentLocalUserData = Guard.Against.Null(getCurrentLocalUserData, nameof(getCurrentLocalUserData));
+        _userStore = Guard.Against.Null(userStore, nameof(userStore));
         _logger = logger ?? new NullLogger<UserDetailsDialogViewModel>();
     }
     #endregion
@@ -115,7 +115,7 @@ public class UserDetailsDialogViewModel : IViewModel, INotifyPropertyChanged
     {
         _logger.LogInformation("Updating user details for the logged in user");
 
-        Result<ToolbarUserPrincipal> getUserResult = _getCurrentLocalUserData.GetUserPrincipal();
+        Result<ToolbarUserPrincipal> getUserResult = _userStore.GetUserPrincipal();
 
         // A failed lookup or a principal that is not logged in leaves the previously displayed
         // values untouched instead of clearing them.
