@@ -87,11 +87,11 @@ public class PublicPrivateKeyPair
     /// </summary>
     public string GetThumbprint()
     {
-        var thumpprint = new RsaSecurityKey(this._value).ComputeJwkThumbprint();
+        var thumbprint = new RsaSecurityKey(this._value).ComputeJwkThumbprint();
 
         // Renders the thumbprint bytes as uppercase hex pairs joined by dashes, for example
         // "0A-1B-2C".
-        return BitConverter.ToString(thumpprint);
+        return BitConverter.ToString(thumbprint);
     }
 
     /// <summary>

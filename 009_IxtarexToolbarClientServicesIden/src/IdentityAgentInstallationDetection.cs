@@ -26,14 +26,14 @@ public class IdentityAgentInstallationDetection(ILogger<IdentityAgentInstallatio
 
             return UnitResult.Success<Exception>();
         }
-        catch (Exception einner)
+        catch (Exception ex)
         {
             _logger.LogWarning(
-                einner,
+                ex,
                 "Failed verification of NHS Identity Agent integration using Marshall.PrelinkAll, this message may be ignored if NHS Identity Agent is not expected to be found on the local machine"
             );
 
-            return UnitResult.Failure(einner);
+            return UnitResult.Failure(ex);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Ixtarex.Toolbar.Client.UserInterface.Services.BackgroundNotifications;
 public class WpfToastDisplayNotifications : IDisplayNotificationsToUsers
 {
     private readonly IOptions<WpfToastDisplayNotificationsSettings> _settings;
-    private readonly INotificationManager                           _toastManger;
+    private readonly INotificationManager                           _toastManager;
     /// <summary>
     /// Built once per instance and reused for every toast.
     /// </summary>
@@ -30,7 +30,7 @@ public class WpfToastDisplayNotifications : IDisplayNotificationsToUsers
         _settings     = Guard.Against.Null(settings);
         // Toasts are shown through the application's dispatcher, so Show can be called from
         // background threads.
-        _toastManger  = new NotificationManager(application.Dispatcher);
+        _toastManager = new NotificationManager(application.Dispatcher);
     }
 
     /// <inheritdoc />
@@ -49,7 +49,7 @@ public class WpfToastDisplayNotifications : IDisplayNotificationsToUsers
         }
         
         // Without a close button the toast only goes away when expirationTime runs out.
-        _toastManger.Show(title          : notification.Title.Value
+        _toastManager.Show(title          : notification.Title.Value
                         , message        : message
                         , type           : MapNotificationType(notification.Level)
                         , areaName       : string.Empty 

@@ -21,14 +21,14 @@ namespace ALTATEC.Integration.NamedPipes.Client
         }
 
         // There is no need for exception handling at developers side as this method is invoked from the service
-        public void OnNotify(Notification notifaction)
+        public void OnNotify(Notification notification)
         {
             try
             {
-                if (notifaction == null)
-                    throw new ArgumentNullException(nameof(notifaction));
+                if (notification == null)
+                    throw new ArgumentNullException(nameof(notification));
 
-                var encryptedArgs = notifaction.EncryptedNotification;
+                var encryptedArgs = notification.EncryptedNotification;
             }
             catch (Exception)
             {

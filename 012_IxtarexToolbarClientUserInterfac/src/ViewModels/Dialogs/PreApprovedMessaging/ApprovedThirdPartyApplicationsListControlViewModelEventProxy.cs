@@ -6,7 +6,7 @@ using Ixtarex.Toolbar.Client.Events;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs.PreApprovedMessaging;
 /// <summary>
-/// Simple-minded proxy allowing for use of MediaTR package
+/// Simple-minded proxy allowing for use of MediatR package
 /// to distribute events to a ViewModel.
 /// </summary>
 public class ApprovedThirdPartyApplicationsListControlViewModelEventProxy
