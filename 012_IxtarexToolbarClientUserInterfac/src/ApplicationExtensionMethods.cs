@@ -11,7 +11,7 @@ internal static class ApplicationExtensionMethods
     /// </summary>
     internal static Window FindWindowByType<T> (this Application application) where T : Window
     {
-        return (Window)application.Windows.OfType<T>().FirstOrDefault();
+        return application.Windows.OfType<T>().FirstOrDefault();
     }
 
     /// <summary>

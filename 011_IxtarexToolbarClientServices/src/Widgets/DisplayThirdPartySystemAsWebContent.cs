@@ -53,8 +53,7 @@ public class DisplayThirdPartySystemAsWebContent : IDisplayThirdPartySystem
         var startUrlResult = await CreateLaunchUrlAsync(user, widget, localSubjectDetails, cancellationToken).ConfigureAwait(false);
         if (startUrlResult.IsFailure)
         {
-            var error = startUrlResult.Error;
-            return UnitResult.Failure(error);
+            return UnitResult.Failure(startUrlResult.Error);
         }
 
         await _display.DisplayAsync(user, startUrlResult.Value, widget, localSubjectDetails, cancellationToken).ConfigureAwait(false);

@@ -106,8 +106,6 @@ public class UserOptionsWindowViewModel : INotifyPropertyChanged
     // Every option is written back, changed or not.
     await _userOptions.UpdateValuesAsync(updatedValues);
 
-    var appliedValues = _userOptions.GetValues();
-
     await _mediator.Publish(new UserOptionsConfigurationUpdatedEvent());
     // IsWorkInProgress is never reset, because the window is expected to close.
     ShouldClose = true;
