@@ -145,7 +145,7 @@ internal static class LocalPatientInstanceFactory
 
     // The local identifier is always kept, tagged "LocalId"; the NHS number is added only when it
     // is not blank, so the list holds zero or one entries.
-    var id = new LocalPatientInstanceId(source.LocalIdentifier, "LocalId");
+    var id = new LocalPatientInstanceId(source.LocalIdentifier, IdentifierTypes.LocalPatientIdentifier);
 
     var externalIdentifiers =
       new List<ExternalPatientIdentifier>(1);

@@ -257,8 +257,8 @@ public class DocumentImporter : IExecuteDocumentImport, IExecuteAutomaticDocumen
 
         // Exactly one of these is set for "NhsNumber" or "PseudoNumber"; any other type leaves
         // both null.
-        var nhsNumber = patientLookupKey.Type == "NhsNumber" ? patientLookupKey.Value : null;
-        var localId = patientLookupKey.Type == "PseudoNumber" ? patientLookupKey.Value : null;
+        var nhsNumber = patientLookupKey.Type == LocalPatientInstanceIdTypes.NhsNumber ? patientLookupKey.Value : null;
+        var localId = patientLookupKey.Type == LocalPatientInstanceIdTypes.PseudoNumber ? patientLookupKey.Value : null;
 
         // Get the device id from the local desktop client
         var deviceIdResult = await _desktopClientProxy.GetDeviceIdAsync(user, connectionData, cancellationToken)
@@ -326,7 +326,7 @@ public class DocumentImporter : IExecuteDocumentImport, IExecuteAutomaticDocumen
     private IList<DocumentInformation> ExtractFilesForImport(DocumentMetadata metaData, IEnumerable<ImportAttachment> documentFiles)
     {
         var files = documentFiles
-            .Where(d => !d.MimeType.Equals("text/vnd.ixtarex.conneqt.consultation", StringComparison.InvariantCultureIgnoreCase))
+            .Where(d => !d.MimeType.Equals(MimeTypes.ConsultationNoteMimeType, StringComparison.InvariantCultureIgnoreCase))
             .Select(attachment => new DocumentInformation(attachment.SourceFile.FullName, metaData))
             .ToList();
         _logger.LogDebug("Found {countOfDocuments} files to be added to TPP PAS as (non consultation note) file types",
@@ -337,7 +337,7 @@ public class DocumentImporter : IExecuteDocumentImport, IExecuteAutomaticDocumen
     private IList<string> ExtractConsultationNotes(IEnumerable<ImportAttachment> attachments)
     {
         var consultationNotes = attachments.Where(x =>
-                string.Equals(x.MimeType, "text/vnd.ixtarex.conneqt.consultation", StringComparison.InvariantCultureIgnoreCase))
+                string.Equals(x.MimeType, MimeTypes.ConsultationNoteMimeType, StringComparison.InvariantCultureIgnoreCase))
             .ToList();
         _logger.LogDebug("Found {countOfConsultationNotes} files which are consultation notes to be added to TPP PAS",
             consultationNotes.Count);

@@ -99,8 +99,8 @@ internal static class LocalPatientInstanceFactory
         // The NHS number is preferred as the instance key; without one the local identifier is
         // used under the "PseudoNumber" kind, even if that identifier is itself empty.
         var localInstanceIdentifier = !string.IsNullOrWhiteSpace(source.NhsNumber)
-            ? new LocalPatientInstanceId(source.NhsNumber, "NhsNumber")
-            : new LocalPatientInstanceId(source.LocalIdentifier, "PseudoNumber");
+            ? new LocalPatientInstanceId(source.NhsNumber, LocalPatientInstanceIdTypes.NhsNumber)
+            : new LocalPatientInstanceId(source.LocalIdentifier, LocalPatientInstanceIdTypes.PseudoNumber);
 
         var externalPatientIds = new List<ExternalPatientIdentifier>();
         // Only a non-blank NHS number becomes an external identifier, so the list is empty for

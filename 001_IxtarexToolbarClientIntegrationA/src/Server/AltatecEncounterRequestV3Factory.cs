@@ -112,7 +112,7 @@ internal static class AltatecEncounterRequestV3Factory
             .Where(x =>
                 string.Equals(
                     x.MimeType,
-                    "text/vnd.ixtarex.conneqt.consultation",
+                    MimeTypes.ConsultationNoteMimeType,
                     StringComparison.InvariantCultureIgnoreCase))
             .ToList();
 
@@ -133,7 +133,7 @@ internal static class AltatecEncounterRequestV3Factory
             .Where(x =>
                 !string.Equals(
                     x.MimeType,
-                    "text/vnd.ixtarex.conneqt.consultation",
+                    MimeTypes.ConsultationNoteMimeType,
                     StringComparison.InvariantCultureIgnoreCase))
             .Select(attachment => attachment.SourceFile.Name)
             .ToList();

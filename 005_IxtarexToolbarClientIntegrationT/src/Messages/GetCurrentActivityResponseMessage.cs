@@ -31,7 +31,7 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
                 out string? nhsNumber) && !string.IsNullOrWhiteSpace(nhsNumber))
             {
                 _isPseudoNumber = false;
-                LocalPatientInstanceId = new LocalPatientInstanceId(nhsNumber, "NhsNumber");
+                LocalPatientInstanceId = new LocalPatientInstanceId(nhsNumber, LocalPatientInstanceIdTypes.NhsNumber);
             }
 
             // This check runs after the NHS number check, so when both elements are present the
@@ -43,7 +43,7 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
                 !string.IsNullOrWhiteSpace(pseudoNumber))
             {
                 _isPseudoNumber = true;
-                LocalPatientInstanceId = new LocalPatientInstanceId(pseudoNumber, "PseudoNumber");
+                LocalPatientInstanceId = new LocalPatientInstanceId(pseudoNumber, LocalPatientInstanceIdTypes.PseudoNumber);
             }
         }
     }

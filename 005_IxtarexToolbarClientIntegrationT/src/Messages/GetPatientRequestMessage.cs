@@ -22,7 +22,7 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
         /// Convenience overload that always identifies the patient by NHS number.
         /// </summary>
         public GetPatientRequestMessage(string nhsNumber, string apiKey, string deviceVersion, string deviceId)
-            : this(new LocalPatientInstanceId(nhsNumber, "NhsNumber"), apiKey, deviceVersion, deviceId)
+            : this(new LocalPatientInstanceId(nhsNumber, LocalPatientInstanceIdTypes.NhsNumber), apiKey, deviceVersion, deviceId)
         {
         }
 
@@ -36,7 +36,7 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
             _ = Guard.Against.InvalidInput(
                 patientIdentifier.Type, 
                 nameof(patientIdentifier), 
-                x => string.Equals(x, "NhsNumber") || string.Equals(x, "PseudoNumber"),
+                x => string.Equals(x, LocalPatientInstanceIdTypes.NhsNumber) || string.Equals(x, LocalPatientInstanceIdTypes.PseudoNumber),
                 $"Unsupported LocalPatientInstanceId Type: {patientIdentifier.Type}");
 
             _patientId = patientIdentifier;
@@ -48,8 +48,8 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
 
             // Both keys are always added, with the unused one set to null, so audit entries have
             // the same shape whichever identifier was used.
-            auditItems.Add("nhsNumber", _patientId.Type == "NhsNumber" ? _patientId.Value : null);
-            auditItems.Add("pseudoNumber", _patientId.Type == "PseudoNumber" ? _patientId.Value : null);
+            auditItems.Add("nhsNumber", _patientId.Type == LocalPatientInstanceIdTypes.NhsNumber ? _patientId.Value : null);
+            auditItems.Add("pseudoNumber", _patientId.Type == LocalPatientInstanceIdTypes.PseudoNumber ? _patientId.Value : null);
         }
 
         protected override void WriteFunctionParameters(XmlWriter xmlWriter)
@@ -59,12 +59,12 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
 
             // The validation in the constructor guarantees that exactly one of these two branches
             // runs.
-            if (string.Equals(_patientId.Type, "NhsNumber"))
+            if (string.Equals(_patientId.Type, LocalPatientInstanceIdTypes.NhsNumber))
             {
                 xmlWriter.WriteElementString("NhsNumber", _patientId.Value);
             }
 
-            if (string.Equals(_patientId.Type, "PseudoNumber"))
+            if (string.Equals(_patientId.Type, LocalPatientInstanceIdTypes.PseudoNumber))
             {
                 xmlWriter.WriteElementString("PseudoNumber", _patientId.Value);
             }
@@ -94,7 +94,7 @@ namespace Ixtarex.Toolbar.Client.Integration.Tpp.Messages
         {
             // The response cannot tell on its own which identifier was requested, so that fact is
             // passed in to label its audit items correctly.
-            return new GetPatientResponseMessage(xmlReader, _patientId.Type == "PseudoNumber");
+            return new GetPatientResponseMessage(xmlReader, _patientId.Type == LocalPatientInstanceIdTypes.PseudoNumber);
         }
     }
 }

@@ -8,9 +8,9 @@ using System.Text.Json.Serialization;
 /// tell responses apart; each new response type needs its own entry here.
 /// </summary>
 [JsonPolymorphic]
-[JsonDerivedType(typeof(ApiErrorResponse), "v1/error")]
-[JsonDerivedType(typeof(ApiConnectionResponse), "v1/connection.create.success")]
-[JsonDerivedType(typeof(ApiImportDocumentsAutomaticallyResponse), "v1/connection.documents.import.automatic.success")]
+[JsonDerivedType(typeof(ApiErrorResponse), ApiErrorResponse.TypeDiscriminator)]
+[JsonDerivedType(typeof(ApiConnectionResponse), ApiConnectionResponse.TypeDiscriminator)]
+[JsonDerivedType(typeof(ApiImportDocumentsAutomaticallyResponse), ApiImportDocumentsAutomaticallyResponse.TypeDiscriminator)]
 public abstract class ApiResponseMessageBase
 {
     public required string RequestId { get; init; }
