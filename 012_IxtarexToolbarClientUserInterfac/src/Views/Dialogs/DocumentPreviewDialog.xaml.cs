@@ -111,16 +111,6 @@ public partial class DocumentPreviewDialog : MetroWindow
         // Until the view model has an attachment location, every navigation is allowed through.
         if (viewModel.AttachmentContentLocation is null) return;
         
-        // A navigation the user did not start to another address, such as a script or redirect,
-        // is cancelled and sent back to the attachment.
-        if (e.IsUserInitiated == false &&
-            Uri.UnescapeDataString(e.Uri).Equals(viewModel.AttachmentContentLocation.ToString()) == false)
-        {
-            e.Cancel = true;
-            DocumentWebView.CoreWebView2.Navigate(viewModel.AttachmentContentLocation.ToString());
-            return;
-        }
-
         // The address is unescaped before comparing, so an encoded form of the attachment address
         // still matches. Any other target is sent back to the attachment.
         if (Uri.UnescapeDataString(e.Uri).Equals(viewModel.AttachmentContentLocation.ToString()) == false)
