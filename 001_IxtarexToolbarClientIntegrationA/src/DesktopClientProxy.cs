@@ -86,9 +86,7 @@ public class DesktopClientProxy : IDisposable
             if (disposing)
             {
                 _pipeClient.Dispose();
-                // The lock is static, so disposing one instance disposes it for every other
-                // instance of this class as well.
-                ClassEntryLock.Dispose();
+                // The lock is static and shared by every instance, so it is not disposed here.
             }
 
             _disposedValue = true;

@@ -71,8 +71,7 @@ public sealed class AltatecHost : IAsyncDisposable
             .AddSingleton<ILoggedInUserStore>(sp => sp.GetRequiredService<LoggedInUserStore>())
             .AddSingleton<IUserDataStore, MemoryUserDataStore>();
         new AltatecPasRegistration().Register(services, configuration);
-        // Not disposed: DesktopClientProxy's entry lock is static, and disposing one proxy would
-        // dispose it for every later test.
+        // Not disposed: disposing the proxy closes the pipe, whose handler publishes through the provider.
         Services = services.BuildServiceProvider();
     }
 

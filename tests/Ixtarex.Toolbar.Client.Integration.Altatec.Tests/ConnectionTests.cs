@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Ixtarex.Toolbar.Client.Authentication;
 
 namespace Ixtarex.Toolbar.Client.Integration.Altatec.Tests;
@@ -11,6 +12,13 @@ public class ConnectionTests
         {
             var user = await host.LogInAsync();
             Assert.True((await host.Connection.VerifyConnectionAsync(user, new ThirdPartyContext("acme"), CancellationToken.None)).IsSuccess);
+            host.Services.GetRequiredService<DesktopClientProxy>().Dispose();
+        }
+
+        // Every proxy shares one entry lock, which the disposal of another leaves usable.
+        await using (var host = await AltatecHost.StartAsync())
+        {
+            Assert.True((await host.Connection.VerifyConnectionAsync(await host.LogInAsync(), new ThirdPartyContext("acme"), CancellationToken.None)).IsSuccess);
         }
 
         await using (var host = await AltatecHost.StartAsync(register: false))
