@@ -1,4 +1,11 @@
+using System.IO.Pipes;
+using System.Text;
+using ALTATEC.Integration.NamedPipes.Client;
+using ALTATEC.TransactionIM.Client.Common;
+using Altatec.TransactionIM.Client.Common.Cryptography;
+using Altatec.TransactionIM.Client.Common.Responses;
 using EM_PACC;
+using Microsoft.Extensions.Logging.Abstractions;
 using Ixtarex.Toolbar.Client.Integration.Altatec.Resources;
 using Ixtarex.Toolbar.Client.Events;
 using TransactionIM;
@@ -44,6 +51,23 @@ public class CurrentUserTests
 
         Assert.NotNull(host.Recorded.Next<LocalSystemUserSessionEnded>(3000)); // the pipe timeout is 5 s
         Assert.True((await user).IsSuccess);
+    }
+
+    [Fact]
+    public async Task A_pipe_message_that_arrives_in_two_reads_is_read_whole()
+    {
+        var name = $"altatec-tests-{Guid.NewGuid():N}";
+        await using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var client = new PipeClient(NullLogger<PipeClient>.Instance, $@"\\.\pipe\{name}", TimeSpan.FromSeconds(5));
+
+        var key = client.RequestKeyAsync(CancellationToken.None);
+        await server.WaitForConnectionAsync();
+        var response = Encoding.UTF8.GetBytes(XmlHelper.ToXml<TransactionIMBaseResponse>(TransactionIMKeyResponse.GetSuccessResponse(AsymmetricCipher.PublicKey, Guid.NewGuid())));
+        await server.WriteAsync(response.AsMemory(0, 100));
+        await Task.Delay(300);
+        await server.WriteAsync(response.AsMemory(100));
+
+        Assert.NotNull(await key);
     }
 
     [Fact]

@@ -12,6 +12,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
 using Ardalis.GuardClauses;
 using CommonNotification = Altatec.TransactionIM.Client.Common.Broadcast.Notification;
 
@@ -369,7 +371,11 @@ namespace ALTATEC.Integration.NamedPipes.Client
             try
             {
                 var buffer = new byte[BufferSize];
-                var encoding = new UTF8Encoding();
+                // The decoder keeps a character split across reads, and the text gathers the reads
+                // until it holds a whole XML message.
+                var decoder = new UTF8Encoding().GetDecoder();
+                var chars = new char[BufferSize];
+                var text = new StringBuilder();
                 
                 while (!cancellationToken.IsCancellationRequested)
                 {
@@ -383,8 +389,19 @@ namespace ALTATEC.Integration.NamedPipes.Client
                         break;
                     }
 
+                    var read = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
+                    text.Append(read);
+                    // A read that holds a whole message by itself starts afresh after text that
+                    // never became whole.
+                    var message = IsWholeMessage(text.ToString()) ? text.ToString() : IsWholeMessage(read) ? read : null;
+                    if (message == null)
+                    {
+                        continue;
+                    }
+
                     _logger.LogDebug("Message received on named pipe");
-                    DispatchMessageReceived(encoding.GetString(buffer, 0, bytesRead));
+                    DispatchMessageReceived(message);
+                    text.Clear();
                 }
             }
             catch (Exception e)
@@ -397,6 +414,19 @@ namespace ALTATEC.Integration.NamedPipes.Client
             }
         }
         
+        private static bool IsWholeMessage(string message)
+        {
+            try
+            {
+                XDocument.Parse(message);
+                return true;
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
+        }
+
         private void DispatchMessageReceived(string message)
         {
             _logger.LogDebug("Dispatching message received for message: `{Message}`", message);
