@@ -57,6 +57,11 @@ public class MessageJobTests
         Assert.Equal(("consultation.txt", "/api/v1/messages/m-1/attachments/a-2"), (preview.PreviewedFileName, preview.AttachmentContentLocation.AbsolutePath));
         await preview.MoveForwardsCommand.ExecuteAsync();
         Assert.Equal("letter.txt", preview.PreviewedFileName);
+
+        // The same preview, given another message, shows that message's first attachment.
+        var other = new Attachment { Id = "a-9", MimeType = "text/plain", FileName = "other.txt", _links = new Links { Self = new Link { Href = new Uri("https://x.example/a-9") } } };
+        await preview.InitializeViewModelCommand.ExecuteAsync(Bare("m-9", OpenNhsNumber, other));
+        Assert.Equal(("other.txt", new Uri("https://x.example/a-9")), (preview.PreviewedFileName, preview.AttachmentContentLocation));
     }
 
     [Fact]

@@ -4,6 +4,8 @@ using Ixtarex.Toolbar.Client.UserInterface.Infrastructure;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.ApiRequestMessages;
 using Ixtarex.Toolbar.Client.UserInterface.Services.Javascript.ApiResponseMessages;
 using Ixtarex.Toolbar.Client.UserInterface.ViewModels;
+using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Dialogs;
+using Ixtarex.Toolbar.Client.UserInterface.ViewModels.Patient;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixtarex.Toolbar.Client.UserInterface.Tests;
@@ -34,6 +36,12 @@ public class UserInterfaceRulesTests
         Assert.True(Selected(Maybe.From(patient), Maybe.From(Patient("2"))).ShouldClose);
         Assert.True(Selected(Maybe.From(patient), Maybe<LocalPatientInstance>.None).ShouldClose);
         Assert.False(Selected(Maybe<LocalPatientInstance>.None, Maybe.From(Patient("2"))).ShouldClose);
+    }
+
+    [Fact]
+    public void The_document_preview_can_be_made_without_its_services_as_a_designer_makes_it()
+    {
+        Assert.IsType<PatientSearchInProgressUserControlViewModel>(new DocumentPreviewDialogViewModel().PatientContext);
     }
 
     private static LocalPatientInstance Patient(string id) => new(new LocalPatientInstanceId(id, "local"));

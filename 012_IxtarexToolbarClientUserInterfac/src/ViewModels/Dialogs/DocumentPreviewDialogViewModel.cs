@@ -375,10 +375,11 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
         // re-query the commands.
         if (propertyName is nameof(ButtonsEnabled) or nameof(PatientContext) or nameof(IsImportCompleted))
         {
-            ImportAttachmentCommand.RaiseCanExecuteChanged();
-            RejectAttachmentCommand.RaiseCanExecuteChanged();
-            UseCurrentSubjectCommand.RaiseCanExecuteChanged();
-            CloseWindowCommand.RaiseCanExecuteChanged();
+            // The parameterless constructor leaves the commands null.
+            ImportAttachmentCommand?.RaiseCanExecuteChanged();
+            RejectAttachmentCommand?.RaiseCanExecuteChanged();
+            UseCurrentSubjectCommand?.RaiseCanExecuteChanged();
+            CloseWindowCommand?.RaiseCanExecuteChanged();
         }
     }
 
@@ -394,6 +395,7 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
         HasContent = false;
         HasMultipleContent = false;
         ButtonsEnabled = false;
+        _currentAttachmentIndex = -1;
 
 
         // Initiate the ViewModel
@@ -424,9 +426,8 @@ public class DocumentPreviewDialogViewModel : IViewModel, INotifyPropertyChanged
             _numberOfAttachments = availableMessage.Attachments.Count;
 
             // Assigning 0 here triggers HandleLocationChange and loads the first attachment; it
-            // relies on _numberOfAttachments being set on the line before. A second message can
-            // leave the index at 0 from the last one, so no change fires and the preview stays
-            // about:blank.
+            // relies on _numberOfAttachments being set on the line before, and on the index being
+            // reset above, so a second message loads its own first attachment too.
             CurrentAttachmentIndex = 0;
             HasContent = true;
 
