@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Ixtarex.Toolbar.Client.Events;
 using Ixtarex.Toolbar.Client.UseCases.InstantMessaging;
 using Ixtarex.Toolbar.Client.UserInterface.Events;
 using Ixtarex.Toolbar.Client.UserInterface.Services.InstantMessaging;
@@ -29,6 +30,12 @@ public class PreApprovedMessagingTests
         Assert.Matches("^[A-Z]{4}-[0-9]{4}$", code.CurrentCode);
         Assert.False(code.CodeLifetime.HasExpired());
         await code.StopCommand.ExecuteAsync();
+        // A code whose fetch is still running when the user logs out is not kept for the next tick to show.
+        var fetch = code.CreateNewTokenIfNeededAsync();
+        await code.Handle(new UserLogoutEvent(user), CancellationToken.None);
+        await fetch;
+        code.RotateNextTokenIfRequired();
+        Assert.Equal((string.Empty, true), (code.CurrentCode, code.IsCodePending));
 
         await selection.ShowApprovedThirdPartyApplicationsCommand.ExecuteAsync();
         var applications = Assert.IsType<ApprovedThirdPartyApplicationsListControlViewModel>(dialog.CurrentUserControl);

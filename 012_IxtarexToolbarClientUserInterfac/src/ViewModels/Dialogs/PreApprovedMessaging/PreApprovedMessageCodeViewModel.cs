@@ -159,10 +159,16 @@ public class PreApprovedMessageCodeViewModel : IViewModel, IDisposable
         // CodeLifetime.None always counts as expiring, so a fresh or reset view fetches at once.
         if (NextToken.HasNoValue && CodeLifetime.IsExpiring(buffer))
         {
-            var codeResult = await _useCase.GenerateCodeAsync(_userMaybe.Value, CancellationToken.None);
+            var user = _userMaybe.Value;
+            var codeResult = await _useCase.GenerateCodeAsync(user, CancellationToken.None);
             if (codeResult.IsSuccess)
             {
-                NextToken = codeResult.Value;
+                // A code fetched for a user who has logged out meanwhile is not kept.
+                if (_userMaybe == user)
+                {
+                    NextToken = codeResult.Value;
+                }
+
                 return;
             }
 
