@@ -393,7 +393,8 @@ namespace ALTATEC.Integration.NamedPipes.Client
                     text.Append(read);
                     // A read that holds a whole message by itself starts afresh after text that
                     // never became whole.
-                    var message = IsWholeMessage(text.ToString()) ? text.ToString() : IsWholeMessage(read) ? read : null;
+                    var gathered = text.ToString();
+                    var message = IsWholeMessage(gathered) ? gathered : IsWholeMessage(read) ? read : null;
                     if (message == null)
                     {
                         continue;
